@@ -1,0 +1,182 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Common.Model;
+using System.IO;
+using System.Net;
+using System.Diagnostics;
+using BOSB;
+using System.Data.Common;
+using ADODB;
+
+namespace Common.Utilities
+{
+	public class UpdateUtils
+	{
+		/// <summary>
+		/// AutoUpdate
+		/// TargetDest: Bin folder
+		/// </summary>
+		public static void AutoUpdate(String projectName, String UpdateCode, UpdatingObj updatingObj, String executablePath)
+		{
+			if (UpdateCode != updatingObj.UpdateCode) { return; }
+
+			string currentProject = projectName;
+
+			string sourcePath = updatingObj.RootUpdateURL + currentProject + "/Update_" + updatingObj.Version;
+
+			DirectoryInfo currentDir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
+			string bakPath = currentDir.FullName + "Bak_" + string.Format("{0:ddMMyyyHHmmss}", DateTime.Now) + "_" + updatingObj.Version + "\\";
+			DirectoryInfo dirBak = new DirectoryInfo(bakPath);
+			try
+			{
+				if (!Directory.Exists(bakPath))
+				{
+					Directory.CreateDirectory(bakPath);
+				}
+
+				// Backup phien ban cu
+
+				CopyFilesRecursively(currentDir, dirBak);
+
+				//Download phiên bản mới
+				String tempPath = currentDir.FullName + "Temp\\";
+
+				DirectoryInfo tempDir = new DirectoryInfo(tempPath);
+				List<String> listFileRename = GetAllFileFromURL(sourcePath, tempPath);
+
+				foreach (String fileName in listFileRename)
+				{
+					String oldFolder = fileName.Replace("Temp\\", "");
+					RenameFile(oldFolder);
+				}
+
+				CopyFilesRecursively(tempDir, currentDir);
+
+				Directory.Delete(tempPath, true);
+				Process.Start(executablePath);
+
+				// current application will be closed
+				Environment.Exit(0);
+			}
+			catch (Exception ex)
+			{
+				WriteLog.WriteErrorLog("Exception CreateDirectory: " + dirBak.Name + " " + ex.Message);
+			}
+		}
+
+		public static List<String> GetAllFileFromURL(String sourcePath, String targetDir)
+		{
+			List<String> listFileName = new List<string>();
+
+			try
+			{
+				if (!Directory.Exists(targetDir))
+				{
+					Directory.CreateDirectory(targetDir);
+				}
+			}
+			catch (Exception ex)
+			{
+				WriteLog.WriteErrorLog("Exception CreateDirectory: " + targetDir + " " + ex.Message);
+				return listFileName;
+			}
+
+			// Trường hợp chuyên biệt ở FolderName [ ]
+			using (WebClient client = new WebClient())
+			{
+				string str = "";
+				try
+				{
+					str = client.DownloadString(sourcePath);
+					while (str.Length > 0 && str.IndexOf("</A>") > 0)
+					{
+						try
+						{
+							var index = str.IndexOf("</A>");
+							string result = str.Substring(0, index);
+							string nameData = result.Substring(result.LastIndexOf('>') + 1, result.Length - result.LastIndexOf('>') - 1);
+
+							if (!nameData.Contains("[") && nameData.Contains("."))
+							{
+								//neu co download file tu server
+								try
+								{
+									client.DownloadFile(sourcePath + "/" + nameData, targetDir + nameData);
+									listFileName.Add(targetDir + nameData);
+								}
+								catch (Exception ex)
+								{
+									WriteLog.WriteErrorLog("DownloadFile: " + ex.Message);
+								}
+							}
+
+							if (!nameData.Contains("[") && !nameData.Contains("."))
+							{
+								listFileName.AddRange(GetAllFileFromURL(sourcePath + "/" + nameData, targetDir + nameData + "\\"));
+							}
+							str = str.Substring(index + 4, (str.Length - index - 4));
+						}
+						catch (Exception ex)
+						{
+							WriteLog.WriteErrorLog("GetAllFileFromURL: " + ex.Message + ex.StackTrace);
+						}
+					}
+				}
+				catch (WebException ex)
+				{
+					// handle error
+					WriteLog.WriteErrorLog("Exception DownloadString : " + sourcePath + " " + ex.Message);
+					return listFileName;
+				}
+
+				return listFileName;
+			}
+		}
+
+		public static void RenameFile(String fileName)
+		{
+			try
+			{
+				if (File.Exists(fileName + ".bak"))
+				{
+					File.Delete(fileName + ".bak");
+				}
+
+				if (File.Exists(fileName))
+				{
+					File.Move(fileName, fileName + ".bak");
+				}
+			}
+			catch (Exception ex)
+			{
+				WriteLog.WriteErrorLog("Exception ReplaceFile Move : " + fileName + " - " + ex.Message);
+			}
+		}
+
+		public static void DeleteAllFileBak(String URLFolder)
+		{
+			DirectoryInfo dir = new DirectoryInfo(URLFolder);
+			foreach (var file in dir.GetFiles("*.bak"))
+				try
+				{
+					File.Delete(file.FullName);
+				}
+				catch (Exception ex)
+				{
+					WriteLog.WriteErrorLog("DeleteAllFileBak: " + ex.Message);
+				}
+		}
+
+		public static void CopyFilesRecursively(DirectoryInfo sourceDir, DirectoryInfo targetDir)
+		{
+            foreach (DirectoryInfo dir in sourceDir.GetDirectories())
+                if (dir.Name != targetDir.Name)
+                    CopyFilesRecursively(dir, targetDir.CreateSubdirectory(dir.Name));
+
+
+            foreach (FileInfo file in sourceDir.GetFiles())
+				file.CopyTo(Path.Combine(targetDir.FullName, file.Name));
+        }
+    }
+}

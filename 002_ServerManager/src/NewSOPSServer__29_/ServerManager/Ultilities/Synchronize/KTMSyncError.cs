@@ -1,0 +1,277 @@
+using BosBase;
+using Common.Utilities;
+using Microsoft.CSharp.RuntimeBinder;
+using System;
+using System.Collections.Generic;
+using System.Runtime.InteropServices;
+using System.Threading;
+namespace ServerManager.Synchronize
+{
+    public class KTMSyncError
+    {
+        private readonly string SynchronizeURL = "";
+        private readonly long SynchMax_Records = 0L;
+        private readonly int SynchCheckRepeat_Seconds = 0;
+        private readonly string POSID;
+        public KTMSyncError(string SynchronizeURL, long SynchMax_Records, int TimeOut)
+        {
+            if (SynchronizeURL != null && SynchronizeURL != string.Empty)
+            {
+                this.SynchronizeURL = SynchronizeURL;
+                this.SynchMax_Records = SynchMax_Records;
+                this.SynchCheckRepeat_Seconds = TimeOut;
+                this.POSID = SocketManager.dbConfig.POSC;
+                this.DoSynchronizeError();
+                SocketManager.threadWriteToFile.Enqueue(new EventLog("KTMSync", "Create Thread 'KTMSyncError' Success"));
+                return;
+            }
+            this.SynchronizeURL = "";
+            this.SynchMax_Records = 0L;
+            this.SynchCheckRepeat_Seconds = 0;
+            SocketManager.threadWriteToFile.Enqueue(new EventLog("KTMSync", "Create Thread 'KTMSyncError' Unsuccess"));
+        }
+        ~KTMSyncError()
+        {
+            SocketManager.threadWriteToFile.Enqueue(new EventLog("KTMSync", "Dispose the KTMSync"));
+        }
+        private void DoSynchronizeError()
+        {
+            List<S3SQLLog> listS3SSQLLog = new List<S3SQLLog>();
+            new Thread(delegate ()
+            {
+                while (true)
+                {
+                    try
+                    {
+                        listS3SSQLLog = this.QueryS3SQLLog(this.SynchMax_Records);
+                        if (listS3SSQLLog.Count > 0)
+                        {
+                            string listIdEffected = "";
+                            if (this.DoSynchronize(listS3SSQLLog, out listIdEffected))
+                            {
+                                int num = this.DeleteS3SQLLog(listIdEffected);
+                                if (num == listS3SSQLLog.Count)
+                                {
+                                    SocketManager.threadWriteToFile.Enqueue(new EventLog("KTMSync", "List Synchronize Success: " + listIdEffected));
+                                    listS3SSQLLog = null;
+                                }
+                                else
+                                {
+                                    SocketManager.threadWriteToFile.Enqueue(new EventLog("KTMSync", "List Synchronize Success: " + listIdEffected + ". Deleted: " + num.ToString()));
+                                    listS3SSQLLog = null;
+                                }
+                            }
+                            else
+                            {
+                                SocketManager.threadWriteToFile.Enqueue(new EventLog("KTMSync", "Synchronize Unsuccess"));
+                                listS3SSQLLog = null;
+                            }
+                        }
+                        else
+                        {
+                            listS3SSQLLog = null;
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        SocketManager.threadWriteToFile.Enqueue(new ErrorLog("KTMSync", "Thread 'DoSynchronizeError' Error " + ex.Message + ex.StackTrace));
+                        listS3SSQLLog = null;
+                    }
+                    Thread.Sleep(TimeSpan.FromMinutes((double)this.SynchCheckRepeat_Seconds));
+                }
+            }).Start();
+        }
+        public List<S3SQLLog> QueryS3SQLLog(long SynchMax_Records)
+        {
+            List<S3SQLLog> list = new List<S3SQLLog>();
+            string text = "SELECT TOP " + SynchMax_Records.ToString() + " I, Name, AyDate, Description FROM S3MErrorLog WHERE Name <> 'KTMSync' ORDER BY I ASC";
+            ADODB.Connection connection = null;
+            DBUtils.OpenDBAgas(ref connection);
+            ADODB.Recordset recordset = new ADODB.Recordset();
+            recordset.ActiveConnection = connection;
+            recordset.Open(text, Type.Missing, ADODB.CursorTypeEnum.adOpenUnspecified, ADODB.LockTypeEnum.adLockUnspecified, -1);
+            try
+            {
+                while (!recordset.EOF)
+                {
+                    S3SQLLog s3SQLLog = new S3SQLLog
+                    {
+                        I = Convert.ToInt64(recordset.Fields["I"].Value.ToString()),
+                        Name = recordset.Fields["Name"].Value.ToString(),
+                        AyDate = Convert.ToInt64(recordset.Fields["AyDate"].Value.ToString()),
+                        Description = recordset.Fields["Description"].Value.ToString()
+                    };
+                    s3SQLLog.POS = this.POSID;
+                    list.Add(s3SQLLog);
+                    recordset.MoveNext();
+                }
+            }
+            catch (COMException ex)
+            {
+                SocketManager.threadWriteToFile.Enqueue(new ErrorLog("KTMSync", "Error COMException in 'QueryS3SQLLog': " + ex.Message + ex.StackTrace));
+            }
+            catch (RuntimeBinderException ex2)
+            {
+                SocketManager.threadWriteToFile.Enqueue(new ErrorLog("KTMSync", "Error RuntimeBinderException in 'QueryS3SQLLog': " + ex2.Message + ex2.StackTrace));
+            }
+            recordset.Close();
+            recordset = null;
+            DBUtils.CloseDB(ref connection);
+            return list;
+        }
+        public bool DoSynchronize(List<S3SQLLog> listS3SQLLog, out string ListIdEffected)
+        {
+            if (this.SynchronizeURL == "")
+            {
+                ListIdEffected = "";
+                return false;
+            }
+            if (listS3SQLLog == null || listS3SQLLog.Count == 0)
+            {
+                ListIdEffected = "";
+                return false;
+            }
+            bool result;
+            try
+            {
+                string cOMCODE = SocketManager.dbConfig.COMCODE;
+                string text = "";
+                string text2 = "";
+                foreach (S3SQLLog current in listS3SQLLog)
+                {
+                    text = string.Concat(new string[]
+                    {
+                        text,
+                        current.I.ToString(),
+                        "@",
+                        current.ToSQLString(),
+                        "Œ¿"
+                    });
+                    text2 = text2 + current.I.ToString() + "|";
+                }
+                string sRawText = text + cOMCODE + "Œ¿" + this.POSID;
+                SocketManager.threadWriteToFile.Enqueue(new EventLog("KTMSync", "Request " + this.SynchronizeURL + "/SYNCH/S3Sync.aspx: " + text2));
+                string sPost = "ClientSQL=" + BUtils.AyCompress(ref sRawText);
+                string text3 = AjaxCall.CallInternetAPI(this.SynchronizeURL + "/SYNCH/S3Sync.aspx", sPost, 5000);
+                SocketManager.threadWriteToFile.Enqueue(new EventLog("KTMSync", " Result Synchronize: " + text3));
+                if (text3.Contains("code") && text3.Contains("-9") && Convert.ToInt16(ReadJson.getValueDataByKeyName(text3, "code")) == -9)
+                {
+                    SocketManager.threadWriteToFile.Enqueue(new ErrorLog("KTMSync", "Function 'KTMSyncError.DoSynchronize' Exception: " + text3));
+                    ListIdEffected = "";
+                    result = false;
+                }
+                else
+                {
+                    string text4 = "";
+                    try
+                    {
+                        text4 = BUtils.AyDeCompress(ref text3);
+                    }
+                    catch (Exception ex)
+                    {
+                        SocketManager.threadWriteToFile.Enqueue(new ErrorLog("KTMSync", string.Concat(new string[]
+                        {
+                            "Function 'KTMSyncError.DoSynchronize' --> AllIdCalled: ",
+                            text2,
+                            ", ResultAPI: ",
+                            text3,
+                            ". Exception: ",
+                            ex.Message,
+                            ex.StackTrace
+                        })));
+                        ListIdEffected = "";
+                        result = false;
+                        return result;
+                    }
+                    if (text4 == "")
+                    {
+                        ListIdEffected = "";
+                        result = false;
+                    }
+                    else
+                    {
+                        if (Convert.ToInt16(ReadJson.getValueDataByKeyName(text4, "code")) != 0)
+                        {
+                            ListIdEffected = "";
+                            result = false;
+                        }
+                        else
+                        {
+                            ListIdEffected = ReadJson.getValueDataByKeyName(text4, "SynLogID").Replace(';', ',');
+                            result = true;
+                        }
+                    }
+                }
+            }
+            catch (Exception ex2)
+            {
+                SocketManager.threadWriteToFile.Enqueue(new ErrorLog("KTMSync", "Function 'S3SyncThread.DoSynchronize' Exception: " + ex2.Message + ex2.StackTrace));
+                ListIdEffected = "";
+                result = false;
+            }
+            return result;
+        }
+        private int DeleteS3SQLLog(string ListIdSynchronized)
+        {
+            int result = 0;
+            List<string> safeIds = new List<string>();
+            foreach (string id in (ListIdSynchronized ?? "").Split(','))
+            {
+                long value;
+                if (long.TryParse(id.Trim(), out value))
+                {
+                    safeIds.Add(value.ToString());
+                }
+            }
+            string text = "DELETE FROM CHXD.S3MErrorLog WHERE I IN (" + string.Join(",", safeIds) + ")";
+            ADODB.Connection connection = null;
+            DBUtils.OpenDBAgas(ref connection);
+            try
+            {
+                object obj = Type.Missing;
+                connection.Execute(text, out obj, 0);
+                result = Convert.ToInt32(obj.ToString());
+            }
+            catch (COMException ex)
+            {
+                SocketManager.threadWriteToFile.Enqueue(new ErrorLog("KTMSync", "Error COMException in 'DeleteS3SQLLog': " + ex.Message + ex.StackTrace));
+            }
+            catch (RuntimeBinderException ex2)
+            {
+                SocketManager.threadWriteToFile.Enqueue(new ErrorLog("KTMSync", "Error RuntimeBinderException in 'DeleteS3SQLLog': " + ex2.Message + ex2.StackTrace));
+            }
+            DBUtils.CloseDB(ref connection);
+            return result;
+        }
+        private int DeleteS3SQLLog(List<S3SQLLog> listS3SQLLog)
+        {
+            int result = 0;
+            string text = "";
+            foreach (S3SQLLog current in listS3SQLLog)
+            {
+                text = text + current.I.ToString() + ",";
+            }
+            text = text.Substring(0, text.Length - 1);
+            string text2 = "DELETE FROM CHXD.S3SQLLog WHERE I IN (" + text + ")";
+            Console.WriteLine(text2);
+            ADODB.Connection connection = null;
+            DBUtils.OpenDB(ref connection);
+            try
+            {
+                object obj = Type.Missing;
+                connection.Execute(text2, out obj, 0);
+                result = Convert.ToInt32(obj.ToString());
+            }
+            catch (COMException ex)
+            {
+                SocketManager.threadWriteToFile.Enqueue(new ErrorLog("KTMSync", "Error COMException in 'QueryS3SQLLog': " + ex.Message + ex.StackTrace));
+            }
+            catch (RuntimeBinderException ex2)
+            {
+                SocketManager.threadWriteToFile.Enqueue(new ErrorLog("KTMSync", "Error RuntimeBinderException in 'QueryS3SQLLog': " + ex2.Message + ex2.StackTrace));
+            }
+            DBUtils.CloseDB(ref connection);
+            return result;
+        }
+    }
+}
