@@ -407,10 +407,10 @@ namespace ServerManager.Controller
 
             try
             {
-                string url = SocketManager.ktmConfig.KTM_SOLRITO_URL_GET_TOKEN;
+                string url = SocketManager.ktmConfig.KTM_HDB_URL_GET_TOKEN;
                 int timeout = SocketManager.ktmConfig.KTM_BRITETOR_TIMEOUT > 0 ? SocketManager.ktmConfig.KTM_BRITETOR_TIMEOUT : 3000;
                 SocketManager.threadWriteToFile.Enqueue(new Common.Utilities.EventLog("Call HDBank Authen " + url, "***"));
-                string resultAx = WebUtility.WebServiceUtility.WebServiceRequest(WebUtility.WebServiceUtility.WebRequestMethods.POST, url, SocketManager.ktmConfig.KTM_SOLRITO_ACCOUNT, WebUtility.WebServiceUtility.AuthenticationSchemes.ANONYMOUS, "", "", 60000);
+                string resultAx = WebUtility.WebServiceUtility.WebServiceRequest(WebUtility.WebServiceUtility.WebRequestMethods.POST, url, SocketManager.ktmConfig.KTM_HDB_ACCOUNT, WebUtility.WebServiceUtility.AuthenticationSchemes.AnonymousAuthentication, "", "", 60000);
                 string szErrMsgAx = "";
                 string tokenAx = "";
                 SocketManager.threadWriteToFile.Enqueue(new Common.Utilities.EventLog("Response HDBank Authen result: " + url, "***"));
@@ -422,12 +422,12 @@ namespace ServerManager.Controller
                 }
 
                 string serverNameSign = "checksum";
-                string serverNameSignValue = SocketManager.ktmConfig.KTM_SOLRITO_URL_TRANS_STATUS_SECRET_KEY ?? "SECRET_KEY_PLACEHOLDER";
+                string serverNameSignValue = SocketManager.ktmConfig.KTM_HDB_URL_TRANS_STATUS_SECRET_KEY ?? "SECRET_KEY_PLACEHOLDER";
                 WebUtility.SecurityUtility.GenerateChecksum(ref request, ref serverNameSign, ref serverNameSignValue, "|", true);
 
                 var body = Newtonsoft.Json.JsonConvert.SerializeObject(request);
 
-                url = SocketManager.ktmConfig.KTM_SOLRITO_URL_TRANS_STATUS;
+                url = SocketManager.ktmConfig.KTM_HDB_URL_TRANS_STATUS;
                 SocketManager.threadWriteToFile.Enqueue(new Common.Utilities.EventLog("CheckTransactionStatus " + url + " - token: ***", ". Data: " + body));
                 resultAx = Common.Utilities.AjaxCall.webRequest(url, body, tokenAx, "POST", "application/json", timeout, ref szErrMsgAx);
 

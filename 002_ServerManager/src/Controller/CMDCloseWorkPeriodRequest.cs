@@ -4,7 +4,6 @@ using System.Data.SqlClient;
 using System.Collections.Generic;
 using Newtonsoft.Json.Linq;
 using Common.Utilities;
-using static ServerManager.Utilities.Const;
 using ServerManager.Utilities;
 using System.Diagnostics;
 using System.Globalization;

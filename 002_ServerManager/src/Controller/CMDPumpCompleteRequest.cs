@@ -1,9 +1,7 @@
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Dapper;
 using System.Data.SqlClient;
 
-using VNPTAPI.Constants;
 using ServerManager.Models;
 using System.Dynamic;
 using Common.Utilities;

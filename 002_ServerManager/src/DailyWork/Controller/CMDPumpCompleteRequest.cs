@@ -2,17 +2,15 @@ using ADODB;
 using BOSL;
 using Common;
 using Common.Utilities;
-using ServerManager.Utilities;
 using System;
 using System.Collections.Generic;
 using System.Numerics;
-using VNPTAPI.Database;
 using VNPTAPI.Model;
 using VNPTAPI.Utilities;
 
 namespace ServerManager.Controller
 {
-    public class CMDPumpCompleteRequest
+    public partial class CMDPumpCompleteRequest
     {
         public static List<PrEgas> getListPrEgasToCreateVoucher(BigInteger txnid, Recordset RS, ADODB.Connection conn,
             ref string trType, ref string wsId,

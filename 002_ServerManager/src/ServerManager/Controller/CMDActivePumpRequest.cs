@@ -5,7 +5,6 @@ using Newtonsoft.Json.Linq;
 using System.Data.SqlClient;
 using System.Globalization;
 using VNPTAPI; 
-using VNPTAPI.SocketHandles;
 using Common.Utilities;
 using VNPTAPI.Utilities;
 using BOSL; 
@@ -93,7 +92,7 @@ namespace ServerManager.Controller
                         }
                         
                         long affectedRows = 1;
-                        if (DatabaseUtils.executeSQL(System.Reflection.MethodInfo.GetCurrentMethod().DeclaringType.Name, strAddPayLog, "PayLog", ref affectedRows) == "SUCCESSFUL") 
+                        if (DatabaseUtils.executeSQL(System.Reflection.MethodInfo.GetCurrentMethod().DeclaringType.Name, strAddPayLog, "PayLog", ref affectedRows, "I", SocketManager.threadWriteToFile) == "SUCCESSFUL") 
                         { 
                             statusCode = "00";
                             SocketManager.CCD_TXNID_STARTTIME.AddOrUpdate(TxnId.ToString(),

@@ -4,7 +4,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.Data.SqlClient;
 using VNPTAPI;
-using VNPTAPI.SocketHandles;
 using Common.Utilities;
 using VNPTAPI.Utilities;
 using BOSL;

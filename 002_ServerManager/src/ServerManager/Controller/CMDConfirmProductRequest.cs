@@ -1,5 +1,4 @@
 using ADODB;
-using BOSB;
 using BOSL;
 using Common.Utilities;
 using Newtonsoft.Json.Linq;
@@ -9,9 +8,7 @@ using System;
 using System.Text;
 using WebUtility;
 using VNPTAPI;
-using ServerManager.Object;
 using System.Collections.Generic;
-using dbsys;
 using VNPTAPI.Model;
 
 namespace ServerManager.Controller

@@ -12,7 +12,7 @@ using VNPTAPI.Utilities;
 
 namespace ServerManager.Controller
 {
-    public class CMDCreateEInvoice
+    public partial class CMDCreateEInvoice
     {
         public static JObject responseCreateEinvoice(JObject request)
         {

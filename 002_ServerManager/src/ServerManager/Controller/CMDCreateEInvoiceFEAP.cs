@@ -2,7 +2,6 @@ using ADODB;
 using Common.Utilities;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using ServerManager.Equipment;
 using System;
 using System.Collections.Generic;
 using System.Numerics;

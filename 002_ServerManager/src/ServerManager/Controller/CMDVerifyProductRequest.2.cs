@@ -8,7 +8,7 @@ using ServerManager.Utilities;
 namespace ServerManager.Controller
 {
 
-    public class CMDVerifyProductRequest
+    public partial class CMDVerifyProductRequest
     {
         public static bool checkCreditE422(long tranDate, long posId, string wsId, string britetorId, string pumpId, long productId, string prdC, ref Recordset RS, decimal quantiy, ref BigInteger txnId, ref string reason, ref decimal cmdAmt, ref decimal amountPossible, ref decimal quantityPossible, ref decimal pricePossible, int resultType, string licenseid, string cardNumber, string reqId, string tid, string mid, string taxNumber, string plxidType, string EWSID)
         {

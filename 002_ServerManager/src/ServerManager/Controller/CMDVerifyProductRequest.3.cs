@@ -2,10 +2,6 @@ using System;
 using ADODB;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using IRAM;
-using ServerManager.API;
-using HCV;
-using ServerManager.Business;
 
 namespace ServerManager.Controller
 {

@@ -42,7 +42,7 @@ namespace ServerManager.Controller
                     return false;
                 }
                 //Cal price
-                price411 = getPrice412(custId, posId, tranDate, prdId, RS, ref by);
+                price411 = getPrice412ESC(custId, posId, tranDate, prdId, RS, ref by);
                 if (amount <= 0 && quantity > 0)
                 {
                     amount412 = Math.Round(quantity * price411, MidpointRounding.AwayFromZero);

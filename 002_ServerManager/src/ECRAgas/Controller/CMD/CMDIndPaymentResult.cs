@@ -8,7 +8,6 @@ using System;
 using System.Linq;
 using System.Numerics;
 using System.Text;
-using System.Windows.Forms;
 using VNPTAPI.Model;
 
 namespace ServerManager.Controller

@@ -1,24 +1,17 @@
 using ADODB;
-using Common.JSONConvert;
 using Common.Utilities;
 using Newtonsoft.Json;
-using ServerManager.Utilities.Constants;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.ServiceModel;
-using VNPTAPI.DTO;
 using VNPTAPI.Utilities;
-using VPIBillSharingAPI;
 using System.Numerics;
 using WebUtility;
 using System.Net;
 using System.Runtime.Serialization.Json;
-using Common.Utilities.DataSource;
 using BOSL;
-using ValronoBOS;
-using ValronoUtility;
 
 namespace ServerManager.Controller
 {

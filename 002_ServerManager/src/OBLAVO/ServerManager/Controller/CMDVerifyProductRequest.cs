@@ -56,9 +56,9 @@ namespace ServerManager.Controller
                 string taxnumber = "";
                 string plxidtype = "";
                 string phone = "";
-                if (!String.IsNullOrEmpty(amountRequest.plxid) && SocketManager.OBLAVO_PLXID_INFO.ContainsKey(amountRequest.plxid))
+                if (!String.IsNullOrEmpty(amountRequest.plxid) && SocketManager.CCD_PLXID_INFO.ContainsKey(amountRequest.plxid))
                 {
-                    SocketManager.OBLAVO_PLXID_INFO.TryGetValue(amountRequest.plxid, out britetorIdInfo);
+                    SocketManager.CCD_PLXID_INFO.TryGetValue(amountRequest.plxid, out britetorIdInfo);
                     taxnumber = britetorIdInfo.taxnumber;
                     plxidtype = britetorIdInfo.plxidtype;
                     phone = britetorIdInfo.phone;
@@ -152,7 +152,7 @@ namespace ServerManager.Controller
 
                 if (resultType == "00")
                 {
-                    SocketManager.OBLAVO_TXNID_STARTTIME.AddOrUpdate(txnId.ToString(), value => startTime, (key, value) => startTime);
+                    SocketManager.CCD_TXNID_STARTTIME.AddOrUpdate(txnId.ToString(), value => startTime, (key, value) => startTime);
                 }
                 response = JObject.FromObject(new
                 {

@@ -23,9 +23,13 @@ namespace ServerManager
         static void Main(string[] args)
         {
             Console.OutputEncoding = Encoding.UTF8;
-            double number=2.711496746203904400199781620125777275324435501;
-            Console.WriteLine("hehe: "+Math.Round(number, 3, MidpointRounding.AwayFromZero).ToString());
-            Console.ReadKey();
+            ManualResetEvent stopped = new ManualResetEvent(false);
+            Console.CancelKeyPress += (sender, e) => { e.Cancel = true; stopped.Set(); };
+            AppDomain.CurrentDomain.ProcessExit += (sender, e) => stopped.Set();
+            SocketManager.InitSocketServer();
+            SocketManager.StartSocketServer();
+            stopped.WaitOne();
+            SocketManager.StopSocketServer();
         }
     }
 

@@ -6,7 +6,6 @@ using ADODB;
 using Common.Utilities;
 using ServerManager.Utilities;
 using Newtonsoft.Json.Linq;
-using Excel = Microsoft.Office.Interop.Excel;
 using VNPTAPI;
 using VNPTAPI.Model;
 using System.Numerics;

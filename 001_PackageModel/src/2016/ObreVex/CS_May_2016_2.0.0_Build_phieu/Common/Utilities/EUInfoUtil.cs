@@ -5,7 +5,6 @@ using Common.Model;
 using System.IO;
 using System.Net;
 using System.Diagnostics;
-using BOSB;
 using System.Data.Common;
 using ADODB;
 

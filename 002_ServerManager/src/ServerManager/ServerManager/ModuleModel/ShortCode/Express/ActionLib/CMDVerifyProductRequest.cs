@@ -3,10 +3,8 @@ using System.Collections.Concurrent;
 using System.Linq;
 using System.Net.Sockets;
 using Common.Utilities;
-using Importer.Service;
 using Newtonsoft.Json;
 using VNPTAPI;
-using NorvovanInkPulyt.Common;
 
 
 using WebUtility;

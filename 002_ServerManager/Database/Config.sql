@@ -1,0 +1,5 @@
+-- Config: the AGAS station configuration, read as Config.dbo.Station.
+CREATE TABLE dbo.Station (
+    Version NVARCHAR(50) NULL
+)
+GO
