@@ -136,7 +136,7 @@ namespace ServerManager.Controller
                     JObject request2 = JObject.FromObject(new
                     {
                         requestid = x.requestid,
-                        requestdate = DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss"),
+                        requestdate = x.requestdate,
                         plxid = x.plxid,
                         licenseID = x.licenseID,
                         pointtype = x.pointtype,

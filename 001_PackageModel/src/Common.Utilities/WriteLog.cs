@@ -11,7 +11,7 @@ namespace Common.Utilities
         #region Write to File
         public static bool WriteToFile(string fileType, string Message, int maxLogfile)
         {
-            string logPath = AppDomain.CurrentDomain.BaseDirectory + @"\Logs\";
+            string logPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Logs") + Path.DirectorySeparatorChar;
             string logFile = logPath + fileType + ".log";
 
             if (!Directory.Exists(logPath))

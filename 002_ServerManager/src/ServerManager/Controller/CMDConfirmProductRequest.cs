@@ -57,7 +57,7 @@ namespace ServerManager.Controller
 
                     if (lTxnSaleID <= 0)
                     {
-                        localsetting.DateTimeParse(ref sDate);
+                        lTxnSaleID = localsetting.DateTimeParse(ref sDate);
                     }
                     if (listpregas.Count > 0)
                     {

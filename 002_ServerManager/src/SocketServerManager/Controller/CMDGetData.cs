@@ -19,11 +19,11 @@ namespace ServerManager.Controller
             {
                 string fromdate = request["fromdate"].ToString().Replace("-", "/");
                 string todate = request["todate"].ToString().Replace("-", "/");
-                BOSL.localsetting.DateTimeParse(ref fromdate);
-                BOSL.localsetting.DateTimeParse(ref todate);
+                long fromD = BOSL.localsetting.DateTimeParse(ref fromdate);
+                long toD = BOSL.localsetting.DateTimeParse(ref todate);
 
                 string sql = "Select POSId, TxnId, PAYRefNo invoiceNumber, PAYResDate valueDate, PayAmt tranAmount, WSId workPeriodID, " +
-                    "T tranType, MerchantId, TerminalId from PayLog " ;
+                    "T tranType, MerchantId, TerminalId from PayLog Where PAYResDate between " + fromD + " and " + toD;
 
                 rs.Open(sql, Type.Missing, ADODB.CursorTypeEnum.adOpenUnspecified, ADODB.LockTypeEnum.adLockUnspecified, -1);
                 List<object> listTransStatus = new List<object>();

@@ -84,14 +84,30 @@ namespace VNPTAPI.Utilities
             return getSQLVal(rs, "Select I From " + table + " Where C = '" + (code ?? "").Replace("'", "''") + "'");
         }
 
-        public static long getCustIdFromBritetorIdOrTax(string britetorIdOrTax, Recordset rs, bool p3 = false, bool p4 = false, bool p5 = false)
+        /// <summary>
+        /// EGAS customer id (v_Customer.I) whose PLXID or tax code is britetorIdOrTax; 0 when there is none.
+        /// byTax / byBritetorId: match only the tax code / only the PLXID; creditOnly: only a customer with a contract
+        /// in a portal credit area (MD.CreditArea.AreaScope = 1).
+        /// </summary>
+        public static long getCustIdFromBritetorIdOrTax(string britetorIdOrTax, Recordset rs, bool byTax = false, bool creditOnly = false, bool byBritetorId = false)
         {
-            throw new NotImplementedException();
+            if (string.IsNullOrEmpty(britetorIdOrTax))
+                return 0;
+            string id = britetorIdOrTax.Replace("'", "''");
+            string sql = "Select Top 1 Cust.I From v_Customer Cust Where "
+                + (byTax ? "Cust.TAXCODE = '" + id + "'" : byBritetorId ? "Cust.PLXID = '" + id + "'" : "(Cust.PLXID = '" + id + "' Or Cust.TAXCODE = '" + id + "')")
+                + (creditOnly ? " And Exists (Select 1 From v_Cust2POS C2P Inner Join MD.CreditArea CA On C2P.Role = CA.I Where C2P.Cust = Cust.I And CA.AreaScope = 1)" : "");
+            long custId = CLngNull(getSQLVal(rs, sql));
+            return custId > 0 ? custId : 0;
         }
 
+        /// <summary>
+        /// Document id (T2011.B) of the EGAS voucher already made for txnId (CHXD.SaleLog) with pay type tranType (T2011.i8); "" when there is none.
+        /// </summary>
         public static string getTransByTxnid(Recordset rs, decimal txnId, string tranType)
         {
-            throw new NotImplementedException();
+            return getSQLValDefault(rs, "Select Top 1 TR.B From CHXD.SaleLog SL Inner Join T2011 TR On TR.B = SL.EgasRefID Where SL.txnid = "
+                + txnId.ToString("0", CultureInfo.InvariantCulture) + " And TR.i8 = '" + (tranType ?? "").Replace("'", "''") + "'");
         }
     }
 }

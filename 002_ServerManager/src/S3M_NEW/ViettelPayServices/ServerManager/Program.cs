@@ -137,6 +137,7 @@ namespace ServerManager
                 listClientsConnected = new List<Client>();
                 KS = new Utilities.S3MSocket(serverConfig);
                 InitDb();
+                ktmSyncError = new Synchronize.KTMSyncError(dbConfig.EgasSyncServerHttp, dbConfig.SynchMax_Records, dbConfig.SynchCheckRepeat_Seconds);
                 try
                 {
                     ADODB.Connection dbconn = null;

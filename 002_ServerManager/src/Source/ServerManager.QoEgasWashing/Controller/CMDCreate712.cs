@@ -210,8 +210,8 @@ namespace ServerManager.Controller
                                 EINV = strResultList[6];
                                 errorMessage = strResultList[10];
 
-                                ServerManager.Utilities.Utils.UpdateVocherToPayLog(einv_issue_result, entryNumber,
-                                        BigInteger.Parse(itemToPrEgas.TxnId.ToString("0")), null, 0);
+                                ServerManager.Utilities.Utils.UpdateVocherToPayLog(EINV, entryNumber,
+                                        BigInteger.Parse(itemToPrEgas.TxnId.ToString("0")), null, 0, true);
                                 SocketManager.threadWriteToFile.Enqueue(new Common.Utilities.EventLog("CMDCreateInvoice: ",
                                         "Tạo thành công 711 cho txnId " + itemToPrEgas.TxnId + ": " + strbBuff.ToString()));
                             }
@@ -223,8 +223,8 @@ namespace ServerManager.Controller
                                 EINV = strResultList[5];
                                 errorMessage = strResultList[9];
 
-                                ServerManager.Utilities.Utils.UpdateVocherToPayLog(einv_issue_result, entryNumber,
-                                        BigInteger.Parse(itemToPrEgas.TxnId.ToString("0")), null, 0);
+                                ServerManager.Utilities.Utils.UpdateVocherToPayLog(EINV, entryNumber,
+                                        BigInteger.Parse(itemToPrEgas.TxnId.ToString("0")), null, 0, true);
                                 SocketManager.threadWriteToFile.Enqueue(new Common.Utilities.EventLog("CMDCreateInvoice: ",
                                         "Tạo thành công 711 cho txnId " + itemToPrEgas.TxnId + ": " + strbBuff.ToString()));
                             }
