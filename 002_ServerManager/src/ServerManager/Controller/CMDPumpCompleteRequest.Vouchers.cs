@@ -32,23 +32,9 @@ namespace ServerManager.Controller
             // The sale voucher (trType 411, or E422 from createE422) of the lines in EGAS tableName: B -> egasOID, voucher number -> egasID
             // (and invoiceCode), lookup code <station>-<B> -> confirmationCode, rcode -> customerInfo. Then AGAS PayLog of the lines:
             // EgasRef = B, and sendBRITETORStatus = bonusStatus while their BRITETOR log is still to send.
-            isCreated = false;
-            string plxidType = string.IsNullOrEmpty(cusType) ? "2" : cusType, tax = string.IsNullOrEmpty(taxCode) ? britetorId : taxCode;
-            string result = SocketManager.serverConfig.createTransactionYourSelf
-                ? new VNPTAPI.EGASTT(SocketManager.StationCode, workPeriodCode, conn, tranDate, decimal.Parse(txnId.ToString()))
-                    .createEgasTransaction(trType, 1, tableName, listPrEgas, britetorId, tax, "", "", "", log, tranType, "2", 0, plxidType, "", null, true)
-                : ServerManager.Utilities.Utils.CallEgasCreateTransaction(false, workPeriodCode, tranDate, txnId, trType, 1, listPrEgas, britetorId, tax, "", "", "", tranType, ref log, plxidType, "", null);
-            string[] arr = (result ?? "").Split('|');
-            if (arr[0] != "OKC" || arr.Length < 4)
-            {
-                log.Append("Tạo chứng từ " + trType + " không thành công: " + result);
+            if (!createSaleVoucher(trType, 1, tableName, listPrEgas, britetorId, workPeriodCode, conn, txnId, tranType, tranDate, taxCode, cusType,
+                ref isCreated, ref egasOID, ref egasID, ref invoiceCode, ref confirmationCode, ref customerInfo, log))
                 return;
-            }
-            egasOID = arr[1];
-            egasID = invoiceCode = arr[2];
-            confirmationCode = SocketManager.StationCode + "-" + arr[1];
-            customerInfo = arr[3];
-            isCreated = true;
             ServerManager.Utilities.Utils.UpdateVocherToPayLog(null, egasOID, txnId, listPrEgas, tranDate);
             long rows = 1;
             if (int.TryParse(bonusStatus, out int status))
@@ -85,16 +71,9 @@ namespace ServerManager.Controller
             string tranType, long tranDate, ref bool isCreated, ref string egasOID, ref string egasID, ref StringBuilder log)
         {
             isCreated = false;
-            string result = SocketManager.serverConfig.createTransactionYourSelf
-                ? new VNPTAPI.EGASTT(SocketManager.StationCode, workPeriodCode, conn, tranDate, decimal.Parse(txnId.ToString()))
-                    .createEgasTransaction(ttType, tranKind, "T2011", listPrEgas, britetorId, britetorId, "", "", "", log, tranType, "2", 0L, "2", "", null, true)
-                : ServerManager.Utilities.Utils.CallEgasCreateTransaction(false, workPeriodCode, tranDate, txnId, ttType, tranKind, listPrEgas, britetorId, britetorId, "", "", "", tranType, ref log, "2", "", null);
-            string[] arr = (result ?? "").Split('|');
-            if (arr[0] != "OKC" || arr.Length < 3)
-            {
-                log.Append("Tạo chứng từ " + ttType + " không thành công: " + result);
+            string[] arr = createVoucher(ttType, tranKind, "T2011", listPrEgas, britetorId, britetorId, "2", workPeriodCode, conn, txnId, tranType, tranDate, 3, log);
+            if (arr == null)
                 return;
-            }
             egasOID = arr[1];
             egasID = arr[2];
             isCreated = true;
@@ -107,26 +86,47 @@ namespace ServerManager.Controller
             ref bool isCreated, ref string egasOID, ref string egasID, ref string invoiceCode, ref string confirmationCode, ref string customerInfo, ref StringBuilder log,
             int tranKind)
         {
-            isCreated = false;
-            string plxidType = string.IsNullOrEmpty(cusType) ? "2" : cusType, tax = string.IsNullOrEmpty(taxCode) ? britetorId : taxCode;
-            string result = SocketManager.serverConfig.createTransactionYourSelf
-                ? new VNPTAPI.EGASTT(SocketManager.StationCode, workPeriodCode, conn, tranDate, decimal.Parse(txnId.ToString()))
-                    .createEgasTransaction(trType, tranKind, tableName, listPrEgas, britetorId, tax, "", "", "", log, tranType, "2", 0L, plxidType, "", null, true)
-                : ServerManager.Utilities.Utils.CallEgasCreateTransaction(false, workPeriodCode, tranDate, txnId, trType, tranKind, listPrEgas, britetorId, tax, "", "", "", tranType, ref log, plxidType, "", null);
-            string[] arr = (result ?? "").Split('|');
-            if (arr[0] != "OKC" || arr.Length < 4)
-            {
-                log.Append("Tạo chứng từ " + trType + " không thành công: " + result);
+            if (!createSaleVoucher(trType, tranKind, tableName, listPrEgas, britetorId, workPeriodCode, conn, txnId, tranType, tranDate, taxCode, cusType,
+                ref isCreated, ref egasOID, ref egasID, ref invoiceCode, ref confirmationCode, ref customerInfo, log))
                 return;
-            }
+            long rows = 1;
+            ServerManager.Utilities.DatabaseUtils.executeSQL("CMDPumpCompleteRequest", "Update PayLog Set EgasRef = " + egasOID + " Where TxnId = " + txnId + " And TrType = '"
+                + trType.Replace("'", "''") + "'", "PayLog", ref rows, "U", SocketManager.threadWriteToFile);
+        }
+
+        // A sale voucher (411, E422, 701, 416) of the lines in EGAS tableName: B -> egasOID, voucher number -> egasID (and invoiceCode),
+        // lookup code <station>-<B> -> confirmationCode, rcode -> customerInfo.
+        private static bool createSaleVoucher(string trType, int tranKind, string tableName, List<PrEgas> listPrEgas, string britetorId, string workPeriodCode,
+            Connection conn, BigInteger txnId, string tranType, long tranDate, string taxCode, string cusType,
+            ref bool isCreated, ref string egasOID, ref string egasID, ref string invoiceCode, ref string confirmationCode, ref string customerInfo, StringBuilder log)
+        {
+            isCreated = false;
+            string[] arr = createVoucher(trType, tranKind, tableName, listPrEgas, britetorId, string.IsNullOrEmpty(taxCode) ? britetorId : taxCode,
+                string.IsNullOrEmpty(cusType) ? "2" : cusType, workPeriodCode, conn, txnId, tranType, tranDate, 4, log);
+            if (arr == null)
+                return false;
             egasOID = arr[1];
             egasID = invoiceCode = arr[2];
             confirmationCode = SocketManager.StationCode + "-" + arr[1];
             customerInfo = arr[3];
             isCreated = true;
-            long rows = 1;
-            ServerManager.Utilities.DatabaseUtils.executeSQL("CMDPumpCompleteRequest", "Update PayLog Set EgasRef = " + egasOID + " Where TxnId = " + txnId + " And TrType = '"
-                + trType.Replace("'", "''") + "'", "PayLog", ref rows, "U", SocketManager.threadWriteToFile);
+            return true;
+        }
+
+        // The voucher made by EGASTT, or by the EGAS create-transaction service when the server does not create vouchers itself:
+        // the parts of its "OKC|B|N|rcode" answer, or null (logged) when it failed.
+        private static string[] createVoucher(string trType, int tranKind, string tableName, List<PrEgas> listPrEgas, string britetorId, string tax, string plxidType,
+            string workPeriodCode, Connection conn, BigInteger txnId, string tranType, long tranDate, int minParts, StringBuilder log)
+        {
+            string result = SocketManager.serverConfig.createTransactionYourSelf
+                ? new VNPTAPI.EGASTT(SocketManager.StationCode, workPeriodCode, conn, tranDate, decimal.Parse(txnId.ToString()))
+                    .createEgasTransaction(trType, tranKind, tableName, listPrEgas, britetorId, tax, "", "", "", log, tranType, "2", 0L, plxidType, "", null, true)
+                : ServerManager.Utilities.Utils.CallEgasCreateTransaction(false, workPeriodCode, tranDate, txnId, trType, tranKind, listPrEgas, britetorId, tax, "", "", "", tranType, ref log, plxidType, "", null);
+            string[] arr = (result ?? "").Split('|');
+            if (arr[0] == "OKC" && arr.Length >= minParts)
+                return arr;
+            log.Append("Tạo chứng từ " + trType + " không thành công: " + result);
+            return null;
         }
 
         private static void MarkToSaleLogPrePare(Connection conn, Recordset rs, List<PrEgas> listPrEgas, BigInteger txnId, string wsCode, string britetorId,
