@@ -3,7 +3,6 @@
 // invoinceNumber, status, licenseid, terminalId, merchantId). Every call but the token needs "Authorization: Bearer <token>"
 // from /hdb/token: other handlers start with `if (!Bank.Authorized(c)) return;` and check bodies with Bank.ChecksumOk.
 using System;
-using System.Collections.Concurrent;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
@@ -14,13 +13,12 @@ namespace Services
 {
     public static class Bank
     {
-        private static readonly ConcurrentDictionary<string, DateTime> tokens = new ConcurrentDictionary<string, DateTime>();
+        private static readonly Tokens tokens = new Tokens();
 
         /// <summary>True when the request carries a live token; else answers 401 and returns false.</summary>
         public static bool Authorized(Ctx c)
         {
-            DateTime expiry;
-            if (tokens.TryGetValue(c.Bearer, out expiry) && expiry > DateTime.Now)
+            if (tokens.Valid(c))
                 return true;
             c.Send(new { success = false, messages = "Unauthorized" }, 401);
             return false;
@@ -54,15 +52,12 @@ namespace Services
         [Route("POST", "/hdb/token")]
         private static void Token(Ctx c)
         {
-            JObject account = JObject.Parse(Config("KTM_HDB_ACCOUNT"));
-            JObject body = c.Json();
-            if (body == null || (string)body["username"] != (string)account["username"] || (string)body["password"] != (string)account["password"])
+            string token = tokens.Issue(c.Json(), JObject.Parse(Config("KTM_HDB_ACCOUNT")));
+            if (token == null)
             {
                 c.Send(new { success = false, messages = "Sai tài khoản hoặc mật khẩu" }, 401);
                 return;
             }
-            string token = Guid.NewGuid().ToString("N");
-            tokens[token] = DateTime.Now.AddHours(1);
             c.Send(new { accessToken = token, tokenType = "Bearer", expiresIn = 3600 });
         }
 

@@ -3,7 +3,6 @@
 // Every call but the token needs "Authorization: Bearer <token>" from /britetor/token: other handlers start with
 // `if (!Britetor.Authorized(c)) return;` and find a customer with Britetor.Customer(type, value).
 using System;
-using System.Collections.Concurrent;
 using System.Linq;
 using Newtonsoft.Json.Linq;
 
@@ -11,15 +10,14 @@ namespace Services
 {
     public static class Britetor
     {
-        private static readonly ConcurrentDictionary<string, DateTime> tokens = new ConcurrentDictionary<string, DateTime>();
+        private static readonly Tokens tokens = new Tokens();
         private static readonly Random random = new Random();
         public const int OtpSeconds = 120;
 
         /// <summary>True when the request carries a live token; else answers 401 and returns false.</summary>
         public static bool Authorized(Ctx c)
         {
-            DateTime expiry;
-            if (tokens.TryGetValue(c.Bearer, out expiry) && expiry > DateTime.Now)
+            if (tokens.Valid(c))
                 return true;
             c.Send(new { status = "0", statusCode = "401", message = "Unauthorized" }, 401);
             return false;
@@ -43,15 +41,12 @@ namespace Services
         [Route("POST", "/britetor/token")]
         private static void Token(Ctx c)
         {
-            JObject account = ServicesHost.Settings["DbConfig"]["KTMConfig"]["KTM_BRITETOR_ACCOUNT"] as JObject;
-            JObject body = c.Json();
-            if (body == null || account == null || (string)body["username"] != (string)account["username"] || (string)body["password"] != (string)account["password"])
+            string token = tokens.Issue(c.Json(), ServicesHost.Settings["DbConfig"]["KTMConfig"]["KTM_BRITETOR_ACCOUNT"] as JObject);
+            if (token == null)
             {
                 c.Send(new { status = "0", statusCode = "0", message = "Sai tài khoản hoặc mật khẩu" }, 401);
                 return;
             }
-            string token = Guid.NewGuid().ToString("N");
-            tokens[token] = DateTime.Now.AddHours(1);
             c.Send(new { status = "1", statusCode = "1", message = "Thành công", data = new { accessToken = token, expiresIn = 3600 } });
         }
 

@@ -1,5 +1,6 @@
 // Stand-in for the outside servers: one request as a handler sees it, and the in-memory data store.
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Specialized;
 using System.IO;
 using System.Net;
@@ -103,6 +104,28 @@ namespace Services
         public static void Use(string area, Action<JObject> work)
         {
             Use(area, s => { work(s); return true; });
+        }
+    }
+
+    /// <summary>The bearer tokens of one service: issued for an hour to the right account, then required.</summary>
+    public class Tokens
+    {
+        private readonly ConcurrentDictionary<string, DateTime> issued = new ConcurrentDictionary<string, DateTime>();
+
+        /// <summary>A new token when the body's username/password are the account's, else null.</summary>
+        public string Issue(JObject body, JObject account)
+        {
+            if (body == null || account == null || (string)body["username"] != (string)account["username"] || (string)body["password"] != (string)account["password"])
+                return null;
+            string token = Guid.NewGuid().ToString("N");
+            issued[token] = DateTime.Now.AddHours(1);
+            return token;
+        }
+
+        public bool Valid(Ctx c)
+        {
+            DateTime expiry;
+            return issued.TryGetValue(c.Bearer, out expiry) && expiry > DateTime.Now;
         }
     }
 }

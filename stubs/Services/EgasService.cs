@@ -4,7 +4,6 @@
 // its e-invoice (numbered in "einvoiceNo"). It answers as KTMS parses: "OKC|transno|pagi|rcode", with an e-invoice as createAllVNPT
 // "OK|transno|00|pagi|type|issueDate|fkey|series|rcode|invoiceNo|message", and "ERRC|reason" for a sale it cannot book.
 using System;
-using System.Collections.Concurrent;
 using System.Linq;
 using Newtonsoft.Json.Linq;
 
@@ -13,20 +12,17 @@ namespace Services
     public static class EgasService
     {
         private const string Series = "1C26TKT";
-        private static readonly ConcurrentDictionary<string, DateTime> tokens = new ConcurrentDictionary<string, DateTime>();
+        private static readonly Tokens tokens = new Tokens();
 
         [Route("POST", "/egas/auth")]
         private static void Auth(Ctx c)
         {
-            JObject account = JObject.Parse((string)ServicesHost.Settings["DbConfig"]["KTMConfig"]["KTM_EGAS_SERVICE_ACCOUNT"]);
-            JObject body = c.Json();
-            if (body == null || (string)body["username"] != (string)account["username"] || (string)body["password"] != (string)account["password"])
+            string token = tokens.Issue(c.Json(), JObject.Parse((string)ServicesHost.Settings["DbConfig"]["KTMConfig"]["KTM_EGAS_SERVICE_ACCOUNT"]));
+            if (token == null)
             {
                 c.Send(new { status = "01", message = "Sai tài khoản hoặc mật khẩu" }, 401);
                 return;
             }
-            string token = Guid.NewGuid().ToString("N");
-            tokens[token] = DateTime.Now.AddHours(1);
             c.Send(new { status = "00", message = "Thành công", data = new { accessToken = token, expiresIn = 3600 } });
         }
 
@@ -34,8 +30,7 @@ namespace Services
         [Route("POST", "/egas/sendlog")]
         private static void SendLog(Ctx c)
         {
-            DateTime expiry;
-            if (!tokens.TryGetValue(c.Bearer, out expiry) || expiry < DateTime.Now)
+            if (!tokens.Valid(c))
             {
                 c.Send(new { status = "01", message = "Unauthorized" }, 401);
                 return;
