@@ -64,11 +64,14 @@ namespace KTMS.Tests
             long now = localsetting.SQLgetDate(), old = now - 8 * 86400;
             server.Exec(false, "Insert into PayLog (TxnId, PumpTranType, TrType, var2, TerminalId, PayAmt, T) Values (120200001, 4, '411', '55', 'T1202', 100000, 1)");
             server.Exec(false, "Insert into PumpLog (I, PumpTranType) Values (120200001, 4)");
-            server.Exec(false, "Insert into UnitLog (txnid, Flag) Values (120200001, 1), (120200002, 1)");
+            server.Exec(false, "Insert into UnitLog (txnid, Flag) Values (120200001, 1), (120200002, 1), (120200004, 1)");
             server.Exec(false, "Insert into PayLog (TxnId, PumpTranType, sendBRITETORStatus, CustCode, ProductId, PayType, PayState, T, PayAmt, PayPrice, TerminalId) " +
                 "Values (120200002, 2, -1, 'PLX0001', 'P1202', 1, '00', 1, 100000, 20000, 'T1202')");
             server.Exec(false, "Insert into PayLog (TxnId, PumpTranType, PayState, var2, T, PayAmt, RemainingAmount, CustCode, licenseid, TerminalId) " +
                 "Values (120200003, 7, '00', 'VC1202', 1, 50000, 30000, 'PLX0001', '51A12345', 'T1202')");
+            // a member line paid with reward points only (PLX0002 has no voucher points)
+            server.Exec(false, "Insert into PayLog (TxnId, PumpTranType, sendBRITETORStatus, CustCode, ProductId, PayType, PayState, T, PayAmt, RemainingAmount, PayPrice, TerminalId) " +
+                "Values (120200004, 2, -1, 'PLX0002', 'P1202', 1, '00', 9, 0, 100, 20000, 'T1202')");
             Store.Use("portal", s => ((JArray)s["vouchers"]).Add(JObject.FromObject(new { voucherid = "VC1202", plxid = "PLX0001", licenseid = "51A12345", amount = 80000, status = "new" })));
             server.Exec(false, "Insert into S3MEventLog (Id, Name, AyDate) Values ('EV1202-old', 'T1202', " + old + "), ('EV1202-new', 'T1202', " + now + ")");
             server.Exec(false, "Insert into S3MErrorLog (Name, Description, AyDate) Values ('KTMSync', 'ER1202-old', " + old + "), ('KTMSync', 'ER1202-new', " + now + ")");
@@ -81,6 +84,8 @@ namespace KTMS.Tests
             // sale line sent, portal voucher closed, 411 voucher without an EGAS voucher marked -1, week-old log rows deleted
             Assert.True(KtmsWait.Until(() => server.Scalar(false, "Select count(*) From S3MErrorLog Where Description = 'ER1202-old'") == "0"));
             Assert.Equal("1", server.Scalar(false, "Select sendBRITETORStatus From PayLog Where TxnId = 120200002"));
+            Assert.Equal("701|1", server.Scalar(false, "Select TrType || '|' || sendBRITETORStatus From PayLog Where TxnId = 120200004"));
+            Assert.Equal("416|100", server.Scalar(true, "Select TrType || '|' || CAST(CAST(Amount AS INT) AS TEXT) From CHXD.SaleLog_Prepare Where txnid = 120200004"));
             Assert.Equal("1", server.Scalar(false, "Select i1 From PayLog Where TxnId = 120200003"));
             Assert.Equal("closed|30000", Store.Use("portal", s => ((JArray)s["vouchers"]).OfType<JObject>().Where(v => (string)v["voucherid"] == "VC1202").Select(v => (string)v["status"] + "|" + (string)v["remainingamount"]).Single()));
             Assert.Equal("-1", server.Scalar(false, "Select EgasRef From PayLog Where TxnId = 120200001"));

@@ -177,7 +177,7 @@ namespace ServerManager.Utilities
         {
             Func<string, string> txt = s => s == null ? "null" : "N'" + s.Replace("'", "''") + "'";
             Func<string, string> num = s => long.TryParse(s, out long v) ? v.ToString() : "null";
-            foreach (PrEgas pr in listPrEgas)
+            foreach (PrEgas pr in listPrEgas ?? new List<PrEgas>())
             {
                 rs.Open(string.Format(CultureInfo.InvariantCulture, "Insert into CHXD.SaleLog_Prepare (txnid, WShift, Store, POS, CustCode, TrType, TranKind, ProductId, Qty, Price, Amount, PayMethod, Name, TaxNumber, Address, CustomerId) " +
                     "Values ({0}, {1}, {2}, {3}, {4}, {5}, {6}, {7}, {8}, {9}, {10}, {11}, {12}, {13}, {14}, {15})",
