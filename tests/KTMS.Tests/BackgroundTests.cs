@@ -51,6 +51,11 @@ namespace KTMS.Tests
                 Assert.Equal("1", server.Scalar(true, queued));
                 Assert.Equal("AG1301.1_" + SocketManager.ktmsVersion, server.Scalar(false, "Select sysvalue From Sysparams Where C = 'VersionLastSynch' And paramClass = 8088"));
 
+                // the processing pass then takes KTMConfig from the station's sysparams: the jobs that call out still work
+                SocketManager.kTMProcessing.refreshKTMConfig();
+                JObject reply = server.Send(new { apiname = "britetor_getplxidrequest", requestid = "R1301", licenseid = "51B67890", type = "0", value = "PLX0002" });
+                Assert.Equal("00", (string)reply["statuscode"]);
+
                 SocketManager.kTMProcessing.synchPCE_Version(out minutes, out realKTMS);
                 Assert.Equal("1", server.Scalar(true, queued));
 
