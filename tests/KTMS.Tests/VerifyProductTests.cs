@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using BOSL;
 using Newtonsoft.Json.Linq;
 using ServerManager;
@@ -46,13 +47,14 @@ namespace KTMS.Tests
             return Id("Select Max(I) From Cust2POS Where Cust = " + cust);
         }
 
-        private JObject Verify(string shift, string plxid, string product, decimal amount, decimal quantity = 0, string licenseid = "")
+        private JObject Verify(string shift, string plxid, string product, decimal amount, decimal quantity = 0, string licenseid = "", string pumpid = "1", bool direct = false)
         {
-            return server.Send(new
+            JObject request = JObject.FromObject(new
             {
                 apiname = "egas_verifyproductrequest", requestid = "R-" + plxid, requestdate = DateTime.Now.ToString("dd-MM-yyyy HH:mm:ss"), workperiodid = shift + "-01",
-                plxid, productcode = product, pumpid = "1", amount, quantity, price = 20000, resulttype = 1, licenseid, cardnumber = "", posid = "9009", storecode = "M9"
+                plxid, productcode = product, pumpid, amount, quantity, price = 20000, resulttype = 1, licenseid, cardnumber = "", posid = "9009", storecode = "M9"
             });
+            return direct ? ServerManager.Utilities.ExecuteCommand.executeCommand(request) : server.Send(request);
         }
 
         private string PayLog(string plxid, string columns)
@@ -110,6 +112,9 @@ namespace KTMS.Tests
             JObject within = Verify("VP9W3", "VP9D3", "VP9P3", 500000);
             Assert.True("00" == (string)within["resulttype"], within.ToString());
             Assert.Equal("411|" + contract + "|500000", PayLog("VP9D3", "TrType || '|' || var2 || '|' || CAST(PayAmt AS INTEGER)"));
+            JObject noPump = Verify("VP9W3", "VP9D3", "VP9P3", 100000, 0, "", null);
+            Assert.True("00" == (string)noPump["resulttype"], noPump.ToString());
+            Assert.Equal("-|100000", PayLog("VP9D3", "COALESCE(PumpId, '-') || '|' || CAST(PayAmt AS INTEGER)"));
 
             JObject consigned = Verify("VP9W3", "VP9D3", "VP9P3", 800000, 40);
             Assert.True("00" == (string)consigned["resulttype"], consigned.ToString());
@@ -118,6 +123,42 @@ namespace KTMS.Tests
             JObject beyond = Verify("VP9W3", "VP9D3", "VP9P3", 2000000, 150);
             Assert.Equal("02", (string)beyond["resulttype"]);
             Assert.Contains("Vượt hạn mức Hợp đồng", (string)beyond["portalerrcode"]);
+        }
+
+        [Fact]
+        public void DiscountLevelWithoutContractDiscount_KeepsThePrice()
+        {
+            (long prd, long cust) = Seed("VP9W5", "VP9P5", "VP9D5");
+            server.Exec(true, "Insert into MD.CreditArea (CAcct, AreaScope) Select '131202', 0 Where Not Exists (Select 1 From MD.CreditArea Where CAcct = '131202')");
+            long contract = Contract(cust, Id("Select I From MD.CreditArea Where CAcct = '131202'"), "1000000, 0, 30, null");
+            server.Exec(true, "Update Cust2POS Set DLevel = 1 Where I = " + contract);
+
+            JObject ok = Verify("VP9W5", "VP9D5", "VP9P5", 100000);
+            Assert.True("00" == (string)ok["resulttype"], ok.ToString());
+            Assert.Equal("100000|20000", PayLog("VP9D5", "CAST(PayAmt AS INTEGER) || '|' || CAST(PayPrice AS INTEGER)"));
+        }
+
+        [Fact]
+        public void CommaDecimalCulture_FractionalQuantityIsLogged()
+        {
+            (long prd, long cust) = Seed("VP9W6", "VP9P6", "VP9C6");
+            server.Exec(true, "Insert into MD.CreditArea (CAcct, AreaScope) Values ('VP9ESC6', 1)");
+            long contract = Contract(cust, Id("Select Max(I) From MD.CreditArea Where CAcct = 'VP9ESC6'"));
+            Store.Use("portal", s => ((JArray)s["creditcontracts"]).Add(JObject.FromObject(new
+            {
+                contractno = contract.ToString(), plxid = "VP9C6", limit = 1000000, used = 0, creditcustid = cust, ivcustid = cust, pointcustid = 0, tocustid = cust, custquotaid = 8,
+                products = new[] { new { productcode = "VP9P6", productname = "Xăng VP9P6", quotaid = 22, custquotaid = 8, vehicletype = 1 } }
+            })));
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo comma = (CultureInfo)CultureInfo.InvariantCulture.Clone();
+            comma.NumberFormat.NumberDecimalSeparator = ",";
+            CultureInfo.CurrentCulture = comma;
+            JObject ok;
+            try { ok = Verify("VP9W6", "VP9C6", "VP9P6", 610000, 0, "", "1", true); }
+            finally { CultureInfo.CurrentCulture = culture; }
+
+            Assert.True("00" == (string)ok["resulttype"], ok.ToString());
+            Assert.Equal("610000|30.5|20000", PayLog("VP9C6", "CAST(PayAmt AS INTEGER) || '|' || PayQty || '|' || CAST(PayPrice AS INTEGER)"));
         }
 
         [Fact]

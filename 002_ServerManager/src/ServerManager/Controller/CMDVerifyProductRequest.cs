@@ -30,7 +30,7 @@ namespace ServerManager.Controller
                         custId = (long)VNPTAPI.Utilities.Utils.CDblNull(RS.Fields["I"].Value);
                     }
                 }
-                catch (Exception) { }
+                catch (Exception) { throw; }
                 finally
                 {
                     if (RS.State != 0)
@@ -102,7 +102,7 @@ namespace ServerManager.Controller
                         {
                             amountPossible = amountPossible > 0 ? amountPossible : 0;
                             quantityPossible = Math.Round(amountPossible / price411, 3, MidpointRounding.AwayFromZero);
-                            reason += "Vượt hạn mức Hợp đồng: " + (amount412 - amtAdd - payableBalance)
+                            reason += "Vượt hạn mức Hợp đồng: " + (amount412 - amtAdd + payableBalance)
                                 + "! Lượng hàng có thể xuất: Số lượng = " + quantityPossible + ", Giá = " + price411 + ", Số tiền = " + amountPossible;
                             return false;
                         }
@@ -155,8 +155,8 @@ namespace ServerManager.Controller
                         "Insert into PayLog (POSId, WSId, productid, pumpid, TxnId, PayAmt, PayQty, PayPrice, PumpTranType, TrType, SysU, CustCode,  ResultType, SysD, T, licenseid, CardNumber, PayRequestId, terminalid, "
                         + "MerchantId, var2, TaxNumber, PLXIDType, var5) Values ("
                         + posId + ", " + Common.Utilities.ValidationUtil.valOrNull(wsId) + ", " + Common.Utilities.ValidationUtil.valOrNull(prdC) + ", "
-                        + pumpId + ", " + txnId + ", " + amount412 + ", "
-                        + cmdQty + ", " + price411 + ", 4, "
+                        + "?, " + txnId + ", " + amount412.ToString(System.Globalization.CultureInfo.InvariantCulture) + ", "
+                        + cmdQty.ToString(System.Globalization.CultureInfo.InvariantCulture) + ", " + price411.ToString(System.Globalization.CultureInfo.InvariantCulture) + ", 4, "
                         + Common.Utilities.ValidationUtil.valOrNull(trType) + ", " + by + ", "
                         + Common.Utilities.ValidationUtil.valOrNull(britetorId) + ", " + resultType + ", " + BOSL.localsetting.SQLgetDate() + ", "
 
@@ -170,8 +170,29 @@ namespace ServerManager.Controller
                         + Common.Utilities.ValidationUtil.valOrNull(taxNumber) + ", "
                         + Common.Utilities.ValidationUtil.valOrNull(plxidType) + ", "
                         + Common.Utilities.ValidationUtil.valOrNull(EWSID) + ");";
-                long rowAff = 1;
-                var resultType2 = ServerManager.Utilities.DatabaseUtils.executeSQL("CMDVerifyProductRequest", requestString, "PayLog", ref rowAff, "I", SocketManager.threadWriteToFile);
+                var resultType2 = "SUCCESSFUL";
+                Connection connAgas = null;
+                try
+                {
+                    DBUtils.OpenDBAgas(ref connAgas);
+                    Command cmd = new Command();
+                    cmd.ActiveConnection = connAgas;
+                    cmd.CommandText = requestString;
+                    cmd.Parameters.Append(cmd.CreateParameter("pumpid", DataTypeEnum.adVarWChar, ParameterDirectionEnum.adParamInput, Math.Max(1, (pumpId ?? "").Length), String.IsNullOrEmpty(pumpId) ? (object)DBNull.Value : pumpId));
+                    object recordsAffected;
+                    object cmdParameters = Type.Missing;
+                    cmd.Execute(out recordsAffected, ref cmdParameters, (int)CommandTypeEnum.adCmdText);
+                }
+                catch (Exception ex)
+                {
+                    resultType2 = "ERROR " + ex.Message;
+                    SocketManager.threadWriteToFile.Enqueue(new ErrorLog("CMDVerifyProductRequest - checkCreditLimit412", "Khong ghi duoc log: " + ex.ToString()));
+                }
+                finally
+                {
+                    if (connAgas != null)
+                        DBUtils.CloseDB(ref connAgas);
+                }
                 if (resultType2 != "SUCCESSFUL")
                 {
                     reason += "Khong ghi duoc log!";

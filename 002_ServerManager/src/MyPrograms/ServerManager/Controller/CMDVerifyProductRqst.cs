@@ -63,6 +63,7 @@ namespace ServerManager.Controller
                 catch (Exception ex)
                 {
                     Console.WriteLine(ex.ToString());
+                    throw;
                 }
                 finally
                 {
@@ -154,9 +155,9 @@ namespace ServerManager.Controller
                     + Common.Utilities.ValidationUtil.valOrNull(prdC) + ", "
                     + Common.Utilities.ValidationUtil.valOrNull(pumpId) + ", "
                     + txnId + ", "
-                    + cmdAmtTmp + ", "
-                    + cmdQty + ", "
-                    + price + ", "
+                    + cmdAmtTmp.ToString(System.Globalization.CultureInfo.InvariantCulture) + ", "
+                    + cmdQty.ToString(System.Globalization.CultureInfo.InvariantCulture) + ", "
+                    + price.ToString(System.Globalization.CultureInfo.InvariantCulture) + ", "
                     + "4" + ", "
                     + Common.Utilities.ValidationUtil.valOrNull(trType) + ", "
                     + a3 + ", "

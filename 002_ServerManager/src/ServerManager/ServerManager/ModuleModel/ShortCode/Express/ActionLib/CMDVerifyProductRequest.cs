@@ -37,7 +37,7 @@ namespace ServerManager.Controller
                 }
                 if (!RS.EOF) 
                 {
-                    FK2Table = Convert.ToString(RS.Fields["creditI"].Value) ?? "";
+                    FK2Table = RS.Fields["creditI"].Value is DBNull ? "null" : Convert.ToString(RS.Fields["creditI"].Value);
                     cType = Convert.ToString(RS.Fields["DLevel"].Value) ?? ""; // Lấy loại KH theo chiết khấu
                     if (!(RS.Fields["PricingGrp"].Value is DBNull))
                         pricingGroup = Convert.ToString(RS.Fields["PricingGrp"].Value);
