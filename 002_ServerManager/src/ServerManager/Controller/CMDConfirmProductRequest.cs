@@ -26,6 +26,8 @@ namespace ServerManager.Controller
 
                 ADODB.Connection _odbcconn_agas = null;
                 ADODB.Recordset _rs = new Recordset();
+                ADODB.Connection _odbcconn = null;
+                ADODB.Recordset _rs_create_transaction = null;
                 Common.Utilities.DBUtils.OpenDBAgas(ref _odbcconn_agas);
                 _rs.ActiveConnection = _odbcconn_agas;
                 try
@@ -84,12 +86,10 @@ namespace ServerManager.Controller
                             }
                         }
 
-                        ADODB.Connection _odbcconn;
                         _odbcconn = null;
 
                         Common.Utilities.DBUtils.OpenDB(ref _odbcconn);
 
-                        ADODB.Recordset _rs_create_transaction;
                         _rs_create_transaction = new ADODB.Recordset();
                         _rs_create_transaction.ActiveConnection = _odbcconn;
 
@@ -165,14 +165,6 @@ namespace ServerManager.Controller
                             {
                                 SocketManager.threadWriteToFile.Enqueue(new ErrorLog("CMDConfirmProductRequest - TTDL", $"Lỗi xử lý ESC hoặc Portal: {ex.ToString()}"));
                             }
-                            finally
-                            {
-                                if (_rs_create_transaction.State != 0)
-                                {
-                                    _rs_create_transaction.Close();
-                                }
-                                Common.Utilities.DBUtils.CloseDB(ref _odbcconn);
-                            }
                         }
                         else
                         {
@@ -207,6 +199,12 @@ namespace ServerManager.Controller
                         _rs.Close();
                     }
                     Common.Utilities.DBUtils.CloseDB(ref _odbcconn_agas);
+                    if (_rs_create_transaction != null && _rs_create_transaction.State != 0)
+                    {
+                        _rs_create_transaction.Close();
+                    }
+                    if (_odbcconn != null)
+                        Common.Utilities.DBUtils.CloseDB(ref _odbcconn);
                 }
 
             }
