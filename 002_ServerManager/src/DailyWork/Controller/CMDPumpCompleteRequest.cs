@@ -224,6 +224,7 @@ namespace ServerManager.Controller
             catch (Exception ex)
             {
                 SocketManager.threadWriteToFile.Enqueue(new ErrorLog("CMDPumpCompleteRequest", "Lỗi khi lấy dữ liệu bơm: " + ex));
+                throw;
             }
             finally
             {

@@ -25,6 +25,7 @@ namespace ServerManager.Controller
                 AmountRequest ar = request.ToObject<AmountRequest>();
 
                 Connection a = null;
+                ADODB.Connection dbConn = null;
                 Recordset rs = new ADODB.Recordset();
 
                 Common.Utilities.DBUtils.OpenDBAgas(ref a);
@@ -139,7 +140,6 @@ namespace ServerManager.Controller
                             }
 
                             string bonusStatus = "-1" +  (int.TryParse(balStatus, out int vt) ? balStatus : "");
-                            ADODB.Connection dbConn = null;
                             Common.Utilities.DBUtils.OpenDB(ref dbConn);
                             ADODB.Recordset dbRs = new ADODB.Recordset();
                             dbRs.ActiveConnection = dbConn;
@@ -549,6 +549,7 @@ namespace ServerManager.Controller
                 {
                     if (rs.State != 0) rs.Close();
                     Common.Utilities.DBUtils.CloseDB(ref a);
+                    if (dbConn != null) Common.Utilities.DBUtils.CloseDB(ref dbConn);
                 }
 
 
