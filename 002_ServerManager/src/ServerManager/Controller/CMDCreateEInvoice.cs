@@ -20,7 +20,7 @@ namespace ServerManager.Controller
             try
             {
                 var f = request.ToObject<AmountRequest>();
-                ADODB.Connection conn = null;
+                ADODB.Connection conn = null, conn2 = null;
                 var rs = new ADODB.Recordset();
                 Common.Utilities.DBUtils.OpenDBAgas(ref conn);
                 rs.ActiveConnection = conn;
@@ -133,7 +133,7 @@ namespace ServerManager.Controller
                     {
                         if (!hasOklgIn)
                         {
-                            ADODB.Connection conn2 = null; DBUtils.OpenDB(ref conn2);
+                            DBUtils.OpenDB(ref conn2);
                             ADODB.Recordset cmd = new ADODB.Recordset { ActiveConnection = conn2 };
                             var vnPOS = Utils.getIdByC("POS", SocketManager.StationCode, conn2);
                             var vnStation = SocketManager.StationCode.Substring(0, Math.Min(3, SocketManager.StationCode.Length));
@@ -183,7 +183,9 @@ namespace ServerManager.Controller
                                 if (lstPrEgasTotalT.Count > 0)
                                 {
                                     if (paymentReqId == "2" && taxNumberOfcustomer != f.taxnumber)
-                                        Response += $"Lỗi 701! Khách tổ chức xuất hoá đơn cho MST khác!{taxNumberOfcustomer} <> {f.taxnumber}";
+                                    {
+                                        statusCode = "02"; Response += $"Lỗi 701! Khách tổ chức xuất hoá đơn cho MST khác!{taxNumberOfcustomer} <> {f.taxnumber}";
+                                    }
                                     else
                                     {
                                         codeBType = "701";
@@ -192,6 +194,7 @@ namespace ServerManager.Controller
                                         if (SocketManager.serverConfig.createTransactionYourSelf)
                                         {
                                             jsonResponse = ServiceEINVVNPT.createAllVNPT(codeBType, codeTransType, lstPrEgasTotalT, custcode, f.taxnumber, f.orgname ?? f.name, f.address, f.emailaddress, SocketManager.StationCode, ws, conn2, ref httpCmdMsg, decimal.Parse(f.txnid.ToString()), time, "9", "2", 0, paymentReqId, customerId, vehicleInfo, true);
+                                            RequestResponse = httpCmdMsg.ToString();
                                         }
                                         else
                                         {
@@ -283,6 +286,7 @@ namespace ServerManager.Controller
                 finally
                 {
                     DBUtils.CloseDB(ref conn);
+                    if (conn2 != null) DBUtils.CloseDB(ref conn2);
                 }
             }
             catch (Exception ex)
