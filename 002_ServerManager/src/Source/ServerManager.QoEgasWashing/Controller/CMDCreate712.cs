@@ -19,7 +19,7 @@ namespace ServerManager.Controller
         {
             JObject response = null;
 
-            ADODB.Connection cn = null;
+            ADODB.Connection cn = null, cnVT = null;
             ADODB.Recordset rs = new ADODB.Recordset();
 
 
@@ -103,13 +103,13 @@ namespace ServerManager.Controller
 
                             string prdC = rs.Fields["prdI"].Value is DBNull ? "" : rs.Fields["prdI"].Value.ToString();
                             decimal SalePrice = rs.Fields["PayPrice"].Value is DBNull ? 0 : decimal.Parse(rs.Fields["PayPrice"].Value.ToString());
-                            decimal qty = rs.Fields["PayAmt"].Value is DBNull ? 0 : decimal.Parse(rs.Fields["PayAmt"].Value.ToString());
+                            decimal qty = rs.Fields["qty"].Value is DBNull ? 0 : decimal.Parse(rs.Fields["qty"].Value.ToString());
                             string CustCardNo = rs.Fields["CardHolderName"].Value is DBNull ? "" : rs.Fields["CardHolderName"].Value.ToString();
                             string PayMethod = rs.Fields["T"].Value is DBNull ? "" : rs.Fields["T"].Value.ToString();
                             string PayRefNo = rs.Fields["PAYRefNo"].Value is DBNull ? "" : rs.Fields["PAYRefNo"].Value.ToString();
                             string licenseid = rs.Fields["licenseid"].Value is DBNull ? "" : rs.Fields["licenseid"].Value.ToString();
 
-                            PrEgas prEgas = new VNPTAPI.Model.PrEgas(prdC, SalePrice, qty, 0, CustCardNo, PayMethod, PayRefNo, licenseid);
+                            PrEgas prEgas = new VNPTAPI.Model.PrEgas(prdC, SalePrice, Utils.DecimNull(rs.Fields["PayAmt"].Value), qty, CustCardNo, PayMethod, PayRefNo, licenseid);
                             prEgas.LogID = Utils.StrNull(rs.Fields["LogID"].Value);
                             prEgas.SalePrice = Utils.DecimNull(rs.Fields["PayPrice"].Value);
                             prEgas.RetTime = Utils.CLngNull(rs.Fields["AYDate"].Value);
@@ -161,7 +161,6 @@ namespace ServerManager.Controller
 
                     if (prEgasToList.Count > 0)
                     {
-                        ADODB.Connection cnVT = null;
                         ADODB.Recordset rsVT = new ADODB.Recordset();
                         DBUtils.OpenDB(ref cnVT);
                         rsVT.ActiveConnection = cnVT;
@@ -253,6 +252,7 @@ namespace ServerManager.Controller
                 {
                     if (rs.State != 0) rs.Close();
                     DBUtils.CloseDB(ref cn);
+                    if (cnVT != null) DBUtils.CloseDB(ref cnVT);
                 }
             }
             catch (Exception ex)
