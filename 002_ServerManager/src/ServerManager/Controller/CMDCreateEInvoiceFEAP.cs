@@ -32,6 +32,7 @@ namespace ServerManager.Controller
                 var jsonReq = request.ToObject<FEAPReq>();
 
                 ADODB.Connection objConn = null;
+                Connection conSOICS = null;
                 ADODB.Recordset rstSQL = new ADODB.Recordset();
                 Common.Utilities.DBUtils.OpenDBAgas(ref objConn);
                 rstSQL.ActiveConnection = objConn;
@@ -106,7 +107,7 @@ namespace ServerManager.Controller
                                 refnumber = PayRefNo,
                                 productcode = Utils.StrNull(rstSQL.Fields["prdC"].Value),
                                 productname = Utils.StrNull(rstSQL.Fields["prdN"].Value),
-                                quantity = Math.Round(Utils.DecimNull(rstSQL.Fields["amount"].Value), 3, MidpointRounding.AwayFromZero),
+                                quantity = Math.Round(Utils.DecimNull(rstSQL.Fields["retQty"].Value), 3, MidpointRounding.AwayFromZero),
                             };
                         }
 
@@ -173,7 +174,6 @@ namespace ServerManager.Controller
 
                     if (listPrEgas.Count > 0)
                     {
-                        Connection conSOICS = null;
                         Recordset rstSOICS = new Recordset();
                         DBUtils.OpenDB(ref conSOICS);
                         rstSOICS.ActiveConnection = conSOICS;
@@ -381,8 +381,10 @@ namespace ServerManager.Controller
                     {
                         Utilities.Utils.UpdateFeapLog(SeriesCode, InvoiceID, jsonReq.agasTransId, sendStatus, description);
                     }
-                    catch (Exception)
-                    { }
+                    catch (Exception ex)
+                    {
+                        SocketManager.threadWriteToFile.Enqueue(new ErrorLog("CMDCreateInvoice", "UpdateFeapLog: " + ex.ToString()));
+                    }
 
                 }
                 catch (Exception er)
@@ -403,6 +405,7 @@ namespace ServerManager.Controller
                 finally
                 {
                     DBUtils.CloseDB(ref objConn);
+                    if (conSOICS != null) DBUtils.CloseDB(ref conSOICS);
                 }
             }
             catch (Exception er)
