@@ -11,9 +11,11 @@ namespace VNPTAPI
     /// <summary>
     /// Creates an EGAS voucher on the station's EGAS connection: one trTab (T2011) line per PrEgas, all under the document id B
     /// (= I of the first line), numbered N = "&lt;type&gt;.&lt;nnnnnn&gt;" per voucher type, and the SaleLog row that links the txnid to B.
+    /// The vouchers of the process are made one at a time, so that no two read the same last number or each other's line I.
     /// </summary>
     public class EGASTT
     {
+        private static readonly object voucherLock = new object();
         private readonly string stationCode;
         private readonly string wsCode;
         private readonly Connection conn;
@@ -44,6 +46,7 @@ namespace VNPTAPI
             Recordset rs = new Recordset();
             rs.ActiveConnection = conn;
             bool inTrans = false;
+            lock (voucherLock)
             try
             {
                 conn.BeginTrans();

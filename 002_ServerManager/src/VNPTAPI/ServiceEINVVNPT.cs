@@ -51,7 +51,8 @@ namespace VNPTAPI
         /// Creates the EGAS voucher bType in trTab (as EGASTT does) and has the e-invoice provider (DbConfig.InvoiceCfg.EInvUrlCheck,
         /// series = InvoiceCfg.TCode of bType, key fkey = station-txnid-bType) issue its invoice. Answers
         /// "OK|voucher B|00|voucher no|bType|issue date|fkey|series|rcode|invoice no|message",
-        /// "ERRH|voucher B|error|voucher no|bType|fkey|series|rcode||message" when the voucher is made but the provider could not be reached,
+        /// "ERRH|voucher B|error|voucher no|bType|fkey|series|rcode||message" when the voucher is made but the provider could not be reached
+        /// or its answer could not be read,
         /// "ERRC|message" when the voucher could not be made or the provider refused the invoice (the voucher is then taken back).
         /// </summary>
         public static string createAllVNPT(string bType, string trTab, List<PrEgas> listPrEgas, string custCode, string taxCode, string name, string address,
@@ -83,7 +84,9 @@ namespace VNPTAPI
                 log.Append(" EINV " + url + ": " + request + " => " + (errMsg != "" ? errMsg : reply));
                 if (errMsg != "")
                     return string.Join("|", "ERRH", transNo, clean(errMsg), pagi, bType, fkey, series, rcode, "", "Chưa phát hành được hóa đơn: " + clean(errMsg));
-                JObject r = JObject.Parse(reply);
+                JObject r;
+                try { r = JObject.Parse(reply); }
+                catch (JsonException ex) { return string.Join("|", "ERRH", transNo, clean(ex.Message), pagi, bType, fkey, series, rcode, "", "Chưa phát hành được hóa đơn: " + clean(ex.Message)); }
                 if ((string)r["code"] != "00")
                 {
                     conn.Execute("Delete From " + trTab + " Where B = " + long.Parse(transNo) + "; Delete From CHXD.SaleLog Where EgasRefID = " + long.Parse(transNo), out object rows);
