@@ -1,3 +1,6 @@
+using System.Linq;
+using System.Net;
+using System.Text;
 using Newtonsoft.Json.Linq;
 using ServerManager;
 using Services;
@@ -86,12 +89,36 @@ namespace KTMS.Tests
         }
 
         [Fact]
+        public void CreateInvoice_UnreadableProviderAnswerKeepsTheVoucherOnThePayLog()
+        {
+            SeedSale(61100061, "EINV-F1", new[] { 1 });
+            string url = SocketManager.dbConfig.InvoiceCfg.EInvUrlCheck;
+            HttpListener provider = new HttpListener();
+            provider.Prefixes.Add("http://127.0.0.1:5081/");
+            provider.Start();
+            provider.BeginGetContext(ar => { HttpListenerContext c = provider.EndGetContext(ar); c.Response.OutputStream.Write(Encoding.UTF8.GetBytes("<html>OK</html>")); c.Response.Close(); }, null);
+            SocketManager.dbConfig.InvoiceCfg.EInvUrlCheck = "http://127.0.0.1:5081/einvoice/issue";
+            try
+            {
+                Assert.Equal("00", (string)CreateInvoice(61100061, GoodTax)["resultcode"]);
+                Assert.Equal("CH0001-61100061-416", server.Scalar(false, "Select EINV From PayLog Where TxnId = 61100061"));
+                Assert.Equal("1", Vouchers(61100061));
+            }
+            finally
+            {
+                SocketManager.dbConfig.InvoiceCfg.EInvUrlCheck = url;
+                provider.Close();
+            }
+        }
+
+        [Fact]
         public void CreateInvoice_OrganisationPointsForAnotherTaxNumberGets701Error()
         {
             SeedSale(61100021, "EINV-C1", new[] { 9 }, "2", "0300000001");
 
             JObject reply = CreateInvoice(61100021, GoodTax);
 
+            Assert.Equal("02", (string)reply["resultcode"]);
             Assert.Contains("Lỗi 701! Khách tổ chức xuất hoá đơn cho MST khác!", (string)reply["errormsg"]);
             Assert.Equal("0", Vouchers(61100021));
             Assert.Null(Invoice("CH0001-61100021-701"));
@@ -143,6 +170,7 @@ namespace KTMS.Tests
             Assert.Equal("Vận tải FEAP", (string)Invoice(fkey)["request"]["buyer"]["name"]);
             Assert.Equal(fkey, server.Scalar(false, "Select EINV From FeapLog Where agastransid = " + id));
             Assert.Equal("1", server.Scalar(false, "Select sendBRITETORStatus From FeapLog Where agastransid = " + id));
+            Assert.Equal(20m, Store.Use("britetor", s => (decimal)s["logs"].First(l => (string)l["britetorId"] == id)["qty"]));
         }
 
         [Fact]
@@ -182,6 +210,7 @@ namespace KTMS.Tests
             Assert.Equal("0", Vouchers(61100042));
             Assert.Equal("711", server.Scalar(true, "Select TR.T From CHXD.SaleLog SL Inner Join T2011 TR On TR.B = SL.EgasRefID Where SL.txnid = 61100041 And TR.i8 = '9'"));
             Assert.Equal("CH0001-61100041-711", server.Scalar(false, "Select EINV From PayLog Where TxnId = 61100041"));
+            Assert.Equal("2.5", server.Scalar(true, "Select TR.i6 From CHXD.SaleLog SL Inner Join T2011 TR On TR.B = SL.EgasRefID Where SL.txnid = 61100041"));
 
             server.Exec(false, "Update PayLog Set EINV = null Where TxnId = 61100041");
             Assert.Equal("00", (string)server.Send(new { apiname = "egas_create_712", workperiodid = "WS712", posid = "T712" })["ret"]);
