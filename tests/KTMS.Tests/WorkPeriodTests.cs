@@ -1,8 +1,10 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using BOSL;
 using Newtonsoft.Json.Linq;
 using ServerManager;
+using ServerManager.Repositories;
 using Services;
 using Xunit;
 
@@ -56,6 +58,27 @@ namespace KTMS.Tests
             JObject failed = server.Send(new { apiname = "pos_closeworkperiodrequest", responseid = "R1202", workperiodid = "WP1202", storecode = "M1201", terminalid = "T1201" });
             Assert.Equal("01", (string)failed["responsestatus"]);
             Assert.Equal("0", server.Scalar(false, "Select count(*) From PayLog Where TxnId In (120100005, 120100006)"));
+
+            // an amount with a fraction, at a station whose culture writes a decimal comma
+            AddBankTransaction("120100007", "WP1203", 2, "00", 150000.5m);
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("vi-VN");
+            try { reply = ServerManager.Utilities.ExecuteCommand.executeCommand(JObject.FromObject(new { apiname = "pos_closeworkperiodrequest", responseid = "R1203", workperiodid = "WP1203", storecode = "M1201", terminalid = "T1201" })); }
+            finally { CultureInfo.CurrentCulture = culture; }
+            Assert.Equal("00", (string)reply["responsestatus"]);
+            Assert.Equal("150000.5", server.Scalar(false, "Select CAST(PayAmt AS TEXT) From PayLog Where TxnId = 120100007"));
+        }
+
+        [Fact]
+        public void PointSplit_WritesFractionalQuantitiesUnderADecimalCommaCulture()
+        {
+            server.Exec(false, "Insert into PayLog (TxnId, PumpTranType, T, PayAmt, RemainingAmount, PayPrice, TerminalId, CustCode) Values (120300001, 2, 9, 0, 50000, 20000, 'T1203', 'PLX0002')");
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("vi-VN");
+            try { PaylogRepository.UpdateSendBritetorStateAndClonePointType("1", "", 30000, 1.5m, 20000, 1.25m, "120300001"); }
+            finally { CultureInfo.CurrentCulture = culture; }
+            Assert.Equal("416|1.5|30000", server.Scalar(false, "Select TrType || '|' || CAST(PayQty AS TEXT) || '|' || CAST(CAST(PayAmt AS INT) AS TEXT) From PayLog Where TxnId = 120300001 And T = 8 And TrType = '416'"));
+            Assert.Equal("1.25|20000", server.Scalar(false, "Select CAST(PayQty AS TEXT) || '|' || CAST(CAST(PayAmt AS INT) AS TEXT) From PayLog Where TxnId = 120300001 And TrType = '701'"));
         }
 
         [Fact]
@@ -69,6 +92,9 @@ namespace KTMS.Tests
                 "Values (120200002, 2, -1, 'PLX0001', 'P1202', 1, '00', 1, 100000, 20000, 'T1202')");
             server.Exec(false, "Insert into PayLog (TxnId, PumpTranType, PayState, var2, T, PayAmt, RemainingAmount, CustCode, licenseid, TerminalId) " +
                 "Values (120200003, 7, '00', 'VC1202', 1, 50000, 30000, 'PLX0001', '51A12345', 'T1202')");
+            // a voucher the portal does not know: not marked as sent
+            server.Exec(false, "Insert into PayLog (TxnId, PumpTranType, PayState, var2, T, PayAmt, RemainingAmount, CustCode, licenseid, TerminalId) " +
+                "Values (120200005, 7, '00', 'VC1202-X', 1, 50000, 30000, 'PLX0001', '51A12345', 'T1202')");
             // a member line paid with reward points only (PLX0002 has no voucher points)
             server.Exec(false, "Insert into PayLog (TxnId, PumpTranType, sendBRITETORStatus, CustCode, ProductId, PayType, PayState, T, PayAmt, RemainingAmount, PayPrice, TerminalId) " +
                 "Values (120200004, 2, -1, 'PLX0002', 'P1202', 1, '00', 9, 0, 100, 20000, 'T1202')");
@@ -87,6 +113,7 @@ namespace KTMS.Tests
             Assert.Equal("701|1", server.Scalar(false, "Select TrType || '|' || sendBRITETORStatus From PayLog Where TxnId = 120200004"));
             Assert.Equal("416|100", server.Scalar(true, "Select TrType || '|' || CAST(CAST(Amount AS INT) AS TEXT) From CHXD.SaleLog_Prepare Where txnid = 120200004"));
             Assert.Equal("1", server.Scalar(false, "Select i1 From PayLog Where TxnId = 120200003"));
+            Assert.Equal("0", server.Scalar(false, "Select COALESCE(i1, 0) From PayLog Where TxnId = 120200005"));
             Assert.Equal("closed|30000", Store.Use("portal", s => ((JArray)s["vouchers"]).OfType<JObject>().Where(v => (string)v["voucherid"] == "VC1202").Select(v => (string)v["status"] + "|" + (string)v["remainingamount"]).Single()));
             Assert.Equal("-1", server.Scalar(false, "Select EgasRef From PayLog Where TxnId = 120200001"));
             Assert.Equal("0", server.Scalar(false, "Select count(*) From S3MEventLog Where Id = 'EV1202-old'"));

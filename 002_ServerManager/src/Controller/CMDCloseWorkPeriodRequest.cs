@@ -71,21 +71,34 @@ namespace ServerManager.Controller
                 {
                     List<JObject> lstResult = JObject.Parse(sendBritetorResult)["data"].ToObject<List<JObject>>();
                     int i = 0;
+                    Command cmdPayLog = new Command();
+                    cmdPayLog.ActiveConnection = conn;
+                    cmdPayLog.CommandType = CommandTypeEnum.adCmdText;
+                    object cmdParameters = Type.Missing;
+                    object recordsAffected;
                     foreach (JObject child in lstResult)
                     {
                         if (child["txnID"].ToString() != "")
                         {
-                            RS.Open("Select I, PumpTranType, EgasRef, PayState from PayLog where TxnId = " + child["txnID"].ToString() + " And PAYRefNo = " + ValidationUtil.valOrNull(child["refNumber"].ToString()));
+                            Command cmdSelect = new Command();
+                            cmdSelect.ActiveConnection = conn;
+                            cmdSelect.CommandType = CommandTypeEnum.adCmdText;
+                            cmdSelect.CommandText = "Select I, PumpTranType, EgasRef, PayState from PayLog where TxnId = ? And PAYRefNo = " + ValidationUtil.valOrNull(child["refNumber"].ToString());
+                            cmdSelect.Parameters.Append(cmdSelect.CreateParameter("TxnId", DataTypeEnum.adVarWChar, ParameterDirectionEnum.adParamInput, 20, (long)child["txnID"]));
+                            RS = cmdSelect.Execute(out recordsAffected, ref cmdParameters, (int)CommandTypeEnum.adCmdText);
                                 transDate = child["valueDate"].ToString().Replace("-", "/");
                                 if (RS.EOF) {
                                     i++;
                                     sSQLBritetor += "Insert into PayLog (TxnId, PayRefNo, PayResDate, PayAmt, WSId, CardHolderName, T, CustCode, invoicenumber, PayState, SySD, licenseid, terminalid, MerchantId, sendBRITETORStatus) Values (" +
-                                        child["txnID"].ToString() + ", " + ValidationUtil.valOrNull(child["refNumber"].ToString()) + ", " + localsetting.DateTimeParse(ref transDate) + ", " +
-                                        child["tranAmount"].ToString() + ", " + ValidationUtil.valOrNull(child["workPeriodID"].ToString()) + ", " +
-                                        ValidationUtil.valOrNull(child["custcardNo"].ToString()) + ", " + child["tranType"].ToString()
+                                        "?, " + ValidationUtil.valOrNull(child["refNumber"].ToString()) + ", " + localsetting.DateTimeParse(ref transDate) + ", " +
+                                        "?, " + ValidationUtil.valOrNull(child["workPeriodID"].ToString()) + ", " +
+                                        ValidationUtil.valOrNull(child["custcardNo"].ToString()) + ", ?"
                                         + ", " + ValidationUtil.valOrNull(child["plxid"].ToString()) + ", " + ValidationUtil.valOrNull(child["invoinceNumber"].ToString()) + ", " +
                                         ValidationUtil.valOrNull(child["status"].ToString()) + ", " + localsetting.SQLgetDate() + ", " + ValidationUtil.valOrNull(child["licenseid"].ToString()) + ", " + ValidationUtil.valOrNull(child["terminalId"].ToString()) + ", " +
                                         ValidationUtil.valOrNull(child["merchantId"].ToString()) + ", -1)" + "Œ¿";
+                                    cmdPayLog.Parameters.Append(cmdPayLog.CreateParameter("TxnId", DataTypeEnum.adVarWChar, ParameterDirectionEnum.adParamInput, 20, (long)child["txnID"]));
+                                    cmdPayLog.Parameters.Append(cmdPayLog.CreateParameter("PayAmt", DataTypeEnum.adVarWChar, ParameterDirectionEnum.adParamInput, 20, (decimal)child["tranAmount"]));
+                                    cmdPayLog.Parameters.Append(cmdPayLog.CreateParameter("T", DataTypeEnum.adVarWChar, ParameterDirectionEnum.adParamInput, 20, (int)child["tranType"]));
 
                                 } else if (RS.Fields["PayState"].Value.ToString() != "00") {
                                     i++;
@@ -98,7 +111,8 @@ namespace ServerManager.Controller
                                                     "terminalid = " + ValidationUtil.valOrNull(child["terminalId"].ToString())  + ", " +
                                                     "invoicenumber = " + ValidationUtil.valOrNull(child["invoinceNumber"].ToString()) + ", " +
                                                     "sendBRITETORStatus = -1 "  +
-                                                    " Where TxnId = " + child["txnID"].ToString() + " And PAYRefNo = " + ValidationUtil.valOrNull(child["refNumber"].ToString()) + "Œ¿";
+                                                    " Where TxnId = ? And PAYRefNo = " + ValidationUtil.valOrNull(child["refNumber"].ToString()) + "Œ¿";
+                                    cmdPayLog.Parameters.Append(cmdPayLog.CreateParameter("TxnId", DataTypeEnum.adVarWChar, ParameterDirectionEnum.adParamInput, 20, (long)child["txnID"]));
                                 }
 
                             if (RS.State != 0) RS.Close();
@@ -108,8 +122,18 @@ namespace ServerManager.Controller
 
                     if (sSQLBritetor != "")
                     {
-                        long affectedRows = 0;
-                        sSQLCmdExp = ServerManager.Utilities.DatabaseUtils.TexecuteSQL(ref conn, ref RS, sSQLBritetor, false, "PayLog", ref affectedRows, "U");
+                        try
+                        {
+                            conn.BeginTrans();
+                            cmdPayLog.CommandText = sSQLBritetor.Replace("Œ¿", ";");
+                            cmdPayLog.Execute(out recordsAffected, ref cmdParameters, (int)CommandTypeEnum.adCmdText);
+                            conn.CommitTrans();
+                        }
+                        catch (Exception ex)
+                        {
+                            conn.RollbackTrans();
+                            sSQLCmdExp = ex.ToString();
+                        }
                     }
 
                     // Ghi log bán hàng nếu ghi xong --> update trạng thái bên log nối --> 00 - Thanh cong - 01 - Thất bại
@@ -308,8 +332,9 @@ namespace ServerManager.Controller
                 }
                 return;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                SocketManager.threadWriteToFile.Enqueue(new ErrorLog("CMDCloseWorkPeriodRequest", "MarkToSaleLogPrePare: " + ex.ToString()));
                 return;
             }
             finally

@@ -136,7 +136,7 @@ namespace ServerManager.Repositories
                           valOrNull(msg) +
                           " WHERE Txnid = " + sqlNumber(txnId) + " AND T <> 9; ");
 
-                sql.Append(string.Format("UPDATE Paylog SET SendBritetorStatus = '{0}', SendBritetorMsg = {1}, T = '{2}', TrType = '416', payQty = {3}, PayAmt = {4}, CalAmt = {5}, PayState = '00' WHERE Txnid = {6} AND T = 9; ",
+                sql.Append(string.Format(CultureInfo.InvariantCulture, "UPDATE Paylog SET SendBritetorStatus = '{0}', SendBritetorMsg = {1}, T = '{2}', TrType = '416', payQty = {3}, PayAmt = {4}, CalAmt = {5}, PayState = '00' WHERE Txnid = {6} AND T = 9; ",
                     sqlText(state),
                     valOrNull(msg),
                     "8",
@@ -146,7 +146,7 @@ namespace ServerManager.Repositories
                     sqlNumber(txnId)));
 
 
-                sql.Append(string.Format(@"Insert into PayLog (POSId, WSId, productid, pumpid, TxnId, CalAmt, PayAmt, PayQty, PayPrice, PumpTranType, TrType, SysU, CustCode, ResultType, SysD, 
+                sql.Append(string.Format(CultureInfo.InvariantCulture, @"Insert into PayLog (POSId, WSId, productid, pumpid, TxnId, CalAmt, PayAmt, PayQty, PayPrice, PumpTranType, TrType, SysU, CustCode, ResultType, SysD, 
                                 T, licenseid, CardNumber, PayRequestId, Terminalid, MerchantId, OrderCode, OrderId, TaxNumber, PLXIDType, var5, CreditCust, PayInfo, SendBritetorStatus, SendBritetorMsg, PayState)
                     SELECT Top 1  
                         POSId, WSId, productid, pumpid, TxnId, {0}, {1}, {2}, PayPrice, PumpTranType, '701', SysU, CustCode, ResultType, SysD, 

@@ -136,7 +136,7 @@ namespace ServerManager.Controller
 								britetorTransRecord.Note = "Khách thanh toán bằng app";
 								britetorTransRecord.PartnerId = null;
 								britetorTransRecord.InvoiceCode = null;
-								britetorTransRecord.TransDate = DateTime.Now.ToString("dd-MM-yyyy HH:mm:ss");
+								britetorTransRecord.TransDate = transDate;
 								britetorTransRecord.OrderType = 4;
 								var mEgas = britetorTransRecord;
 								var prEgas = new PrEgas();
@@ -276,15 +276,20 @@ namespace ServerManager.Controller
 									}
 									SocketManager.threadWriteToFile.Enqueue(new EventLog("GetTransaction", string.Format("UPDATE PORTAL VOUCHER (TXNID {0}): {1}", voucher["txnid"].ToString(), flag ? "ERR" : "OK")));
 									SocketManager.threadWriteToFile.Enqueue(new EventLog("CMDUpdateStatusTransaction", "UPDATE PORTAL VOUCHER LOG: " + (!string.IsNullOrEmpty(portalLog) ? portalLog.Replace("<textarea>", "\n\r").Replace("</textarea>", "") : rptMsg)));
-									lstTxnUpdateVoucher = lstTxnUpdateVoucher + voucher["txnid"].ToString() + ",";
+									if (!flag)
+									{
+										lstTxnUpdateVoucher = lstTxnUpdateVoucher + voucher["txnid"].ToString() + ",";
+									}
 								}
-								catch
+								catch (Exception exVoucher)
 								{
+									SocketManager.threadWriteToFile.Enqueue(new ErrorLog("CMDCloseWorkPeriodRequest", "Resend voucher portal not success.: " + exVoucher.ToString()));
 								}
 							}
 						}
-						catch
+						catch (Exception exOpen)
 						{
+							SocketManager.threadWriteToFile.Enqueue(new ErrorLog("CMDCloseWorkPeriodRequest", "Resend voucher portal not success.: " + exOpen.ToString()));
 						}
 					}
 					finally
@@ -442,7 +447,6 @@ namespace ServerManager.Controller
 			{
 				recordset.Open("Delete From S3MEventLog where AyDate < " + (localsetting.SQLgetDate() - 604800L).ToString() + "; Delete From S3MErrorLog where AyDate < " + (localsetting.SQLgetDate() - 604800L).ToString());
 				SocketManager.threadWriteToFile.Enqueue(new EventLog("CMDCloseWorkPeriodRequest", "Xóa log DB thành công!"));
-				Common.Utilities.DBUtils.CloseDB(ref cs);
 			}
 			catch (Exception ex6)
 			{
@@ -455,6 +459,7 @@ namespace ServerManager.Controller
 					recordset.Close();
 				}
 				recordset = null;
+				Common.Utilities.DBUtils.CloseDB(ref cs);
 			}
 		}
         }
