@@ -56,7 +56,7 @@ namespace ServerManager.Synchronize
                     if (next_ProcessingRepeat_Minute <= 0) next_ProcessingRepeat_Minute = ProcessingRepeat_Minute;
                     Thread.Sleep(TimeSpan.FromMinutes(next_ProcessingRepeat_Minute));
                 }
-            }).Start();
+            }) { IsBackground = true }.Start();
         }
 
         public void synchPCE_Version(out long next_ProcessingRepeat_Minute, out bool realKTMS)
@@ -157,6 +157,7 @@ namespace ServerManager.Synchronize
             }
             finally
             {
+                if (conn != null) DBUtils.CloseDB(ref conn);
                 DBUtils.CloseDB(ref connAg);
             }
         }

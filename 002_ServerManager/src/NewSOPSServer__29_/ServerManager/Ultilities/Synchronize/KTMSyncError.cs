@@ -79,7 +79,7 @@ namespace ServerManager.Synchronize
                     }
                     Thread.Sleep(TimeSpan.FromMinutes((double)this.SynchCheckRepeat_Seconds));
                 }
-            }).Start();
+            }) { IsBackground = true }.Start();
         }
         public List<S3SQLLog> QueryS3SQLLog(long SynchMax_Records)
         {
@@ -89,9 +89,9 @@ namespace ServerManager.Synchronize
             DBUtils.OpenDBAgas(ref connection);
             ADODB.Recordset recordset = new ADODB.Recordset();
             recordset.ActiveConnection = connection;
-            recordset.Open(text, Type.Missing, ADODB.CursorTypeEnum.adOpenUnspecified, ADODB.LockTypeEnum.adLockUnspecified, -1);
             try
             {
+                recordset.Open(text, Type.Missing, ADODB.CursorTypeEnum.adOpenUnspecified, ADODB.LockTypeEnum.adLockUnspecified, -1);
                 while (!recordset.EOF)
                 {
                     S3SQLLog s3SQLLog = new S3SQLLog
@@ -114,9 +114,12 @@ namespace ServerManager.Synchronize
             {
                 SocketManager.threadWriteToFile.Enqueue(new ErrorLog("KTMSync", "Error RuntimeBinderException in 'QueryS3SQLLog': " + ex2.Message + ex2.StackTrace));
             }
-            recordset.Close();
-            recordset = null;
-            DBUtils.CloseDB(ref connection);
+            finally
+            {
+                if (recordset.State != 0) recordset.Close();
+                recordset = null;
+                DBUtils.CloseDB(ref connection);
+            }
             return list;
         }
         public bool DoSynchronize(List<S3SQLLog> listS3SQLLog, out string ListIdEffected)
