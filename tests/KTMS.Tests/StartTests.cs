@@ -1,4 +1,8 @@
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
 using Newtonsoft.Json.Linq;
+using ServerManager;
 using Xunit;
 
 namespace KTMS.Tests
@@ -23,6 +27,23 @@ namespace KTMS.Tests
 
             JObject noApiName = server.Send(new { requestid = "1" });
             Assert.Equal("07", (string)noApiName["responseCode"]);
+        }
+
+        [Fact]
+        public void Start_ReadsAMessageSplitInsideACharacter()
+        {
+            using (TcpClient client = new TcpClient("127.0.0.1", int.Parse(SocketManager.serverConfig.port)))
+            {
+                NetworkStream stream = client.GetStream();
+                byte[] data = Encoding.Unicode.GetBytes("{\"apiname\":\"no_such_api\"}" + (char)4);
+                stream.Write(data, 0, 7);
+                Thread.Sleep(300);
+                stream.Write(data, 7, data.Length - 7);
+                client.ReceiveTimeout = 10000;
+                byte[] buffer = new byte[8192];
+                string reply = Encoding.Unicode.GetString(buffer, 0, stream.Read(buffer, 0, buffer.Length));
+                Assert.Equal("", (string)JObject.Parse(reply.Substring(0, reply.IndexOf((char)4)))["commandCode"]);
+            }
         }
     }
 }

@@ -11,6 +11,7 @@ namespace Common.Model
         public string ClientIP { get; set; }
         public byte[] Buffer { get; set; }
         public StringBuilder sb { get; set; }
+        public Decoder decoder { get; set; }
         public Socket ClientSocket;
 
         ~Client()

@@ -78,6 +78,7 @@ namespace ServerManager.Utilities
                     ClientIP = ((IPEndPoint)client.RemoteEndPoint).Address.ToString(),
                     Buffer = new byte[_size],
                     sb = new StringBuilder(),
+                    decoder = Encoding.Unicode.GetDecoder(),
                     ClientSocket = client
                 };
                 client.BeginReceive(state.Buffer, 0, _size, SocketFlags.None, new AsyncCallback(ReceiveCallback), state);
@@ -90,8 +91,15 @@ namespace ServerManager.Utilities
 
         private static void SendCallback(IAsyncResult ar)
         {
-            int bytesSent = (ar.AsyncState as Socket).EndSend(ar);
-            Console.WriteLine(string.Format("{0} bytes have been sent to client", bytesSent));
+            try
+            {
+                int bytesSent = (ar.AsyncState as Socket).EndSend(ar);
+                Console.WriteLine(string.Format("{0} bytes have been sent to client", bytesSent));
+            }
+            catch (Exception ex)
+            {
+                Console.WriteLine(ex.ToString());
+            }
         }
 
         private static void ReceiveCallback(IAsyncResult ar)
@@ -111,7 +119,8 @@ namespace ServerManager.Utilities
 
                 if (bytesRead > 0)
                 {
-                    content = Encoding.Unicode.GetString(state.Buffer, 0, bytesRead);
+                    char[] chars = new char[bytesRead];
+                    content = new string(chars, 0, state.decoder.GetChars(state.Buffer, 0, bytesRead, chars, 0));
                     state.sb.Append(content);
 
                     if (!content.Contains(EOT))
