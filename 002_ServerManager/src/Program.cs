@@ -17,6 +17,7 @@ namespace ServerManager.Controller
             {
                 x = request.ToObject<OTPReq>();
                 response = "00";
+                ADODB.Connection conn = null;
                 try
                 {
                     //Check thiet bị PLXID
@@ -98,7 +99,6 @@ namespace ServerManager.Controller
                         }
                     }
 
-                    ADODB.Connection conn = null;
                     Common.Utilities.DBUtils.OpenDB(ref conn);
                     ADODB.Recordset rsData = new ADODB.Recordset();
                     rsData.ActiveConnection = conn;
@@ -172,6 +172,11 @@ namespace ServerManager.Controller
                     });
                     SocketManager.threadWriteToFile.Enqueue(new Common.Utilities.ErrorLog("Lỗi hệ thống (CMDVerifyOTPRequest)", "Lỗi xử lý: " + exx.ToString()));
                 }
+                finally
+                {
+                    if (conn != null)
+                        Common.Utilities.DBUtils.CloseDB(ref conn);
+                }
             }
             catch (Exception ex)
             {
@@ -201,8 +206,8 @@ namespace ServerManager.Controller
                 if (SocketManager.CCDPLXID.ContainsKey(request.Property("plxid").Value.ToString() + request.Property("licenseid").Value.ToString()))
                 {
                     BRITETORIdResponse ccd;
-                    SocketManager.CCDPLXID.TryGetValue(request.Property("plxid").Value.ToString() + request.Property("licenseid").Value.ToString(), out ccd);
-                    voucherid = ccd.voucherid;
+                    if (SocketManager.CCDPLXID.TryGetValue(request.Property("plxid").Value.ToString() + request.Property("licenseid").Value.ToString(), out ccd))
+                        voucherid = ccd.voucherid;
                 }
 
                 bool isRejected = false;

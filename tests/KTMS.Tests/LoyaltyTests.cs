@@ -43,6 +43,19 @@ namespace KTMS.Tests
         }
 
         [Fact]
+        public void GetPlxId_EmptyNamePhoneAndAddressFallBackToTheFilledOnes()
+        {
+            Store.Use("britetor", s => ((JArray)s["customers"]).Add(JObject.FromObject(new
+            {
+                plxid = "L5PLX6", licenseid = "L5LIC6", plxidtype = "1", name = "", orgname = "Công ty L5PLX6", taxnumber = "TAXL5PLX6",
+                phone = "", orgphone = "0283000006", address = "1 Lê Lợi", invoiceaddress = "", balanceStatus = "1"
+            })));
+            GetPlxId("L5PLX6", "L5LIC6");
+            ServerManager.Models.PLXIDInfo info = SocketManager.CCD_PLXID_INFO["L5PLX6"];
+            Assert.Equal("Công ty L5PLX6|0283000006|1 Lê Lợi", info.customerName + "|" + info.phone + "|" + info.address);
+        }
+
+        [Fact]
         public void TaxInfo_LooksUpByTaxNumber()
         {
             AddBritetorCustomer("L5PLX2", "L5LIC2", "");

@@ -56,7 +56,7 @@ namespace ServerManager.Models
 
         public PLXIDInfo ToPLXIDInfo()
         {
-            return new PLXIDInfo(plxid, plxidtype, taxnumber, balanceStatus, emailaddress, phone ?? orgphone, name ?? orgname, idnumber, licenseid, invoiceaddress ?? address);
+            return new PLXIDInfo(plxid, plxidtype, taxnumber, balanceStatus, emailaddress, string.IsNullOrEmpty(phone) ? orgphone : phone, string.IsNullOrEmpty(name) ? orgname : name, idnumber, licenseid, string.IsNullOrEmpty(invoiceaddress) ? address : invoiceaddress);
         }
     }
 
