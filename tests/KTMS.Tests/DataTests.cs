@@ -1,5 +1,7 @@
+using System.IO;
 using System.Linq;
 using BOSL;
+using Microsoft.Data.Sqlite;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -48,6 +50,28 @@ namespace KTMS.Tests
             Assert.Equal("2", server.Scalar(true, "Select Flag From AgasSqllog Where I = " + first));
             Assert.Contains("NoSuchTable", server.Scalar(true, "Select ErrText From AgasSqllog Where I = " + first + " + 1"));
             Assert.Equal("1", server.Scalar(true, "Select Flag From AgasSqllog Where I = " + first + " + 2"));
+        }
+
+        [Fact]
+        public void DataSync_ReportsFailureWhenRowsCannotBeFlagged()
+        {
+            server.Exec(true, "Update AgasSqllog Set Flag = 2 Where Flag = 1 or Flag is null");
+            server.Exec(true, "Insert into AgasSqllog (DbTab, OP, LogText, Flag) Values ('P', 'I', 'Insert into P (C, N) Values (''SYNC311'', ''a'')', 1)");
+            string i = server.Scalar(true, "Select I From AgasSqllog Where LogText Like '%SYNC311%'");
+            using (SqliteConnection db = new SqliteConnection("Data Source=" + Path.Combine(server.DataDir, "EGAS", "CHXD.db")))
+            {
+                db.Open();
+                SqliteCommand cmd = db.CreateCommand();
+                cmd.CommandText = "Create Trigger NoFlag311 Before Update Of Flag On AgasSqllog When NEW.I = " + i + " Begin Select RAISE(ABORT, 'database is locked'); End";
+                cmd.ExecuteNonQuery();
+
+                JObject reply = server.Send(new { apiname = "egas_data_sync", requestid = "311" });
+
+                cmd.CommandText = "Drop Trigger NoFlag311; Update AgasSqllog Set Flag = 2 Where I = " + i;
+                cmd.ExecuteNonQuery();
+                Assert.Null(reply["count"]);
+                Assert.Contains("database is locked", (string)reply["message"]);
+            }
         }
     }
 }

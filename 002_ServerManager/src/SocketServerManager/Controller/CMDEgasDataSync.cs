@@ -34,7 +34,6 @@ namespace ServerManager.Controller
                 if (rs.EOF)
                 {
                     if (rs.State != (int)ADODB.ObjectStateEnum.adStateClosed) rs.Close();
-                    DBUtils.CloseDB(ref cnn);
                     return JObject.FromObject(new
                     {
                         apiname = apiname,
@@ -80,6 +79,7 @@ namespace ServerManager.Controller
                     catch
                     {
                         Console.WriteLine("err");
+                        throw;
                     }
 
                     if (rs.State != (int)ADODB.ObjectStateEnum.adStateClosed) rs.Close();
@@ -98,7 +98,6 @@ namespace ServerManager.Controller
                 if (rs.State != (int)ADODB.ObjectStateEnum.adStateClosed)
                     rs.Close();
 
-                DBUtils.CloseDB(ref cnn);
                 return JObject.FromObject(new
                 {
                     apiname = apiname,
@@ -115,6 +114,11 @@ namespace ServerManager.Controller
                     responsetime = DateTime.Now.ToString("dd-MM-yyyy HH:mm:ss"),
                     message = ex.ToString()
                 });
+            }
+            finally
+            {
+                if (rs.State != (int)ADODB.ObjectStateEnum.adStateClosed) rs.Close();
+                if (cnn != null) DBUtils.CloseDB(ref cnn);
             }
         }
 
