@@ -1,5 +1,7 @@
+using System.IO;
 using System.Linq;
 using BOSL;
+using Microsoft.Data.Sqlite;
 using Newtonsoft.Json.Linq;
 using ServerManager;
 using Xunit;
@@ -73,6 +75,28 @@ namespace KTMS.Tests
             JObject unknown = server.Send(new { apiname = "egas_paymentresult", requestid = "78", txnid = 10300009, transdate = "02-01-2025 10:20:00", amount = 50000, statuscode = "00" });
             Assert.Equal("01", (string)unknown["errorcode"]);
             Assert.Equal("", server.Scalar(false, "Select TxnId From PayLog Where TxnId = 10300009"));
+        }
+
+        [Fact]
+        public void IndPaymentResult_FailsWhenTheVoucherCannotBeFinished()
+        {
+            server.Exec(true, "Insert into T2011 (B, T, ET, Fin, DispAmt) Values (104041, 'TT3', 1, 0, 150000)");
+            JObject request = server.Send(new { apiname = "pos_indpaymentrequest", requestid = "104", posid = "T1041", egasid = "104041", amount = 150000 });
+            using (SqliteConnection db = new SqliteConnection("Data Source=" + Path.Combine(server.DataDir, "EGAS", "CHXD.db")))
+            {
+                db.Open();
+                SqliteCommand cmd = db.CreateCommand();
+                cmd.CommandText = "Create Trigger NoFin104 Before Update On T2011 When OLD.B = 104041 Begin Select RAISE(ABORT, 'database is locked'); End";
+                cmd.ExecuteNonQuery();
+
+                JObject paid = server.Send(new { apiname = "egas_indpaymentresult", requestid = "104", transdate = "02-01-2025 10:20:00", txnid = request["transactionid"], posid = "T1041",
+                    amount = 150000, orderamount = 150000, trantype = "2", statuscode = "00", refnumber = "R104", pumptrantype = "3" });
+
+                cmd.CommandText = "Drop Trigger NoFin104";
+                cmd.ExecuteNonQuery();
+                Assert.Equal("01", (string)paid["resultCode"]);
+                Assert.Equal("0", server.Scalar(true, "Select Fin From T2011 Where B = 104041"));
+            }
         }
     }
 }

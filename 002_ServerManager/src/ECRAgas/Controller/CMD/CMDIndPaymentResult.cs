@@ -63,7 +63,7 @@ namespace ServerManager.Controller
                                         ValidationUtil.valOrNull(request2.cardnumber) + ", " +
                                         ValidationUtil.valOrNull(request2.entrymode) + ");";
                         }
-                        catch { }
+                        catch { throw; }
                         finally
                         {
                             if (rs.State != (int)ObjectStateEnum.adStateClosed)
@@ -108,7 +108,7 @@ namespace ServerManager.Controller
                                     egasid = rs.Fields["EgasRef"].Value is DBNull ? "" : rs.Fields["EgasRef"].Value.ToString();
                                 }
                             }
-                            catch { }
+                            catch { throw; }
                             finally
                             {
                                 if (rs.State != (int)ObjectStateEnum.adStateClosed)
@@ -134,7 +134,7 @@ namespace ServerManager.Controller
                                     //Ghi Log
                                     SocketManager.threadWriteToFile.Enqueue(new EventLog("CMDIndPaymentResult", "Update thành công chứng từ TT3: (Update T2011 Set Fin = 1 where B = " + egasid + ")"));
                                 }
-                                catch { }
+                                catch { throw; }
                                 finally
                                 {
                                     if (rs1.State != (int)ObjectStateEnum.adStateClosed)
