@@ -265,7 +265,7 @@ namespace ServerManager.Services
                         var britetorTransResponse = JsonConvert.DeserializeObject<BritetorTransResponse>(result);
                         if (britetorTransResponse != null && britetorTransResponse.StatusCode == "1")
                         {
-                            if (britetorTransResponse.Data?[0].StatusCode == "1")
+                            if (britetorTransResponse.Data?.FirstOrDefault()?.StatusCode == "1")
                             {
                                 if(britetorTransResponse.Data != null && britetorTransResponse.Data.Count > 0)
                                 {
@@ -277,7 +277,7 @@ namespace ServerManager.Services
                             }
                         }
 
-                        string reasonCode = $"{britetorTransResponse.Data?[0].StatusCode} : {britetorTransResponse.Data?[0].Message}";
+                        string reasonCode = $"{britetorTransResponse?.Data?.FirstOrDefault()?.StatusCode} : {britetorTransResponse?.Data?.FirstOrDefault()?.Message}";
                         PaylogRepository.UpdateSendBritetorState("-2", reasonCode, sTxnId);
                     }
                 }
