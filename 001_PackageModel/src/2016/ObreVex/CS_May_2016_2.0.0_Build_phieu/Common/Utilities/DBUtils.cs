@@ -281,12 +281,16 @@ namespace Common.Utilities
 				exeResult = "SUCCESSFUL";
 
 				rs = null;
-				CloseDB(ref conn);
 
 			}
 			catch (Exception ex)
 			{
 				exeResult = "ERROR" + ex.ToString();
+			}
+			finally
+			{
+				if (conn != null)
+					CloseDB(ref conn);
 			}
 
 			return exeResult;
@@ -345,7 +349,7 @@ namespace Common.Utilities
 
 				foreach (string keyName in listKeyName)
 				{
-					listValueData.Add(jsonObject[keyName].ToString());
+					listValueData.Add(System.Convert.ToString(jsonObject[keyName]));
 				}
 
 			}
@@ -438,13 +442,13 @@ namespace Common.Utilities
 		{
 			try
 			{
-				int length = Math.Min(eventDescription.Length, 990);
+				int length = Math.Min((eventDescription ?? "").Length, 990);
 				return "Insert into S3MEventLog (Id, Name, EventTime, AyDate, Des, Flag) Values ('"
 					+ (id ?? "").Replace("'", "''") + "', '"
 					+ (eventName ?? "").Replace("'", "''") + "', "
 					+ "N'" + eventTime.ToString() + "', "
 					+ localsetting.SQLgetDate() + ", "
-					+ "N'" + eventDescription.Substring(0, length).Replace("'", "`") + "', " + Flag.ToString() + ");";
+					+ "N'" + (eventDescription ?? "").Substring(0, length).Replace("'", "`") + "', " + Flag.ToString() + ");";
 			}
 			catch {
 				return "";
@@ -520,13 +524,13 @@ namespace Common.Utilities
 		{
 			try
 			{
-				int length = Math.Min(description.Length, 990);
+				int length = Math.Min((description ?? "").Length, 990);
 				return "Insert into S3MErrorLog (Id, Name, Time, AyDate, Description) Values ('"
 					+ (id ?? "").Replace("'", "''") + "', '"
 					+ (Name ?? "").Replace("'", "''") + "', "
 					+ "N'" + errorTime.ToString() + "', "
 					+ localsetting.SQLgetDate() + ", "
-					+ "N'" + description.Substring(0, length).Replace("'", "`") + "');";
+					+ "N'" + (description ?? "").Substring(0, length).Replace("'", "`") + "');";
 			}
 			catch
 			{
@@ -580,24 +584,29 @@ namespace Common.Utilities
 					{
 						if (queueSocketLogs.Count > 0)
 						{
-							if (debugMode)
+							lock (queueSocketLogs)
 							{
-								SocketLog socketLog = queueSocketLogs.Peek();
-								if (socketLog != null)
+								if (queueSocketLogs.Count == 0)
+									continue;
+								if (debugMode)
 								{
-									if (WriteLog.WriteSocketLog(socketLog.eventTime, socketLog.eventName, socketLog.eventDescription))
+									SocketLog socketLog = queueSocketLogs.Peek();
+									if (socketLog != null)
+									{
+										if (WriteLog.WriteSocketLog(socketLog.eventTime, socketLog.eventName, socketLog.eventDescription))
+										{
+											queueSocketLogs.Dequeue();
+										}
+									}
+									else
 									{
 										queueSocketLogs.Dequeue();
 									}
 								}
 								else
 								{
-									queueSocketLogs.Dequeue();
+									queueSocketLogs.Clear();
 								}
-							}
-							else
-							{
-								queueSocketLogs = new Queue<SocketLog>();
 							}
 							Thread.Sleep(1);
 						}
@@ -608,6 +617,7 @@ namespace Common.Utilities
 					}
 
 				});
+				eventThread.IsBackground = true;
 				eventThread.Start();
 
 				Thread eventThreadS3M = new Thread(() =>
@@ -616,23 +626,28 @@ namespace Common.Utilities
 					{
 						if (queueEventLogs.Count > 0)
 						{
-							EventLog eventLog = queueEventLogs.Peek();
-							if (eventLog != null) {
-								if (eventLog.Pump == 0)
-								{
-									if (WriteLog.WriteSQLEventLog(eventLog, debugMode))
+							lock (queueEventLogs)
+							{
+								if (queueEventLogs.Count == 0)
+									continue;
+								EventLog eventLog = queueEventLogs.Peek();
+								if (eventLog != null) {
+									if (eventLog.Pump == 0)
+									{
+										if (WriteLog.WriteSQLEventLog(eventLog, debugMode))
+										{
+											queueEventLogs.Dequeue();
+										}
+									}
+									else if (WriteLog.WriteEventLog(eventLog.Pump, eventLog.eventTime, eventLog.eventName, eventLog.eventDescription))
 									{
 										queueEventLogs.Dequeue();
 									}
 								}
-								else if (WriteLog.WriteEventLog(eventLog.Pump, eventLog.eventTime, eventLog.eventName, eventLog.eventDescription))
+								else
 								{
 									queueEventLogs.Dequeue();
 								}
-							}
-							else
-							{
-								queueEventLogs.Dequeue();
 							}
 							Thread.Sleep(1);
 						}
@@ -643,6 +658,7 @@ namespace Common.Utilities
 					}
 
 				});
+				eventThreadS3M.IsBackground = true;
 				eventThreadS3M.Start();
 
 				Thread errorThread = new Thread(() =>
@@ -651,17 +667,22 @@ namespace Common.Utilities
 					{
 						if (queueErrorLogs.Count > 0)
 						{
-							ErrorLog errorLog = queueErrorLogs.Peek();
+							lock (queueErrorLogs)
+							{
+								if (queueErrorLogs.Count == 0)
+									continue;
+								ErrorLog errorLog = queueErrorLogs.Peek();
 
-							if (errorLog != null) {
-								if (WriteLog.WriteSQLErrorLog(errorLog, debugMode))
+								if (errorLog != null) {
+									if (WriteLog.WriteSQLErrorLog(errorLog, debugMode))
+									{
+										queueErrorLogs.Dequeue();
+									}
+								}
+								else
 								{
 									queueErrorLogs.Dequeue();
 								}
-							}
-							else
-							{
-								queueErrorLogs.Dequeue();
 							}
 							Thread.Sleep(1);
 						}
@@ -671,6 +692,7 @@ namespace Common.Utilities
 						}
 					}
 				});
+				errorThread.IsBackground = true;
 				errorThread.Start();
 
 				Thread sqlThread = new Thread(() =>
@@ -679,16 +701,21 @@ namespace Common.Utilities
 					{
 						if (queueSQLLogs.Count > 0)
 						{
-							SQLLog sqlLog = queueSQLLogs.Peek();
-							if (sqlLog != null) {
-								if (WriteLog.WriteSQLLog(sqlLog.logTime, sqlLog.logStatus, sqlLog.logSQL))
+							lock (queueSQLLogs)
+							{
+								if (queueSQLLogs.Count == 0)
+									continue;
+								SQLLog sqlLog = queueSQLLogs.Peek();
+								if (sqlLog != null) {
+									if (WriteLog.WriteSQLLog(sqlLog.logTime, sqlLog.logStatus, sqlLog.logSQL))
+									{
+										queueSQLLogs.Dequeue();
+									}
+								}
+								else
 								{
 									queueSQLLogs.Dequeue();
 								}
-							}
-							else
-							{
-								queueSQLLogs.Dequeue();
 							}
 							Thread.Sleep(1);
 						}
@@ -699,6 +726,7 @@ namespace Common.Utilities
 					}
 
 				});
+				sqlThread.IsBackground = true;
 				sqlThread.Start();
 			}
 			catch (Exception ex)
@@ -709,7 +737,8 @@ namespace Common.Utilities
 
 		public void Enqueue(EventLog eventLog)
 		{
-			queueEventLogs.Enqueue(eventLog);
+			lock (queueEventLogs)
+				queueEventLogs.Enqueue(eventLog);
 			if (debugMode)
 				Console.WriteLine(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff") + " EVENT: [" + eventLog.eventName + "] - " + eventLog.eventDescription);
 		}
@@ -721,7 +750,8 @@ namespace Common.Utilities
 
 		public void Enqueue(ErrorLog errorLog)
 		{
-			queueErrorLogs.Enqueue(errorLog);
+			lock (queueErrorLogs)
+				queueErrorLogs.Enqueue(errorLog);
 			if (debugMode)
 				Console.WriteLine(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff") + " ERROR: " + errorLog.description);
 		}
@@ -733,7 +763,8 @@ namespace Common.Utilities
 
 		public void Enqueue(SocketLog socketLog)
 		{
-			queueSocketLogs.Enqueue(socketLog);
+			lock (queueSocketLogs)
+				queueSocketLogs.Enqueue(socketLog);
 			if (debugMode)
 				Console.WriteLine(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff") + " SOCKET: [" + socketLog.eventName + "] - " + socketLog.eventDescription);
 		}
@@ -745,7 +776,8 @@ namespace Common.Utilities
 
 		public void Enqueue(SQLLog sqlLog)
 		{
-			queueSQLLogs.Enqueue(sqlLog);
+			lock (queueSQLLogs)
+				queueSQLLogs.Enqueue(sqlLog);
 			if (debugMode)
 				Console.WriteLine(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff") + " SQL: [" + sqlLog.logStatus + "] - " + sqlLog.logSQL);
 		}
