@@ -69,7 +69,7 @@ namespace Common.Utilities
                                 // Create Directory info on data folder
                                 DirectoryInfo dirInfo = new DirectoryInfo(logPath);
                                 // order files by last modified date
-                                List<FileInfo> a = dirInfo.GetFiles(fileType + "*").OrderByDescending(x => x.LastWriteTime).ToList();
+                                List<FileInfo> a = dirInfo.GetFiles(fileType + ".log").Concat(dirInfo.GetFiles(fileType + "????????_*.log")).OrderByDescending(x => x.LastWriteTime).ToList();
                                 // delete the files beyond maxLogfile
                                 if (a.Count > maxLogfile)
                                     for (int idx = maxLogfile; idx < a.Count; idx++)
