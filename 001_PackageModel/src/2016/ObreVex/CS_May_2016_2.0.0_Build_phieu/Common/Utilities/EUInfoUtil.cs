@@ -27,6 +27,7 @@ namespace Common.Utilities
 			DirectoryInfo currentDir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
 			string bakPath = currentDir.FullName + "Bak_" + string.Format("{0:ddMMyyyHHmmss}", DateTime.Now) + "_" + updatingObj.Version + "\\";
 			DirectoryInfo dirBak = new DirectoryInfo(bakPath);
+			List<String> listFileRename = new List<String>();
 			try
 			{
 				if (!Directory.Exists(bakPath))
@@ -42,7 +43,7 @@ namespace Common.Utilities
 				String tempPath = currentDir.FullName + "Temp\\";
 
 				DirectoryInfo tempDir = new DirectoryInfo(tempPath);
-				List<String> listFileRename = GetAllFileFromURL(sourcePath, tempPath);
+				listFileRename = GetAllFileFromURL(sourcePath, tempPath);
 
 				foreach (String fileName in listFileRename)
 				{
@@ -60,7 +61,17 @@ namespace Common.Utilities
 			}
 			catch (Exception ex)
 			{
-				WriteLog.WriteErrorLog("Exception CreateDirectory: " + dirBak.Name + " " + ex.Message);
+				WriteLog.WriteErrorLog("Exception AutoUpdate: " + dirBak.Name + " " + ex.Message);
+
+				// Tra lai cac file da doi ten .bak
+				foreach (String fileName in listFileRename)
+				{
+					String oldFolder = fileName.Replace("Temp\\", "");
+					if (File.Exists(oldFolder + ".bak"))
+					{
+						File.Move(oldFolder + ".bak", oldFolder, true);
+					}
+				}
 			}
 		}
 
