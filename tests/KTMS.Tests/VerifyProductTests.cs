@@ -92,10 +92,21 @@ namespace KTMS.Tests
             Assert.Equal((string)ok["txnid"] + "|4|411|5|" + contract + "|21|" + cust + "|600000",
                 PayLog("VP9C2", "TxnId || '|' || PumpTranType || '|' || TrType || '|' || T || '|' || var2 || '|' || var3 || '|' || CreditCust || '|' || CAST(PayAmt AS INTEGER)"));
 
+            // a fractional quantity under a culture whose decimal separator is a comma
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo comma = (CultureInfo)CultureInfo.InvariantCulture.Clone();
+            comma.NumberFormat.NumberDecimalSeparator = ",";
+            CultureInfo.CurrentCulture = comma;
+            JObject fraction;
+            try { fraction = Verify("VP9W2", "VP9C2", "VP9P2", 10000, 0, "", "1", true); }
+            finally { CultureInfo.CurrentCulture = culture; }
+            Assert.True("00" == (string)fraction["resulttype"], fraction.ToString());
+            Assert.Equal("10000|0.5|20000", PayLog("VP9C2", "CAST(PayAmt AS INTEGER) || '|' || PayQty || '|' || CAST(PayPrice AS INTEGER)"));
+
             JObject over = Verify("VP9W2", "VP9C2", "VP9P2", 500000);
             Assert.Equal("02", (string)over["resulttype"]);
             Assert.StartsWith("PortalErrCode=02-002-04|", (string)over["portalerrcode"]);
-            Assert.Equal("600000", PayLog("VP9C2", "CAST(Sum(PayAmt) AS INTEGER)"));
+            Assert.Equal("610000", PayLog("VP9C2", "CAST(Sum(PayAmt) AS INTEGER)"));
         }
 
         [Fact]
@@ -136,29 +147,6 @@ namespace KTMS.Tests
             JObject ok = Verify("VP9W5", "VP9D5", "VP9P5", 100000);
             Assert.True("00" == (string)ok["resulttype"], ok.ToString());
             Assert.Equal("100000|20000", PayLog("VP9D5", "CAST(PayAmt AS INTEGER) || '|' || CAST(PayPrice AS INTEGER)"));
-        }
-
-        [Fact]
-        public void CommaDecimalCulture_FractionalQuantityIsLogged()
-        {
-            (long prd, long cust) = Seed("VP9W6", "VP9P6", "VP9C6");
-            server.Exec(true, "Insert into MD.CreditArea (CAcct, AreaScope) Values ('VP9ESC6', 1)");
-            long contract = Contract(cust, Id("Select Max(I) From MD.CreditArea Where CAcct = 'VP9ESC6'"));
-            Store.Use("portal", s => ((JArray)s["creditcontracts"]).Add(JObject.FromObject(new
-            {
-                contractno = contract.ToString(), plxid = "VP9C6", limit = 1000000, used = 0, creditcustid = cust, ivcustid = cust, pointcustid = 0, tocustid = cust, custquotaid = 8,
-                products = new[] { new { productcode = "VP9P6", productname = "Xăng VP9P6", quotaid = 22, custquotaid = 8, vehicletype = 1 } }
-            })));
-            CultureInfo culture = CultureInfo.CurrentCulture;
-            CultureInfo comma = (CultureInfo)CultureInfo.InvariantCulture.Clone();
-            comma.NumberFormat.NumberDecimalSeparator = ",";
-            CultureInfo.CurrentCulture = comma;
-            JObject ok;
-            try { ok = Verify("VP9W6", "VP9C6", "VP9P6", 610000, 0, "", "1", true); }
-            finally { CultureInfo.CurrentCulture = culture; }
-
-            Assert.True("00" == (string)ok["resulttype"], ok.ToString());
-            Assert.Equal("610000|30.5|20000", PayLog("VP9C6", "CAST(PayAmt AS INTEGER) || '|' || PayQty || '|' || CAST(PayPrice AS INTEGER)"));
         }
 
         [Fact]
