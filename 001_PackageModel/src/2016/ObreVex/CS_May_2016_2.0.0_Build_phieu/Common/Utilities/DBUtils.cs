@@ -51,8 +51,7 @@ namespace Common.Utilities
 					}
 					else
 					{
-						int index = dbConfig.egasServerIP.LastIndexOf(':');
-						ipEgas = dbConfig.egasServerIP.Substring(7, index - 7);
+						ipEgas = new Uri(dbConfig.egasServerIP).Host;
 
 						AjaxCall.checkLAN(ipEgas, threadWriteFile);
 					}
