@@ -71,21 +71,12 @@ namespace ServerManager.Controller
                 {
                     List<JObject> lstResult = JObject.Parse(sendBritetorResult)["data"].ToObject<List<JObject>>();
                     int i = 0;
-                    Command cmdPayLog = new Command();
-                    cmdPayLog.ActiveConnection = conn;
-                    cmdPayLog.CommandType = CommandTypeEnum.adCmdText;
-                    object cmdParameters = Type.Missing;
-                    object recordsAffected;
+                    List<object> payLogValues = new List<object>();
                     foreach (JObject child in lstResult)
                     {
                         if (child["txnID"].ToString() != "")
                         {
-                            Command cmdSelect = new Command();
-                            cmdSelect.ActiveConnection = conn;
-                            cmdSelect.CommandType = CommandTypeEnum.adCmdText;
-                            cmdSelect.CommandText = "Select I, PumpTranType, EgasRef, PayState from PayLog where TxnId = ? And PAYRefNo = " + ValidationUtil.valOrNull(child["refNumber"].ToString());
-                            cmdSelect.Parameters.Append(cmdSelect.CreateParameter("TxnId", DataTypeEnum.adVarWChar, ParameterDirectionEnum.adParamInput, 20, (long)child["txnID"]));
-                            RS = cmdSelect.Execute(out recordsAffected, ref cmdParameters, (int)CommandTypeEnum.adCmdText);
+                            RS = DatabaseUtils.openSQL(conn, "Select I, PumpTranType, EgasRef, PayState from PayLog where TxnId = ? And PAYRefNo = " + ValidationUtil.valOrNull(child["refNumber"].ToString()), (long)child["txnID"]);
                                 transDate = child["valueDate"].ToString().Replace("-", "/");
                                 if (RS.EOF) {
                                     i++;
@@ -96,9 +87,7 @@ namespace ServerManager.Controller
                                         + ", " + ValidationUtil.valOrNull(child["plxid"].ToString()) + ", " + ValidationUtil.valOrNull(child["invoinceNumber"].ToString()) + ", " +
                                         ValidationUtil.valOrNull(child["status"].ToString()) + ", " + localsetting.SQLgetDate() + ", " + ValidationUtil.valOrNull(child["licenseid"].ToString()) + ", " + ValidationUtil.valOrNull(child["terminalId"].ToString()) + ", " +
                                         ValidationUtil.valOrNull(child["merchantId"].ToString()) + ", -1)" + "Œ¿";
-                                    cmdPayLog.Parameters.Append(cmdPayLog.CreateParameter("TxnId", DataTypeEnum.adVarWChar, ParameterDirectionEnum.adParamInput, 20, (long)child["txnID"]));
-                                    cmdPayLog.Parameters.Append(cmdPayLog.CreateParameter("PayAmt", DataTypeEnum.adVarWChar, ParameterDirectionEnum.adParamInput, 20, (decimal)child["tranAmount"]));
-                                    cmdPayLog.Parameters.Append(cmdPayLog.CreateParameter("T", DataTypeEnum.adVarWChar, ParameterDirectionEnum.adParamInput, 20, (int)child["tranType"]));
+                                    payLogValues.AddRange(new object[] { (long)child["txnID"], (decimal)child["tranAmount"], (int)child["tranType"] });
 
                                 } else if (RS.Fields["PayState"].Value.ToString() != "00") {
                                     i++;
@@ -112,7 +101,7 @@ namespace ServerManager.Controller
                                                     "invoicenumber = " + ValidationUtil.valOrNull(child["invoinceNumber"].ToString()) + ", " +
                                                     "sendBRITETORStatus = -1 "  +
                                                     " Where TxnId = ? And PAYRefNo = " + ValidationUtil.valOrNull(child["refNumber"].ToString()) + "Œ¿";
-                                    cmdPayLog.Parameters.Append(cmdPayLog.CreateParameter("TxnId", DataTypeEnum.adVarWChar, ParameterDirectionEnum.adParamInput, 20, (long)child["txnID"]));
+                                    payLogValues.Add((long)child["txnID"]);
                                 }
 
                             if (RS.State != 0) RS.Close();
@@ -122,18 +111,8 @@ namespace ServerManager.Controller
 
                     if (sSQLBritetor != "")
                     {
-                        try
-                        {
-                            conn.BeginTrans();
-                            cmdPayLog.CommandText = sSQLBritetor.Replace("Œ¿", ";");
-                            cmdPayLog.Execute(out recordsAffected, ref cmdParameters, (int)CommandTypeEnum.adCmdText);
-                            conn.CommitTrans();
-                        }
-                        catch (Exception ex)
-                        {
-                            conn.RollbackTrans();
-                            sSQLCmdExp = ex.ToString();
-                        }
+                        long affectedRows = 0;
+                        sSQLCmdExp = ServerManager.Utilities.DatabaseUtils.TexecuteSQL(ref conn, ref RS, sSQLBritetor, false, "PayLog", ref affectedRows, "U", payLogValues.ToArray());
                     }
 
                     // Ghi log bán hàng nếu ghi xong --> update trạng thái bên log nối --> 00 - Thanh cong - 01 - Thất bại

@@ -170,29 +170,8 @@ namespace ServerManager.Controller
                         + Common.Utilities.ValidationUtil.valOrNull(taxNumber) + ", "
                         + Common.Utilities.ValidationUtil.valOrNull(plxidType) + ", "
                         + Common.Utilities.ValidationUtil.valOrNull(EWSID) + ");";
-                var resultType2 = "SUCCESSFUL";
-                Connection connAgas = null;
-                try
-                {
-                    DBUtils.OpenDBAgas(ref connAgas);
-                    Command cmd = new Command();
-                    cmd.ActiveConnection = connAgas;
-                    cmd.CommandText = requestString;
-                    cmd.Parameters.Append(cmd.CreateParameter("pumpid", DataTypeEnum.adVarWChar, ParameterDirectionEnum.adParamInput, Math.Max(1, (pumpId ?? "").Length), String.IsNullOrEmpty(pumpId) ? (object)DBNull.Value : pumpId));
-                    object recordsAffected;
-                    object cmdParameters = Type.Missing;
-                    cmd.Execute(out recordsAffected, ref cmdParameters, (int)CommandTypeEnum.adCmdText);
-                }
-                catch (Exception ex)
-                {
-                    resultType2 = "ERROR " + ex.Message;
-                    SocketManager.threadWriteToFile.Enqueue(new ErrorLog("CMDVerifyProductRequest - checkCreditLimit412", "Khong ghi duoc log: " + ex.ToString()));
-                }
-                finally
-                {
-                    if (connAgas != null)
-                        DBUtils.CloseDB(ref connAgas);
-                }
+                long rowAff = 1;
+                var resultType2 = ServerManager.Utilities.DatabaseUtils.executeSQL("CMDVerifyProductRequest", requestString, "PayLog", ref rowAff, "I", SocketManager.threadWriteToFile, String.IsNullOrEmpty(pumpId) ? null : pumpId);
                 if (resultType2 != "SUCCESSFUL")
                 {
                     reason += "Khong ghi duoc log!";

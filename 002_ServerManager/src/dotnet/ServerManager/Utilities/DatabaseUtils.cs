@@ -35,7 +35,7 @@ namespace ServerManager.Utilities
             return returnValue;
         }
 
-        public static string executeSQL(string commandCode, string sqlCommand, string tableName, ref long Id, string option, ThreadWriteToFile threadWriteLog)
+        public static string executeSQL(string commandCode, string sqlCommand, string tableName, ref long Id, string option, ThreadWriteToFile threadWriteLog, params object[] values)
         {
             ADODB.Connection conn = null;
             ADODB.Recordset RS = new ADODB.Recordset();
@@ -46,7 +46,10 @@ namespace ServerManager.Utilities
             String returnValue;
             try
             {
-                databasesys.SQLExec(ref RS, ref sqlCommand, ref writeLog, ref DBUtils.SEQUENCE_NAME, ref DBUtils.SCHEMA_NAME, ref tableName, ref Id, ref option);
+                if (values.Length > 0)
+                    openSQL(conn, sqlCommand, values);
+                else
+                    databasesys.SQLExec(ref RS, ref sqlCommand, ref writeLog, ref DBUtils.SEQUENCE_NAME, ref DBUtils.SCHEMA_NAME, ref tableName, ref Id, ref option);
                 returnValue = "SUCCESSFUL";
                 threadWriteLog.Enqueue(new SQLLog("SUCCESS", sqlCommand));
             }
@@ -62,13 +65,16 @@ namespace ServerManager.Utilities
             return returnValue;
         }
 
-        public static string TexecuteSQL(ref Connection conn, ref ADODB.Recordset RS, string sqlCommand, bool writeLog, string tableName, ref long Id, string Op)
+        public static string TexecuteSQL(ref Connection conn, ref ADODB.Recordset RS, string sqlCommand, bool writeLog, string tableName, ref long Id, string Op, params object[] values)
         {
             try
             {
                 conn.BeginTrans();
                 object x;
-                conn.Execute(sqlCommand.Replace("Œ¿", ";"), out x, -1);
+                if (values.Length > 0)
+                    openSQL(conn, sqlCommand.Replace("Œ¿", ";"), values);
+                else
+                    conn.Execute(sqlCommand.Replace("Œ¿", ";"), out x, -1);
                 conn.CommitTrans();
                 return "";
             }
@@ -77,6 +83,21 @@ namespace ServerManager.Utilities
                 conn.RollbackTrans();
                 return ex.ToString();
             }
+        }
+
+        /// <summary>
+        /// Runs the statement on the connection with its ? placeholders bound, in order, to the values (null as NULL); returns its rows.
+        /// </summary>
+        public static Recordset openSQL(Connection conn, string sqlCommand, params object[] values)
+        {
+            Command cmd = new Command();
+            cmd.ActiveConnection = conn;
+            cmd.CommandText = sqlCommand;
+            foreach (object value in values)
+                cmd.Parameters.Append(cmd.CreateParameter("", DataTypeEnum.adVarWChar, ParameterDirectionEnum.adParamInput, Math.Max(1, Convert.ToString(value).Length), value ?? DBNull.Value));
+            object recordsAffected;
+            object cmdParameters = Type.Missing;
+            return cmd.Execute(out recordsAffected, ref cmdParameters, (int)CommandTypeEnum.adCmdText);
         }
 
         public static void WriteLogToDatabase(string eventCode, string eventName, string eventDescription, string eventGroupCode, long refID, string refNo, int eventState)
