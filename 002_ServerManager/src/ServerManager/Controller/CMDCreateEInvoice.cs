@@ -6,6 +6,7 @@ using ServerManager.Models;
 using System;
 using System.Collections.Generic;
 using System.Text;
+using System.Runtime.CompilerServices;
 using VNPTAPI;
 using VNPTAPI.Model;
 using VNPTAPI.Utilities;

@@ -12,6 +12,7 @@ using Common.Utilities;
 using Newtonsoft.Json.Linq;
 using System.Numerics;
 using System.Collections.Concurrent;
+using System.Dynamic;
 
 namespace ServerManager.Controller
 {

@@ -1,200 +1,201 @@
+using Common.Utilities;
+using Newtonsoft.Json.Linq;
+using ServerManager.Models;
 using System;
 using System.Linq;
-using Common.Utilities;
-using System.Text.RegularExpressions;
 using System.Numerics;
-using ADODB;
 
 namespace ServerManager.Controller
 {
     public partial class CMDVerifyProductRequest
     {
-        #region Check han muc cong no
-        public static bool checkCreditLimit412(long tranDate, string trType, string trTab, long posId, string wsId, string britetorId, string pumpId, long prdId, string prdC, ref Recordset RS,
-           decimal amount, decimal quantity, ref BigInteger txnId, ref decimal cmdQty, ref string reason, ref decimal cmdAmt, ref decimal amountPossible,
-            ref decimal quantityPossible, ref decimal pricePossible, int resultType, string licenseid, string cardNumber, string reqId
-            , string tid, string mid, string taxNumber, string plxidType, string EWSID)
+        public static JObject responseVerifyProductRequest(JObject request)
         {
+            DateTime startTime = DateTime.Now;
+            var amountRequest = request.ToObject<AmountRequest>();
+            var response = new JObject();
+            ADODB.Connection db = null;
+            var rsConfig = new ADODB.Recordset();
             try
             {
-                decimal price411 = 0, amount412 = amount;
-                string by = "";
-                //Check Khach hang
-                long custId = 0;
-                string QRY = "Select top 1 I from Customer where britetorId = '" + (britetorId ?? "").Replace("'", "''") + "'";
+                DBUtils.OpenDB(ref db);
+                rsConfig.ActiveConnection = db;
+
+                long productId = 0;
                 try
                 {
-                    RS.Open(QRY);
-                    if (!RS.EOF)
-                    {
-                        custId = (long)VNPTAPI.Utilities.Utils.CDblNull(RS.Fields["I"].Value);
-                    }
+                    productId = Int64.Parse(VNPTAPI.Utilities.Utils.getIdByC("v_P", amountRequest.productcode, db));
+                    amountRequest.productid = productId;
                 }
-                catch (Exception) { throw; }
-                finally
+                catch { }
+
+                string PortalErrCode = "";
+                string resultType = "02";
+                string reqDate = amountRequest.requestdate.Replace("-", "/");
+                long reqDate_t = BOSL.localsetting.DateTimeParse(ref reqDate);
+                long posId = 0;
+                BigInteger txnId = 0;
+                try
                 {
-                    if (RS.State != 0)
-                        RS.Close();
+                    posId = Int64.Parse(VNPTAPI.Utilities.Utils.getIdByC("POS", SocketManager.StationCode, db));
                 }
-                if (custId == 0)
+                catch
                 {
-                    reason += " Nghiệp vụ BHCN: không xác định được khách gán CHXD";
-                    return false;
-                }
-                //Cal price
-                price411 = getPrice412ESC(custId, posId, tranDate, prdId, RS, ref by);
-                if (amount <= 0 && quantity > 0)
-                {
-                    amount412 = Math.Round(quantity * price411, MidpointRounding.AwayFromZero);
+                    posId = 0;
                 }
 
-                if (price411 <= 0)
+                string SO_HIEU_WSHIFT = "";
+                SO_HIEU_WSHIFT = amountRequest.workperiodid;
+
+                decimal amt = 0;
+                decimal availableQuantityInMemory = 0;
+                decimal availableOrderCreditInMemory = 0;
+                decimal availableOrder412CreditInMemory = 0;
+                decimal availableQuantityInDebit412 = 0;
+                PLXIDInfo britetorIdInfo;
+                string taxnumber = "";
+                string plxidtype = "";
+                string phone = "";
+                if (!String.IsNullOrEmpty(amountRequest.plxid) && SocketManager.CCD_PLXID_INFO.ContainsKey(amountRequest.plxid))
                 {
-                    reason += "Không có giá 411! ";
-                    return false;
+                    SocketManager.CCD_PLXID_INFO.TryGetValue(amountRequest.plxid, out britetorIdInfo);
+                    taxnumber = britetorIdInfo.taxnumber;
+                    plxidtype = britetorIdInfo.plxidtype;
+                    phone = britetorIdInfo.phone;
                 }
-                if (amount412 <= 0)
+                string wshiftCode = "";
+                if (!String.IsNullOrEmpty(SO_HIEU_WSHIFT))
                 {
-                    reason += "Giá trị amount không hợp lệ!";
-                    return false;
+                    wshiftCode = SO_HIEU_WSHIFT.Split('-')[0];
                 }
-
-                pricePossible = price411;
-                cmdAmt = amount412;
-                decimal payableBalance = 0;
-                string acct = "5", acctBan = "131202", ContractNo = "";
-
-                QRY = "Select Cust2POS.I ContractNo, CLimit,CLimitGrace,CPeriodGrace,Stopper From Cust2POS Inner Join v_Customer On Cust2POS.Cust=v_Customer.I Where DateFrom<="
-                    + tranDate + " And DateTo+86399>=" + tranDate + " And Cust2POS.Role= (select top 1 I from MD.CreditArea where CAcct = '131202') And Cust2POS.POS=" + posId
-                    + " And v_Customer.I = " + custId + " ORDER BY RISKCATEGORY DESC";
-                RS.Open(QRY);
-                if (!RS.EOF)
+                string reasonWShift = "";
+                string wShiftId = VNPTAPI.Utilities.Utils.getIdByC("WShift", wshiftCode, db);
+                if (!VNPTAPI.ServiceEINVVNPT.WShiftIsOpening(wShiftId, rsConfig, reqDate_t, ref reasonWShift))
                 {
-                    ContractNo = Convert.ToString(RS.Fields["ContractNo"].Value is DBNull ? "" : RS.Fields["ContractNo"].Value);
-                    string flagStopper = Convert.ToString(RS.Fields["Stopper"].Value is DBNull ? "" : RS.Fields["Stopper"].Value);
-                    decimal amtAdd = (decimal)(RS.Fields["CLimitGrace"].Value is DBNull ? 0 : Convert.ToDecimal(RS.Fields["CLimitGrace"].Value.ToString()));
-                    amountPossible = (decimal)(RS.Fields["CLimit"].Value is DBNull ? 0 : Convert.ToDecimal(RS.Fields["CLimit"].Value.ToString()));
-                    if (amtAdd <= 0)
-                        amtAdd = amountPossible;
-                    long dayAdd = (long)(RS.Fields["CPeriodGrace"].Value is DBNull ? 0 : Convert.ToInt64(RS.Fields["CPeriodGrace"].Value.ToString()));
-                    RS.Close();
-                    QRY = "SELECT TT.I TT, TTE.C E, T2E.Integration ET, T2E.Dir, S.C SrcClass FROM BOS.TT INNER JOIN BOS.T2E ON TT.I = T2E.T INNER JOIN BOS.TTE ON TTE.I = T2E.E INNER JOIN BOS.AY S ON S.I = Coalesce(T2E.SrcClass2, TTE.SrcClass) WHERE TT.C = '"
-                    + (trType ?? "").Replace("'", "''") + "' And T2E.Integration In (1) Order By T2E.C; ";
-                    RS.Open(QRY);
-                    if (!RS.EOF)
-                    {
-                        acctBan = Convert.ToString(RS.Fields["SrcClass"].Value is DBNull ? "131202" : RS.Fields["SrcClass"].Value);
-                    }
-                    RS.Close();
-                    if (flagStopper == "1" || flagStopper == "3")
-                    {
-                        //Check so du
-                        QRY = "Select Sum(CnoDr-CnoCr) From " + (trTab.Replace("T", "GL")) + " GL Inner Join v_Customer Cust On Sub=Cust.I  Where Fin = 1 And Left(Acct,5)='" + acctBan.Substring(0, 5) + "' And Cust.I=" + custId + " And DstID=" + posId + " And GL.D<=" + tranDate;
-
-                        RS.Open(QRY);
-                        if (!RS.EOF)
-                        {
-                            payableBalance = (decimal)(RS.Fields[0].Value is DBNull ? 0 : Convert.ToDecimal(RS.Fields[0].Value.ToString()));
-                        }
-                        RS.Close();
-                        amountPossible -= payableBalance;
-                        if (amtAdd - payableBalance - amount412 < 0)
-                        {
-                            amountPossible = amountPossible > 0 ? amountPossible : 0;
-                            quantityPossible = Math.Round(amountPossible / price411, 3, MidpointRounding.AwayFromZero);
-                            reason += "Vượt hạn mức Hợp đồng: " + (amount412 - amtAdd + payableBalance)
-                                + "! Lượng hàng có thể xuất: Số lượng = " + quantityPossible + ", Giá = " + price411 + ", Số tiền = " + amountPossible;
-                            return false;
-                        }
-
-                        amountPossible = amount412;
-
-                    }//Check so du
-                    if (flagStopper == "2" || flagStopper == "3")
-                    {
-                        //So ngay
-                        string tranDateStr, QRYPartDate;
-                        DateTime dateTranDateVN = DateTime.ParseExact(BOSL.localsetting.DateStrVN(tranDate), "d/M/yyyy", System.Globalization.DateTimeFormatInfo.InvariantInfo);
-                        dateTranDateVN = dateTranDateVN.AddDays(-dayAdd);
-                        tranDateStr = dateTranDateVN.ToString("d/M/yyyy");
-                        QRYPartDate = "Select TR.D, TR.N From " + trTab + " TR " +
-                        "Inner Join v_Customer Cust On TR.srcID=Cust.I " +
-                        "Left Join (Select RefI, Sum(DispAmt) As DispamtChild From " + trTab + " Where T='CM1' And E=4 Group By RefI) ChildTR On TR.I=ChildTR.RefI " +
-                        "Where (InvLevel In (3,5) Or T='Z002') And SysS Is Null And DstId=" + posId + " And Cust.I=" + custId +
-                        " And SrcClass=" + acctBan + " And D<=" + tranDate + " And i9 = (select top 1 I from MD.CreditArea where CAcct = '131202') And i10<" + BOSL.localsetting.DateParse(ref tranDateStr) + " And DispAmt-Coalesce(DispamtChild, 0)>0";
-                        RS.Open(QRYPartDate);
-                        if (!RS.EOF)
-                        {
-                            quantityPossible = Math.Round(amountPossible / price411, 3, MidpointRounding.AwayFromZero);
-                            reason += "Vượt hạn mức Hợp đồng: Số ngày nợ!";
-                            return false;
-                        }
-                        else
-                        {
-                            amountPossible = amount412;
-                        }
-                        RS.Close();
-                    }
-                    if (String.IsNullOrEmpty(flagStopper))
-                    {
-                        amountPossible = amount412;
-                    }
-                    quantityPossible = Math.Round(amountPossible / price411, 3, MidpointRounding.AwayFromZero);
+                    resultType = "02";
+                    PortalErrCode = string.Format("67|{0}", reasonWShift);
                 }
                 else
                 {
-                    if (RS.State != 0)
-                        RS.Close();
-                    reason += "60|Khách không có công nợ tại cửa hàng.";
-                    return false;
+                    bool isChecked = false;
+                    bool isTrucTiepKhacHang = (VNPTAPI.Utilities.Utils.getCustIdFromBritetorIdOrTax(amountRequest.plxid, rsConfig) > 0);
+                    bool isCongNoKhacHang = (VNPTAPI.Utilities.Utils.getCustIdFromBritetorIdOrTax(amountRequest.plxid, rsConfig, false, true) > 0);
+                    if (isCongNoKhacHang)
+                    {
+                        isChecked = checkCreditLimit412ESC(reqDate_t, "411", "T2011", posId, SO_HIEU_WSHIFT, amountRequest.plxid,
+                            amountRequest.pumpid, amountRequest.productid, amountRequest.productcode, ref rsConfig, amountRequest.amount, amountRequest.quantity, ref txnId, ref amt,
+                            ref PortalErrCode, ref availableQuantityInMemory, ref availableOrderCreditInMemory, ref availableOrder412CreditInMemory, ref availableQuantityInDebit412, amountRequest.resulttype,
+                            amountRequest.licenseid, amountRequest.cardnumber, amountRequest.requestid, amountRequest.posid, amountRequest.storecode, SocketManager.dbConfig.POSC, SocketManager.dbConfig.COMCODE,
+                            taxnumber, plxidtype, wShiftId
+                            );
+                    }
+                    if (isChecked)
+                    {
+                        resultType = "00";
+                    }
+                    else if (!PortalErrCode.Contains(@"PortalErrCode=02-002-04"))
+                    {
+                        if (isTrucTiepKhacHang)
+                        {
+                            isChecked = checkCreditLimit412(reqDate_t, "411", "T2011", posId, SO_HIEU_WSHIFT, amountRequest.plxid,
+                                amountRequest.pumpid, amountRequest.productid, amountRequest.productcode, ref rsConfig, amountRequest.amount, amountRequest.quantity, ref txnId, ref amt,
+                                ref PortalErrCode, ref availableQuantityInMemory, ref availableOrderCreditInMemory, ref availableOrder412CreditInMemory, ref availableQuantityInDebit412, amountRequest.resulttype,
+                                amountRequest.licenseid, amountRequest.cardnumber, amountRequest.requestid, amountRequest.posid, amountRequest.storecode,
+                                taxnumber, plxidtype, wShiftId
+                                );
+                        }
+                        if (isChecked)
+                        {
+                            resultType = "00";
+                        }
+                        else
+                        {
+                            bool isCheckedResult422Into411 = false;
+                            if (isTrucTiepKhacHang)
+                            {
+                                if (amountRequest.quantity > 0)
+                                {
+                                    amt = amountRequest.quantity;
+                                    isCheckedResult422Into411 = checkCreditE422(reqDate_t, posId, SO_HIEU_WSHIFT ,amountRequest.plxid,
+                                        amountRequest.pumpid, amountRequest.productid, amountRequest.productcode, ref rsConfig, amountRequest.quantity, ref txnId,
+                                        ref PortalErrCode, ref availableQuantityInMemory, ref availableOrderCreditInMemory, ref availableOrder412CreditInMemory, ref availableQuantityInDebit412, amountRequest.resulttype,
+                                        amountRequest.licenseid, amountRequest.cardnumber, amountRequest.requestid, amountRequest.posid, amountRequest.storecode,
+                                        taxnumber, plxidtype, wShiftId
+                                        );
+                                    if (isCheckedResult422Into411)
+                                    {
+                                        PortalErrCode = "";
+                                        resultType = "00";
+                                    }
+                                }
+                            }
+                            if (!isCheckedResult422Into411)
+                            {
+                                if (checkOrderCredit(reqDate_t, "411", "T2011", posId, SO_HIEU_WSHIFT, amountRequest.plxid,
+                                    amountRequest.pumpid, amountRequest.productid, amountRequest.productcode, ref rsConfig, amountRequest.amount, amountRequest.quantity, ref txnId, ref amt,
+                                    ref PortalErrCode, ref availableQuantityInMemory, ref availableOrderCreditInMemory, ref availableOrder412CreditInMemory, ref availableQuantityInDebit412, amountRequest.resulttype,
+                                    amountRequest.licenseid, amountRequest.cardnumber, amountRequest.requestid, amountRequest.posid, amountRequest.storecode, SocketManager.dbConfig.POSC, SocketManager.dbConfig.COMCODE,
+                                    taxnumber, plxidtype, phone, wShiftId, amountRequest.price
+                                ))
+                                {
+                                    PortalErrCode = "";
+                                    resultType = "00";
+                                }
+                                else
+                                {
+                                    resultType = "02";
+                                }
+                            }
+                        }
+                    }
                 }
-                #region Insert LOG
-                txnId = ServerManager.Utilities.Utils.genTxnIdByPosId(tid ?? prdC, tranDate, 0);
-                cmdQty = Math.Round(amount412 / price411, 3, MidpointRounding.AwayFromZero);
-                string requestString = 
-                        "Insert into PayLog (POSId, WSId, productid, pumpid, TxnId, PayAmt, PayQty, PayPrice, PumpTranType, TrType, SysU, CustCode,  ResultType, SysD, T, licenseid, CardNumber, PayRequestId, terminalid, "
-                        + "MerchantId, var2, TaxNumber, PLXIDType, var5) Values ("
-                        + posId + ", " + Common.Utilities.ValidationUtil.valOrNull(wsId) + ", " + Common.Utilities.ValidationUtil.valOrNull(prdC) + ", "
-                        + "?, " + txnId + ", " + amount412.ToString(System.Globalization.CultureInfo.InvariantCulture) + ", "
-                        + cmdQty.ToString(System.Globalization.CultureInfo.InvariantCulture) + ", " + price411.ToString(System.Globalization.CultureInfo.InvariantCulture) + ", 4, "
-                        + Common.Utilities.ValidationUtil.valOrNull(trType) + ", " + by + ", "
-                        + Common.Utilities.ValidationUtil.valOrNull(britetorId) + ", " + resultType + ", " + BOSL.localsetting.SQLgetDate() + ", "
 
-                        + "" + acct + ", " + Common.Utilities.ValidationUtil.valOrNull(licenseid) + ", "
-                        + Common.Utilities.ValidationUtil.valOrNull(cardNumber) + ", "
-                        + Common.Utilities.ValidationUtil.valOrNull(reqId) + ", "
-                        + Common.Utilities.ValidationUtil.valOrNull(tid) + ", "
-
-                        + Common.Utilities.ValidationUtil.valOrNull(mid) + ", "
-                        + Common.Utilities.ValidationUtil.valOrNull(ContractNo) + ", "
-                        + Common.Utilities.ValidationUtil.valOrNull(taxNumber) + ", "
-                        + Common.Utilities.ValidationUtil.valOrNull(plxidType) + ", "
-                        + Common.Utilities.ValidationUtil.valOrNull(EWSID) + ");";
-                long rowAff = 1;
-                var resultType2 = ServerManager.Utilities.DatabaseUtils.executeSQL("CMDVerifyProductRequest", requestString, "PayLog", ref rowAff, "I", SocketManager.threadWriteToFile, String.IsNullOrEmpty(pumpId) ? null : pumpId);
-                if (resultType2 != "SUCCESSFUL")
+                if (resultType == "00")
                 {
-                    reason += "Khong ghi duoc log!";
-                    return false;
+                    SocketManager.CCD_TXNID_STARTTIME.AddOrUpdate(txnId.ToString(), value => startTime, (key, value) => startTime);
                 }
-                #endregion
-                return true;
-
+                response = JObject.FromObject(new
+                {
+                    apiname = amountRequest.apiname,
+                    requestid = amountRequest.requestid,
+                    responsedate = DateTime.Now.ToString("dd-MM-yyyy HH:mm:ss"),
+                    resulttype = resultType,
+                    portalerrcode = PortalErrCode,
+                    txnid = txnId,
+                    amount = amt,
+                    orderamount = (amountRequest.price == availableQuantityInDebit412 && amountRequest.amount>0) ? amountRequest.amount: amt*amountRequest.price,
+                    pumpid = amountRequest.pumpid,
+                    availablequantity = (Int64)availableQuantityInDebit412,
+                    availableamount = (Int64)availableOrderCreditInMemory,
+                    availablepercentage = Math.Round(availableOrder412CreditInMemory,3,MidpointRounding.AwayFromZero),
+                });
             }
             catch (Exception ex)
             {
-                reason += "Xay ra loi trong qua trinh check cong no 411!";
-                SocketManager.threadWriteToFile.Enqueue(new ErrorLog(
-                    "CMDVerifyProductRequest - checkCreditLimit412",
-                    "Lỗi check công nợ 411: " + ex.ToString()));
-                return false;
+                response = JObject.FromObject(new
+                {
+                    apiname = amountRequest.apiname,
+                    requestid = amountRequest.requestid,
+                    responsedate = DateTime.Now.ToString("dd-MM-yyyy HH:mm:ss"),
+                    resulttype = "02",
+                    portalerrcode = "Loi khi xac thuc || " + ex.ToString(),
+                    reserveid = "",
+                });
+                SocketManager.threadWriteToFile.Enqueue(new ErrorLog("CMDVerifyProductRequest", "Lỗi trong quá trình xác thực: " + ex.ToString()));
             }
             finally
             {
-                if (RS.State != 0)
-                    RS.Close();
+                if (rsConfig.State != (int)ADODB.ObjectStateEnum.adStateClosed)
+                {
+                    rsConfig.Close();
+                }
+                try
+                {
+                    DBUtils.CloseDB(ref db);
+                }
+                catch { }
             }
+            return response;
         }
-        #endregion
     }
 }

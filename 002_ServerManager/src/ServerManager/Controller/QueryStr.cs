@@ -1,0 +1,10 @@
+namespace ServerManager.Controller
+{
+    public class QueryStr
+    {
+        public long RecordID { get; set; }
+        public string Table { get; set; }
+        public string Query { get; set; }
+
+    }
+}
