@@ -112,7 +112,7 @@ namespace Common.Utilities
 			JObject jsonDbConfig = new JObject();
 
 			string pathUrlEgas = "";
-			string ipEgas = "";
+			string egasHost = "";
 			string portEgas = "80";
 
 			string egasConfig = "";
@@ -138,17 +138,17 @@ namespace Common.Utilities
                 if (dbConfig.egasServerIP != null && dbConfig.egasServerIP != "" && dbConfig.egasServerPort != null && dbConfig.egasServerPort != "")
 				{
 					//lay thong tin config de test
-					ipEgas = dbConfig.egasServerIP;
+					egasHost = dbConfig.egasServerIP;
 					portEgas = dbConfig.egasServerPort;
 				}
 				else
 				{
 					//lay thong tin config mac dinh
-					ipEgas = ipAgas.Substring(0, ipAgas.LastIndexOf('.')) + ".101";
+					egasHost = ipAgas.Substring(0, ipAgas.LastIndexOf('.')) + ".101";
 					portEgas = "80";
 				}
 
-				pathUrlEgas = "http://" + ipEgas + ":" + portEgas + "/EUInfo.aspx";
+				pathUrlEgas = "http://" + egasHost + ":" + portEgas + "/EUInfo.aspx";
 				if (pathUrlEgas != "")
 				{
 					String responseLAN = "";
@@ -173,7 +173,7 @@ namespace Common.Utilities
 					try
 					{
 						dbConfig = JsonConvert.DeserializeObject<DbConfig>(BosBase.BUtils.AyDeCompress(ref responseLAN));
-						dbConfig.egasServerIP = ipEgas;
+						dbConfig.egasServerIP = egasHost;
 						dbConfig.egasServerPort = portEgas;
 
 						jsonDbConfig = JsonConvert.DeserializeObject<JObject>(BosBase.BUtils.AyDeCompress(ref responseLAN));
@@ -271,12 +271,12 @@ namespace Common.Utilities
 
 			ADODB.Connection conn = null;
 			ADODB.Recordset rs = new ADODB.Recordset();
-			Boolean isProcess = false;
+			Boolean writeLog = false;
 			try
 			{
 				OpenDBAgas(ref conn);
 				rs.ActiveConnection = conn;
-				BOSL.databasesys.SQLExec(ref rs, ref sqlCommand, ref isProcess, ref SEQUENCE_NAME, ref SCHEMA_NAME, ref tableName, ref Id, ref option);
+				BOSL.databasesys.SQLExec(ref rs, ref sqlCommand, ref writeLog, ref SEQUENCE_NAME, ref SCHEMA_NAME, ref tableName, ref Id, ref option);
 				exeResult = "SUCCESSFUL";
 
 				rs = null;
@@ -390,7 +390,7 @@ namespace Common.Utilities
 			bool useHashing = true;
 
 			byte[] keyArray;
-			byte[] toEncryptArray = Convert.FromBase64String(toDecrypt);
+			byte[] toDecryptArray = Convert.FromBase64String(toDecrypt);
 
 			if (useHashing)
 			{
@@ -406,7 +406,7 @@ namespace Common.Utilities
 			tdes.Padding = PaddingMode.PKCS7;
 
 			ICryptoTransform cTransform = tdes.CreateDecryptor();
-			byte[] resultArray = cTransform.TransformFinalBlock(toEncryptArray, 0, toEncryptArray.Length);
+			byte[] resultArray = cTransform.TransformFinalBlock(toDecryptArray, 0, toDecryptArray.Length);
 
 			return UTF8Encoding.UTF8.GetString(resultArray);
 		}

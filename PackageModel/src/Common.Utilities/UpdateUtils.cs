@@ -20,9 +20,7 @@ namespace Common.Utilities
 		{
 			if (UpdateCode != updatingObj.UpdateCode) { return; }
 
-			string currentProject = projectName;
-
-			string sourcePath = updatingObj.RootUpdateURL + currentProject + "/Update_" + updatingObj.Version;
+			string sourcePath = updatingObj.RootUpdateURL + projectName + "/Update_" + updatingObj.Version;
 
 			DirectoryInfo currentDir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
 			string bakPath = currentDir.FullName + "Bak_" + string.Format("{0:ddMMyyyHHmmss}", DateTime.Now) + "_" + updatingObj.Version + "\\";
@@ -47,8 +45,8 @@ namespace Common.Utilities
 
 				foreach (String fileName in listFileRename)
 				{
-					String oldFolder = fileName.Replace("Temp\\", "");
-					RenameFile(oldFolder);
+					String oldFile = fileName.Replace("Temp\\", "");
+					RenameFile(oldFile);
 				}
 
 				CopyFilesRecursively(tempDir, currentDir);
@@ -66,10 +64,10 @@ namespace Common.Utilities
 				// Tra lai cac file da doi ten .bak
 				foreach (String fileName in listFileRename)
 				{
-					String oldFolder = fileName.Replace("Temp\\", "");
-					if (File.Exists(oldFolder + ".bak"))
+					String oldFile = fileName.Replace("Temp\\", "");
+					if (File.Exists(oldFile + ".bak"))
 					{
-						File.Move(oldFolder + ".bak", oldFolder, true);
+						File.Move(oldFile + ".bak", oldFile, true);
 					}
 				}
 			}
@@ -95,16 +93,16 @@ namespace Common.Utilities
 			// Trường hợp chuyên biệt ở FolderName [ ]
 			using (WebClient client = new WebClient())
 			{
-				string str = "";
+				string listing = "";
 				try
 				{
-					str = client.DownloadString(sourcePath);
-					while (str.Length > 0 && str.IndexOf("</A>") > 0)
+					listing = client.DownloadString(sourcePath);
+					while (listing.Length > 0 && listing.IndexOf("</A>") > 0)
 					{
 						try
 						{
-							var index = str.IndexOf("</A>");
-							string result = str.Substring(0, index);
+							var index = listing.IndexOf("</A>");
+							string result = listing.Substring(0, index);
 							string nameData = result.Substring(result.LastIndexOf('>') + 1, result.Length - result.LastIndexOf('>') - 1);
 
 							if (!nameData.Contains("[") && nameData.Contains("."))
@@ -125,7 +123,7 @@ namespace Common.Utilities
 							{
 								listFileName.AddRange(GetAllFileFromURL(sourcePath + "/" + nameData, targetDir + nameData + "\\"));
 							}
-							str = str.Substring(index + 4, (str.Length - index - 4));
+							listing = listing.Substring(index + 4, (listing.Length - index - 4));
 						}
 						catch (Exception ex)
 						{

@@ -54,7 +54,7 @@ namespace Common.Utilities
 			return input.All(Char.IsDigit);
 		}
 
-        public static String getDateTimeString(long input, String fomartType)
+        public static String getDateTimeString(long input, String formatType)
         {
             if (input < 0)
             {
@@ -85,11 +85,11 @@ namespace Common.Utilities
 				long giay = inputPhut;
 				string giayStr = giay > 9 ? giay.ToString() : ("0" + giay.ToString());
 
-				if (fomartType == null || fomartType == "" || fomartType == "VI")
+				if (formatType == null || formatType == "" || formatType == "VI")
 				{					
 					retnString = retnString + ngayStr + "/" + thangStr + "/" + nam + " " + gioStr + ":" + phutStr + ":" + giayStr;					
 				}
-				else if (fomartType == "EN")
+				else if (formatType == "EN")
 				{					
 					retnString = retnString + nam + "-" + thangStr + "-" + ngayStr + " " + gioStr + ":" + phutStr + ":" + giayStr;
 				}				

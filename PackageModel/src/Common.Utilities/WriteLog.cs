@@ -69,12 +69,12 @@ namespace Common.Utilities
                                 // Create Directory info on data folder
                                 DirectoryInfo dirInfo = new DirectoryInfo(logPath);
                                 // order files by last modified date
-                                List<FileInfo> a = dirInfo.GetFiles(fileType + ".log").Concat(dirInfo.GetFiles(fileType + "????????_*.log")).OrderByDescending(x => x.LastWriteTime).ToList();
+                                List<FileInfo> logFiles = dirInfo.GetFiles(fileType + ".log").Concat(dirInfo.GetFiles(fileType + "????????_*.log")).OrderByDescending(x => x.LastWriteTime).ToList();
                                 // delete the files beyond maxLogfile
-                                if (a.Count > maxLogfile)
-                                    for (int idx = maxLogfile; idx < a.Count; idx++)
+                                if (logFiles.Count > maxLogfile)
+                                    for (int idx = maxLogfile; idx < logFiles.Count; idx++)
                                     {
-                                        a[idx].Delete();
+                                        logFiles[idx].Delete();
                                     }
 
                             }
@@ -129,8 +129,8 @@ namespace Common.Utilities
         " )";
 
             
-            Int64 newiD = 0;
-            return DBUtils.executeSQL("WriteToDatabase",sql, "S3EvtLog", ref newiD, "I");
+            Int64 newId = 0;
+            return DBUtils.executeSQL("WriteToDatabase",sql, "S3EvtLog", ref newId, "I");
             
         }
 

@@ -57,12 +57,12 @@ namespace VNPTAPI
         /// </summary>
         public static string createAllVNPT(string bType, string trTab, List<PrEgas> listPrEgas, string custCode, string taxCode, string name, string address,
             string email, string stationCode, string wsCode, Connection conn, ref StringBuilder log, decimal txnId, long transDate, string payMethod,
-            string p16, int p17, string plxidType, string customerId, VehicleInfo vehicleInfo = null, bool p21 = false)
+            string mode, int p17, string plxidType, string customerId, VehicleInfo vehicleInfo = null, bool p21 = false)
         {
             try
             {
                 string voucher = new EGASTT(stationCode, wsCode, conn, transDate, txnId).createEgasTransaction(bType, 1, trTab, listPrEgas, custCode, taxCode, name,
-                    address, email, log, payMethod, p16, p17, plxidType, customerId, vehicleInfo, p21);
+                    address, email, log, payMethod, mode, p17, plxidType, customerId, vehicleInfo, p21);
                 string[] v = voucher.Split('|');
                 if (v[0] != "OKC")
                     return "ERRC|" + clean(voucher);

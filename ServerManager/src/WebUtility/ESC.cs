@@ -63,7 +63,7 @@ namespace WebUtility
         }
 
         public static string CheckCreditNew(ref Recordset rs, ref string creditArea, ref long tranDate, ref Dictionary<string, PProduct> pProduct, ref QHM quota,
-            ref string custMsg, ref string checkCreditLog, string comCode, string posC, string licenseId, string extra,
+            ref string contractNo, ref string checkCreditLog, string comCode, string posC, string licenseId, string extra,
             List<PProduct> pProducts, List<EProduct> eProducts, string britetorId, bool isCreditCust, bool flag)
         {
             // Hỏi Portal hạn mức hợp đồng của khách (path /portal/credit): "" = trong hạn mức, ngược lại "PortalErrCode=<code>|<message>"
@@ -89,7 +89,7 @@ namespace WebUtility
                 if ((string)answer["code"] != "00")
                     return "PortalErrCode=" + (string)answer["code"] + "|" + (string)answer["message"];
 
-                custMsg = (string)answer["contractno"];
+                contractNo = (string)answer["contractno"];
                 quota = new QHM
                 {
                     creditCustId = (long?)answer["creditcustid"] ?? 0,

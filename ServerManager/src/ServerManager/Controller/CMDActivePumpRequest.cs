@@ -33,7 +33,7 @@ namespace ServerManager.Controller
                     {
 
                         //tinh toan de tra ve... 
-                        string strProductId = "-1";
+                        string sendBritetorStatus = "-1";
                         decimal priceKTM = 0;
                         string requestDate = ar.requestdate.Replace('-', '/');
                         string transDate = ar.transdate.Replace('-', '/');
@@ -73,7 +73,7 @@ namespace ServerManager.Controller
                             + ValidationUtil.valOrNull(ar.posworkperiod) + ", "   //posworkperiod
                             + ValidationUtil.valOrNull(ar.posid) + ", "   //terminalid
                             + ValidationUtil.valOrNull(ar.storecode) + ", "   //MerchantId
-                            + ValidationUtil.valOrNull(strProductId) + ", "   //sendBRITETORStatus
+                            + ValidationUtil.valOrNull(sendBritetorStatus) + ", "   //sendBRITETORStatus
                             + " 1 , " //payType 
                             + ValidationUtil.valOrNull(ar.cardnumber) + ", " // CardNumber
                             + ValidationUtil.valOrNull(ar.entrymode)  //EntryMode

@@ -19,16 +19,16 @@ namespace ServerManager.Controller
                 string szErrMsgAx = "";
                 string tokenAx = "";
                 SocketManager.threadWriteToFile.Enqueue(new Common.Utilities.EventLog("Response HDBank Authen result: " + url, "***"));
-                tokenAx = ((JObject)(JObject.Parse(resultAx))).SelectToken("accessToken").ToString();
+                tokenAx = JObject.Parse(resultAx).SelectToken("accessToken").ToString();
 
                 if (request.ContainsKey("apiname"))
                 {
                     request.Property("apiname").Remove();
                 }
 
-                string serverNameSign = "checksum";
-                string serverNameSignValue = SocketManager.ktmConfig.KTM_HDB_URL_TRANS_STATUS_SECRET_KEY ?? "SECRET_KEY_PLACEHOLDER";
-                WebUtility.SecurityUtility.GenerateChecksum(ref request, ref serverNameSign, ref serverNameSignValue, "|", true);
+                string checksumField = "checksum";
+                string secretKey = SocketManager.ktmConfig.KTM_HDB_URL_TRANS_STATUS_SECRET_KEY ?? "SECRET_KEY_PLACEHOLDER";
+                WebUtility.SecurityUtility.GenerateChecksum(ref request, ref checksumField, ref secretKey, "|", true);
 
                 var body = Newtonsoft.Json.JsonConvert.SerializeObject(request);
 

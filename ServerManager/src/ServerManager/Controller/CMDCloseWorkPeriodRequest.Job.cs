@@ -21,12 +21,12 @@ namespace ServerManager.Controller
 		{
 			long payResDate = 0L;
 			int transTypeValue = 0;
-			Connection cs = null;
+			Connection agasConn = null;
 			var recordset = new Recordset();
 			try
 			{
-				Common.Utilities.DBUtils.OpenDBAgas(ref cs);
-				recordset.ActiveConnection = cs;
+				Common.Utilities.DBUtils.OpenDBAgas(ref agasConn);
+				recordset.ActiveConnection = agasConn;
 				posId = request["posid"].ToString();
 				workperiodId = request["workperiodid"].ToString();
 				if (!string.IsNullOrEmpty(posId) && !string.IsNullOrEmpty(workperiodId))
@@ -138,7 +138,6 @@ namespace ServerManager.Controller
 								britetorTransRecord.InvoiceCode = null;
 								britetorTransRecord.TransDate = transDate;
 								britetorTransRecord.OrderType = 4;
-								var mEgas = britetorTransRecord;
 								var prEgas = new PrEgas();
 								prEgas.productId = VNPTAPI.Utilities.Utils.StrNull(recordset.Fields["prdI"].Value);
 								prEgas.donGia = VNPTAPI.Utilities.Utils.DecimNull(recordset.Fields["PayPrice"].Value);
@@ -184,9 +183,9 @@ namespace ServerManager.Controller
 								pointList.Add(pointItem);
 								var custCode = VNPTAPI.Utilities.Utils.StrNull(recordset.Fields["CustCode"].Value);
 								var txnId = Utils.BigTxnId(recordset.Fields["TxnId"].Value);
-								var warehouseCode = VNPTAPI.Utilities.Utils.StrNull(recordset.Fields["WSCode"].Value);
-								var payResponse = BritetorIdService.SendSingleBritetorTransAndHandel(mEgas, pointList, out var successPayTrans, out var failedPayTrans);
-								MarkToSaleLogPrePare(payList, pointList, successPayTrans, failedPayTrans, txnId, warehouseCode, custCode, payResponse);
+								var wsCode = VNPTAPI.Utilities.Utils.StrNull(recordset.Fields["WSCode"].Value);
+								var pointsSent = BritetorIdService.SendSingleBritetorTransAndHandel(britetorTransRecord, pointList, out var voucherPointList, out var rewardPointList);
+								MarkToSaleLogPrePare(payList, pointList, voucherPointList, rewardPointList, txnId, wsCode, custCode, pointsSent);
 							}
 							recordset.MoveNext();
 						}
@@ -459,7 +458,7 @@ namespace ServerManager.Controller
 					recordset.Close();
 				}
 				recordset = null;
-				Common.Utilities.DBUtils.CloseDB(ref cs);
+				Common.Utilities.DBUtils.CloseDB(ref agasConn);
 			}
 		}
         }

@@ -32,34 +32,34 @@ namespace ServerManager.Controller
                 _rs.ActiveConnection = _odbcconn_agas;
                 try
                 {
-                    string sCashier = "T2011";
-                    string sPosId = "412";
-                    decimal dPvkh = 0;
-                    decimal dPkk = 0;
-                    decimal dthue = 0;
-                    string sStationCode = "";
+                    string trTab = "T2011";
+                    string trType = "412";
+                    decimal actualAmount = 0;
+                    decimal orderAmount = 0;
+                    decimal actualQuantity = 0;
+                    string wsCode = "";
                     string strPLXID = "";
-                    string strServiceCode = "";
-                    string strFuelPrice = "";
-                    string strProductN = "";
-                    string strProductC = "";
+                    string tranType = "";
+                    string cardNumber = "";
+                    string productCode = "";
+                    string productName = "";
                     string strbillCode;
                     string sDate = am.requestdate.Replace("-", "/");
-                    long lTxnSaleID = 0;
+                    long transDate = 0;
                     bool isSendBRITETOR;
                     bool isSendBRITETORSuccess = false;
-                    string strAddress = "";
-                    string strExtra = "";
+                    string licenseId = "";
+                    string plxidOfPointCust = "";
 
                     if (_rs.State != 0)
                     {
                         _rs.Close();
                     }
-                    List<PrEgas> listpregas = CMDPumpCompleteRequest.getListPrEgasToCreateVoucher(am.txnid, _rs, _odbcconn_agas, ref sPosId, ref sStationCode, ref strPLXID, ref dPkk, ref dPvkh, ref dthue, out strbillCode, ref strAddress, ref strFuelPrice, ref strServiceCode, ref strProductN, ref strProductC, out isSendBRITETOR, out lTxnSaleID, ref strExtra);
+                    List<PrEgas> listpregas = CMDPumpCompleteRequest.getListPrEgasToCreateVoucher(am.txnid, _rs, _odbcconn_agas, ref trType, ref wsCode, ref strPLXID, ref orderAmount, ref actualAmount, ref actualQuantity, out strbillCode, ref licenseId, ref cardNumber, ref tranType, ref productCode, ref productName, out isSendBRITETOR, out transDate, ref plxidOfPointCust);
 
-                    if (lTxnSaleID <= 0)
+                    if (transDate <= 0)
                     {
-                        lTxnSaleID = localsetting.DateTimeParse(ref sDate);
+                        transDate = localsetting.DateTimeParse(ref sDate);
                     }
                     if (listpregas.Count > 0)
                     {
@@ -73,11 +73,11 @@ namespace ServerManager.Controller
 
                         if (isSendBRITETOR)
                         {
-                            if (!string.IsNullOrEmpty(strPLXID) || !string.IsNullOrEmpty(strFuelPrice))
+                            if (!string.IsNullOrEmpty(strPLXID) || !string.IsNullOrEmpty(cardNumber))
                             {
                                 if (balanceStatus == "" || balanceStatus == "01" || balanceStatus == "11")
                                 {
-                                    AmountRequest amsg = new AmountRequest(am.requestid, am.requestdate, am.txnid, dPvkh, "", 1, strPLXID, decimal.Zero, "", "", strServiceCode, strAddress, null, strFuelPrice, strProductN, strProductC, dtienchietkhau: dthue);
+                                    AmountRequest amsg = new AmountRequest(am.requestid, am.requestdate, am.txnid, actualAmount, "", 1, strPLXID, decimal.Zero, "", "", tranType, licenseId, null, cardNumber, productCode, productName, dtienchietkhau: actualQuantity);
                                     string mess = "";
 
 
@@ -99,11 +99,11 @@ namespace ServerManager.Controller
                         string creatertransaction = "";
                         if (SocketManager.serverConfig.createTransactionYourSelf)
                         {
-                            creatertransaction = new EGASTT(SocketManager.StationCode, sStationCode, _odbcconn, lTxnSaleID, decimal.Parse(am.txnid.ToString())).createEgasTransaction(sPosId, 1, sCashier, listpregas, strPLXID, strPLXID, "", "", "", sMessage, am.trantype, "2", 0, "2", "", null, true);
+                            creatertransaction = new EGASTT(SocketManager.StationCode, wsCode, _odbcconn, transDate, decimal.Parse(am.txnid.ToString())).createEgasTransaction(trType, 1, trTab, listpregas, strPLXID, strPLXID, "", "", "", sMessage, am.trantype, "2", 0, "2", "", null, true);
                         }
                         else
                         {
-                            creatertransaction = Utils.CallEgasCreateTransaction(false, sStationCode, lTxnSaleID, am.txnid, sPosId, 1, listpregas, strPLXID, strPLXID, "", "", "", am.trantype, ref sMessage, "2", "", null);
+                            creatertransaction = Utils.CallEgasCreateTransaction(false, wsCode, transDate, am.txnid, trType, 1, listpregas, strPLXID, strPLXID, "", "", "", am.trantype, ref sMessage, "2", "", null);
                         }
 
                         string[] arr = creatertransaction.Split(new char[] { '|' });
@@ -120,7 +120,7 @@ namespace ServerManager.Controller
                             jobCreateTransaction = JObject.FromObject(new { apiname = am.apiname, requestid = am.requestid, responsedate = DateTime.Now.ToString("dd-MM-yyyy HH:mm:ss"), responsecode = "00", txnid = am.txnid, transno = strTransno, pagi = strPagi, rcode = $"Tạo thành công chứng từ {strPagi}. {(isSendBRITETOR ? (isSendBRITETORSuccess ? "Gửi PLXID thành công!" : "Gửi PLXID thất bại!") : "Đã gửi BRITETOR tích điểm trước đó!")}" });
                             SocketManager.threadWriteToFile.Enqueue(new EventLog("CMDConfirmProductRequest - TTDL", $"Create success: {sMessage.ToString()}"));
 
-                            Utils.UpdateVocherToPayLog(null, strTransno, am.txnid, listpregas, lTxnSaleID, false, false, "-1", "");
+                            Utils.UpdateVocherToPayLog(null, strTransno, am.txnid, listpregas, transDate, false, false, "-1", "");
 
                             try
                             {
@@ -148,7 +148,7 @@ namespace ServerManager.Controller
 
                                         SocketManager.threadWriteToFile.Enqueue(new EventLog("CMDConfirmProductRequest - TTDL", $"PUT ESC: {(errorPutESC ? $"ERR - {errorMesage}" : $"OK")}"));
 
-                                        ESC.PutPortalWithAuthen(ref _rs_create_transaction, ref errorPutPortal, ref portalStatus, ref errorPortalMsg, custid, strPagi, long.Parse(strTransno), am.txnid, false, ref lTxnSaleID, ref lstproduct, ref logPortalMsg, strPLXID, SocketManager.dbConfig.COMCODE, SocketManager.dbConfig.POSC, SocketManager.dbConfig.POSNAME, strRCode, strAddress, "", false);
+                                        ESC.PutPortalWithAuthen(ref _rs_create_transaction, ref errorPutPortal, ref portalStatus, ref errorPortalMsg, custid, strPagi, long.Parse(strTransno), am.txnid, false, ref transDate, ref lstproduct, ref logPortalMsg, strPLXID, SocketManager.dbConfig.COMCODE, SocketManager.dbConfig.POSC, SocketManager.dbConfig.POSNAME, strRCode, licenseId, "", false);
 
                                         SocketManager.threadWriteToFile.Enqueue(new EventLog("CMDConfirmProductRequest - TTDL", $"PUT PORTAL: {(errorPutPortal ? "ERR" : "OK")}"));
                                         SocketManager.threadWriteToFile.Enqueue(new EventLog("CMDConfirmProductRequest - TTDL", $"PUT PORTAL LOG: {logPortalMsg.Replace("<textarea>", "\n\r").Replace("</textarea>", "")}"));

@@ -101,15 +101,15 @@ namespace ServerManager.Controller
                         {
                             prEgasList = new List<VNPTAPI.Model.PrEgas>();
 
-                            string prdC = rs.Fields["prdI"].Value is DBNull ? "" : rs.Fields["prdI"].Value.ToString();
-                            decimal SalePrice = rs.Fields["PayPrice"].Value is DBNull ? 0 : decimal.Parse(rs.Fields["PayPrice"].Value.ToString());
+                            string prdId = rs.Fields["prdI"].Value is DBNull ? "" : rs.Fields["prdI"].Value.ToString();
+                            decimal payPrice = rs.Fields["PayPrice"].Value is DBNull ? 0 : decimal.Parse(rs.Fields["PayPrice"].Value.ToString());
                             decimal qty = rs.Fields["qty"].Value is DBNull ? 0 : decimal.Parse(rs.Fields["qty"].Value.ToString());
                             string CustCardNo = rs.Fields["CardHolderName"].Value is DBNull ? "" : rs.Fields["CardHolderName"].Value.ToString();
                             string PayMethod = rs.Fields["T"].Value is DBNull ? "" : rs.Fields["T"].Value.ToString();
                             string PayRefNo = rs.Fields["PAYRefNo"].Value is DBNull ? "" : rs.Fields["PAYRefNo"].Value.ToString();
                             string licenseid = rs.Fields["licenseid"].Value is DBNull ? "" : rs.Fields["licenseid"].Value.ToString();
 
-                            PrEgas prEgas = new VNPTAPI.Model.PrEgas(prdC, SalePrice, Utils.DecimNull(rs.Fields["PayAmt"].Value), qty, CustCardNo, PayMethod, PayRefNo, licenseid);
+                            PrEgas prEgas = new VNPTAPI.Model.PrEgas(prdId, payPrice, Utils.DecimNull(rs.Fields["PayAmt"].Value), qty, CustCardNo, PayMethod, PayRefNo, licenseid);
                             prEgas.LogID = Utils.StrNull(rs.Fields["LogID"].Value);
                             prEgas.SalePrice = Utils.DecimNull(rs.Fields["PayPrice"].Value);
                             prEgas.RetTime = Utils.CLngNull(rs.Fields["AYDate"].Value);
@@ -147,11 +147,11 @@ namespace ServerManager.Controller
 
                             prEgasList.Add(prEgas);
 
-                            string CustCode1 = rs.Fields["CustCode"].Value is DBNull ? "" : rs.Fields["CustCode"].Value.ToString();
+                            string custCode = rs.Fields["CustCode"].Value is DBNull ? "" : rs.Fields["CustCode"].Value.ToString();
                             long StartTime = Utils.CLngNull(rs.Fields["StartTime"].Value);
-                            decimal TxnId1 = Utils.DecimNull(rs.Fields["TxnId"].Value);
+                            decimal txnId = Utils.DecimNull(rs.Fields["TxnId"].Value);
                             string wsCode = Utils.StrNull(rs.Fields["WsCode"].Value);
-                            prEgasToList.Add(new ToPrEgas(StartTime, TxnId1, CustCode1, wsCode, prEgasList));
+                            prEgasToList.Add(new ToPrEgas(StartTime, txnId, custCode, wsCode, prEgasList));
                             rs.MoveNext();
                         }
                         if (rs.State != 0)
@@ -166,7 +166,7 @@ namespace ServerManager.Controller
                         rsVT.ActiveConnection = cnVT;
 
                         string generalInvoiceInfTypeId = "711";
-                        string CurrencyCodeId = "T2011";
+                        string codeTransType = "T2011";
 
                         foreach (var itemToPrEgas in prEgasToList)
                         {
@@ -184,7 +184,7 @@ namespace ServerManager.Controller
                             if (SocketManager.serverConfig.createTransactionYourSelf)
                             {
                                 strResult = VNPTAPI.ServiceEINVVNPT.createAllVNPT(
-                                    generalInvoiceInfTypeId, CurrencyCodeId, itemToPrEgas.PrEgasList,
+                                    generalInvoiceInfTypeId, codeTransType, itemToPrEgas.PrEgasList,
                                     itemToPrEgas.BritetorId, "", "", "", "",
                                     SocketManager.StationCode, itemToPrEgas.wsCode, cnVT, ref strbBuff, itemToPrEgas.TxnId, itemToPrEgas.TransDate,
                                     "9", "2", 0, "2", "");

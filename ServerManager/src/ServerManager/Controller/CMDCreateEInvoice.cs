@@ -44,29 +44,29 @@ namespace ServerManager.Controller
 		                Pa.PAYRequestId, Pa.sendBRITETORStatus, Pa.AprovalCode, Pa.PAYState, Pa.PAYInfo, Pa.BankCode, Pa.EntryMode, Pa.WSId, Pa.invoicenumber, 
                         Pa.i1, Pa.i2 , Pa.var2, Pa.MerchantId, Pa.TerminalId, Pa.PayType, Pa.CardNumber, Uni.AYDate, COALESCE(Uni.StartTime, Uni.AyDate), COALESCE(Uni.WsCode, ''), Uni.PumpIdEgas2, Uni.I, Pa.ManualStatus, Pa.PLXIDType, Pa.TaxNumber, Pa.ClientId, var3");
                     var lstPrEgasTotal = new List<PrEgas>(); var lstPrEgasTotalT = new List<PrEgas>();
-                    string ws = ""; long time = 0; string licenseId = "", paymentRefNo = "", custcode = "", paymentTime = "";
+                    string ws = ""; long time = 0; string licenseId = "", paymentRefNo = "", custcode = "", payMethod = "";
                     string statusCode = "00", codeTransType = "T2011", codeBType = "416",
                         paymentReqId = "", taxNumberOfcustomer = "", customerId = "";
                     bool hasOklgIn = false; int vehicleType = 0;
                     if (!rs.EOF)
                     {
-                        var prdC = ""; decimal payPrice = 0, payAmount = 0, payRetQty = 0;
+                        var prdId = ""; decimal payPrice = 0, payAmount = 0, payRetQty = 0;
                         ws = rs.Fields["wshiftId"].Value is DBNull ? "" : rs.Fields["wshiftId"].Value.ToString();
                         time = rs.Fields["StartTime"].Value is DBNull ? 0 : long.Parse(rs.Fields["StartTime"].Value.ToString()); paymentRefNo = rs.Fields["PAYRefNo"].Value is DBNull ? "" : rs.Fields["PAYRefNo"].Value.ToString();
                         custcode = rs.Fields["CustCode"].Value is DBNull ? "" : rs.Fields["CustCode"].Value.ToString(); licenseId = string.IsNullOrEmpty(f.licenseid) ? (rs.Fields["licenseid"].Value is DBNull ? "" : rs.Fields["licenseid"].Value.ToString()) : f.licenseid;
                         paymentReqId = Utils.StrNull(rs.Fields["PLXIDType"].Value); taxNumberOfcustomer = Utils.StrNull(rs.Fields["TaxNumber"].Value); customerId = Utils.StrNull(rs.Fields["var3"].Value);
                         while (!rs.EOF)
                         {
-                            prdC = Utils.StrNull(rs.Fields["prdId"].Value);
+                            prdId = Utils.StrNull(rs.Fields["prdId"].Value);
                             payPrice = rs.Fields["PayPrice"].Value is DBNull ? 0 : decimal.Parse(rs.Fields["PayPrice"].Value.ToString());
                             payRetQty = rs.Fields["retQty"].Value is DBNull ? 0 : decimal.Parse(rs.Fields["retQty"].Value.ToString());
-                            bool type = rs.Fields["PumpTranType"].Value.ToString() == "2" && decimal.Parse(rs.Fields["cmdAmt"].Value.ToString()) != decimal.Parse(rs.Fields["retAmt"].Value.ToString());
-                            payAmount = type ? (rs.Fields["PayPrice"].Value != rs.Fields["SalePrice"].Value) ? Math.Round(payRetQty * decimal.Parse(rs.Fields["PayPrice"].Value.ToString()), MidpointRounding.AwayFromZero)
+                            bool retAmtDiffers = rs.Fields["PumpTranType"].Value.ToString() == "2" && decimal.Parse(rs.Fields["cmdAmt"].Value.ToString()) != decimal.Parse(rs.Fields["retAmt"].Value.ToString());
+                            payAmount = retAmtDiffers ? (rs.Fields["PayPrice"].Value != rs.Fields["SalePrice"].Value) ? Math.Round(payRetQty * decimal.Parse(rs.Fields["PayPrice"].Value.ToString()), MidpointRounding.AwayFromZero)
                                 : Math.Round(decimal.Parse(rs.Fields["retAmt"].Value.ToString()), MidpointRounding.AwayFromZero)
                                 : rs.Fields["amount"].Value is DBNull ? 0 : decimal.Parse(rs.Fields["amount"].Value.ToString());
                             string payerName = rs.Fields["CardHolderName"].Value is DBNull ? "" : rs.Fields["CardHolderName"].Value.ToString();
-                            paymentTime = rs.Fields["T"].Value is DBNull ? "" : rs.Fields["T"].Value.ToString();
-                            var prE = new PrEgas(prdC, payPrice, payAmount, payRetQty, payerName, paymentTime, paymentRefNo, licenseId);
+                            payMethod = rs.Fields["T"].Value is DBNull ? "" : rs.Fields["T"].Value.ToString();
+                            var prE = new PrEgas(prdId, payPrice, payAmount, payRetQty, payerName, payMethod, paymentRefNo, licenseId);
                             prE.LogID = Utils.StrNull(rs.Fields["LogId"].Value);
                             prE.SalePrice = Utils.DecimNull(rs.Fields["SalePrice"].Value);
                             prE.RetTime = Utils.CLngNull(rs.Fields["AYDate"].Value);
@@ -105,11 +105,11 @@ namespace ServerManager.Controller
                             prE.PumpId = Utils.CLngNull(rs.Fields["PumpIdEgas2"].Value);
                             prE.ManualStatus = Utils.StrNull(rs.Fields["ManualStatus"].Value);
                             prE.TimeTran = Utils.CIntNull(rs.Fields["ClientId"].Value);
-                            if (paymentTime == "9")
+                            if (payMethod == "9")
                             {
                                 lstPrEgasTotalT.Add(prE);
                             }
-                            else if (TransType.IsPayByPoint(paymentTime))
+                            else if (TransType.IsPayByPoint(payMethod))
                             {
                                 prE.Point = Utils.CDblNull(rs.Fields["Point"].Value);
                                 lstPrEgasTotal.Add(prE);
@@ -135,11 +135,11 @@ namespace ServerManager.Controller
                         if (!hasOklgIn)
                         {
                             DBUtils.OpenDB(ref conn2);
-                            ADODB.Recordset cmd = new ADODB.Recordset { ActiveConnection = conn2 };
+                            ADODB.Recordset saleLogRs = new ADODB.Recordset { ActiveConnection = conn2 };
                             var vnPOS = Utils.getIdByC("POS", SocketManager.StationCode, conn2);
                             var vnStation = SocketManager.StationCode.Substring(0, Math.Min(3, SocketManager.StationCode.Length));
                             var vnWShift = Utils.getIdByC("WShift", ws?.Split('-')[0], conn2);
-                            long data = 5;
+                            long tranKind = 5;
                             string RequestResponse = "", Response = "", AccRespone = "", CodePayment = "", CodeStock = "", RequestLog = "";
                             try
                             {
@@ -148,12 +148,12 @@ namespace ServerManager.Controller
                                     var jsonResponse = ""; StringBuilder httpCmdMsg = new StringBuilder();
                                     if (SocketManager.serverConfig.createTransactionYourSelf)
                                     {
-                                        jsonResponse = ServiceEINVVNPT.createAllVNPT(codeBType, codeTransType, lstPrEgasTotal, custcode, f.taxnumber, f.orgname ?? f.name, f.address, f.emailaddress, SocketManager.StationCode, ws, conn2, ref httpCmdMsg, decimal.Parse(f.txnid.ToString()), time, paymentTime, "2", 0, paymentReqId, customerId, vehicleInfo, true);
+                                        jsonResponse = ServiceEINVVNPT.createAllVNPT(codeBType, codeTransType, lstPrEgasTotal, custcode, f.taxnumber, f.orgname ?? f.name, f.address, f.emailaddress, SocketManager.StationCode, ws, conn2, ref httpCmdMsg, decimal.Parse(f.txnid.ToString()), time, payMethod, "2", 0, paymentReqId, customerId, vehicleInfo, true);
                                         RequestResponse = httpCmdMsg.ToString();
                                     }
                                     else
                                     {
-                                        jsonResponse = ServerManager.Utilities.Utils.CallEgasCreateTransaction(true, ws, time, f.txnid, codeBType, 1, lstPrEgasTotal, custcode, f.taxnumber, f.orgname ?? f.name, f.address, f.emailaddress, paymentTime, ref httpCmdMsg, paymentReqId, customerId, vehicleInfo);
+                                        jsonResponse = ServerManager.Utilities.Utils.CallEgasCreateTransaction(true, ws, time, f.txnid, codeBType, 1, lstPrEgasTotal, custcode, f.taxnumber, f.orgname ?? f.name, f.address, f.emailaddress, payMethod, ref httpCmdMsg, paymentReqId, customerId, vehicleInfo);
                                         RequestResponse = httpCmdMsg.ToString();
                                     }
                                     var jsonS = jsonResponse.Split('|');
@@ -172,12 +172,12 @@ namespace ServerManager.Controller
                                     else if (jsonS[0] == "ERRC")
                                     {
                                         statusCode = "02"; Response += statusCode + "|Lỗi tạo chứng từ 416: " + jsonResponse; RequestLog += RequestResponse;
-                                        ServerManager.Utilities.Utils.UpdateSaleLogPrepare(cmd, lstPrEgasTotal, f.txnid, vnStation, vnPOS, vnWShift, custcode, codeBType, data, f.orgname ?? f.name, f.taxnumber, f.address, customerId);
+                                        ServerManager.Utilities.Utils.UpdateSaleLogPrepare(saleLogRs, lstPrEgasTotal, f.txnid, vnStation, vnPOS, vnWShift, custcode, codeBType, tranKind, f.orgname ?? f.name, f.taxnumber, f.address, customerId);
                                     }
                                     else
                                     {
                                         statusCode = "02"; Response += statusCode + "|Lỗi khác (416): " + jsonResponse; RequestLog += RequestResponse;
-                                        ServerManager.Utilities.Utils.UpdateSaleLogPrepare(cmd, lstPrEgasTotal, f.txnid, vnStation, vnPOS, vnWShift, custcode, codeBType, data, f.orgname ?? f.name, f.taxnumber, f.address, customerId);
+                                        ServerManager.Utilities.Utils.UpdateSaleLogPrepare(saleLogRs, lstPrEgasTotal, f.txnid, vnStation, vnPOS, vnWShift, custcode, codeBType, tranKind, f.orgname ?? f.name, f.taxnumber, f.address, customerId);
                                     }
                                 }
 
@@ -218,12 +218,12 @@ namespace ServerManager.Controller
                                         else if (jsonS[0] == "ERRC")
                                         {
                                             statusCode = "02"; Response += statusCode + "|Lỗi tạo chứng từ 701: " + jsonResponse; RequestLog += RequestResponse;
-                                            ServerManager.Utilities.Utils.UpdateSaleLogPrepare(cmd, lstPrEgasTotalT, f.txnid, vnStation, vnPOS, vnWShift, custcode, codeBType, data, f.orgname ?? f.name, f.taxnumber, f.address, customerId);
+                                            ServerManager.Utilities.Utils.UpdateSaleLogPrepare(saleLogRs, lstPrEgasTotalT, f.txnid, vnStation, vnPOS, vnWShift, custcode, codeBType, tranKind, f.orgname ?? f.name, f.taxnumber, f.address, customerId);
                                         }
                                         else
                                         {
                                             statusCode = "02"; Response += statusCode + "|Lỗi khác (701): " + jsonResponse; RequestLog += RequestResponse;
-                                            ServerManager.Utilities.Utils.UpdateSaleLogPrepare(cmd, lstPrEgasTotalT, f.txnid, vnStation, vnPOS, vnWShift, custcode, codeBType, data, f.orgname ?? f.name, f.taxnumber, f.address, customerId);
+                                            ServerManager.Utilities.Utils.UpdateSaleLogPrepare(saleLogRs, lstPrEgasTotalT, f.txnid, vnStation, vnPOS, vnWShift, custcode, codeBType, tranKind, f.orgname ?? f.name, f.taxnumber, f.address, customerId);
                                         }
                                     }
                                 }

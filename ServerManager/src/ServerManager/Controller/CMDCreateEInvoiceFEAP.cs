@@ -66,8 +66,8 @@ namespace ServerManager.Controller
                     List<PrEgas> listPrEgas = new List<PrEgas>();
                     string WorkPeriod = "";
                     long LogTime = 0;
-                    string transDate = "", PAYREF = "";
-                    string PayRefNo = "", buyerID = "", angPhat = "00", PumpTranType = "T2011", ltaxrate = "416", plateNumber = "", INVCUST = "", InvoiceNumber = "", SeriesCode = "", InvoiceID = "";
+                    string transDate = "", payMethod = "";
+                    string PayRefNo = "", buyerID = "", resultCode = "00", codeTransType = "T2011", codeBType = "416", plateNumber = "", INVCUST = "", InvoiceNumber = "", SeriesCode = "", InvoiceID = "";
                     string wsErrMsg = "", strTAXCode = "", sendStatus = "-1", description = "";
                     #endregion
 
@@ -98,7 +98,7 @@ namespace ServerManager.Controller
                                 txnid = jsonReq.agasTransId,
                                 amount = jsonReq.amount,
                                 cardno = Utils.StrNull(rstSQL.Fields["CardHolderName"].Value),
-                                paytype = Convert.ToInt32(1),
+                                paytype = 1,
                                 plxid = buyerID,
                                 remainingamount = 0,
                                 transdate = transDate,
@@ -120,9 +120,9 @@ namespace ServerManager.Controller
                             decimal cCalAmt = (rstSQL.Fields["amount"].Value is DBNull ? 0 : decimal.Parse(rstSQL.Fields["amount"].Value.ToString()));
 
                             string buyer = Utils.StrNull(rstSQL.Fields["CardHolderName"].Value);
-                            PAYREF = Utils.StrNull(rstSQL.Fields["T"].Value);
+                            payMethod = Utils.StrNull(rstSQL.Fields["T"].Value);
 
-                            PrEgas brm = new PrEgas(sPRDID, PayPrice, cCalAmt, cRetAmt, buyer, PAYREF, "", plateNumber)
+                            PrEgas brm = new PrEgas(sPRDID, PayPrice, cCalAmt, cRetAmt, buyer, payMethod, "", plateNumber)
                             {
                                 LogID = Utils.StrNull(rstSQL.Fields["LogId"].Value),
                                 SalePrice = Utils.DecimNull(rstSQL.Fields["SalePrice"].Value),
@@ -206,15 +206,15 @@ namespace ServerManager.Controller
                                 var reponseApi = "";
                                 if (SocketManager.serverConfig.createTransactionYourSelf)
                                 {
-                                    reponseApi = VNPTAPI.ServiceEINVVNPT.createAllVNPT(ltaxrate, PumpTranType, listPrEgas, jsonReq.britetorId,
+                                    reponseApi = VNPTAPI.ServiceEINVVNPT.createAllVNPT(codeBType, codeTransType, listPrEgas, jsonReq.britetorId,
                                         jsonReq.taxCode, jsonReq.name, jsonReq.address,
-                                        jsonReq.email, SocketManager.StationCode, WorkPeriod, conSOICS, ref errApi, decimal.Parse(jsonReq.agasTransId.ToString()), LogTime, PAYREF,
+                                        jsonReq.email, SocketManager.StationCode, WorkPeriod, conSOICS, ref errApi, decimal.Parse(jsonReq.agasTransId.ToString()), LogTime, payMethod,
                                         "2", 0, "2", "", null, true);
                                     INVCUST = errApi.ToString();
                                 }
                                 else
                                 {
-                                    reponseApi = Utilities.Utils.CallEgasCreateTransaction(true, WorkPeriod, LogTime, jsonReq.agasTransId, ltaxrate, 1, listPrEgas, buyerID, jsonReq.taxCode, jsonReq.name, jsonReq.address, jsonReq.email, PAYREF, ref errApi, "2", "", null);
+                                    reponseApi = Utilities.Utils.CallEgasCreateTransaction(true, WorkPeriod, LogTime, jsonReq.agasTransId, codeBType, 1, listPrEgas, buyerID, jsonReq.taxCode, jsonReq.name, jsonReq.address, jsonReq.email, payMethod, ref errApi, "2", "", null);
                                     INVCUST = errApi.ToString();
                                 }
 
@@ -224,7 +224,7 @@ namespace ServerManager.Controller
                                     InvoiceID = responseSplit[1];
                                     InvoiceNumber = responseSplit[9];
                                     SeriesCode = responseSplit[6];
-                                    angPhat = "00";
+                                    resultCode = "00";
 
                                     SocketManager.threadWriteToFile.Enqueue(new EventLog("CMDCreateInvoice: ", "Tạo thành công 416 và EINV" + INVCUST + ""));
                                 }
@@ -233,7 +233,7 @@ namespace ServerManager.Controller
                                     InvoiceNumber = responseSplit[8];
                                     SeriesCode = responseSplit[5];
                                     InvoiceID = responseSplit[1];
-                                    angPhat = "00";
+                                    resultCode = "00";
 
                                     SocketManager.threadWriteToFile.Enqueue(new EventLog("CMDCreateInvoice: ", "Tạo thành công 416" + INVCUST + ""));
                                 }
@@ -241,16 +241,16 @@ namespace ServerManager.Controller
                                 {
                                     InvoiceID = "";
                                     SeriesCode = "N/A";
-                                    angPhat = "02";
-                                    wsErrMsg = wsErrMsg + angPhat + "|Lỗi tạo chứng từ 416: " + reponseApi;
+                                    resultCode = "02";
+                                    wsErrMsg = wsErrMsg + resultCode + "|Lỗi tạo chứng từ 416: " + reponseApi;
                                     strTAXCode = strTAXCode + INVCUST;
                                 }
                                 else
                                 {
                                     InvoiceID = "";
                                     SeriesCode = "N/A";
-                                    angPhat = "02";
-                                    wsErrMsg = wsErrMsg + angPhat + "|Lỗi khác (416): " + reponseApi;
+                                    resultCode = "02";
+                                    wsErrMsg = wsErrMsg + resultCode + "|Lỗi khác (416): " + reponseApi;
                                     strTAXCode = strTAXCode + INVCUST;
                                 }
                             }
@@ -263,7 +263,7 @@ namespace ServerManager.Controller
                                 api_name = jsonReq.apiname,
                                 trans_id = jsonReq.agasTransId,
                                 send_time = DateTime.Now.ToString("dd-MM-yyyy HH:mm:ss"),
-                                result = angPhat,
+                                result = resultCode,
                                 sInvoiceNumber = InvoiceNumber,
                                 lkey = SeriesCode,
                                 error_desc = ""
@@ -277,7 +277,7 @@ namespace ServerManager.Controller
                                 api_name = jsonReq.apiname,
                                 trans_id = jsonReq.agasTransId,
                                 send_time = DateTime.Now.ToString("dd-MM-yyyy HH:mm:ss"),
-                                result = angPhat,
+                                result = resultCode,
                                 sInvoiceNumber = InvoiceNumber,
                                 lkey = SeriesCode,
                                 error_desc = er.Message

@@ -27,10 +27,10 @@ namespace ServerManager.Controller
                 string err = "";
 
                 long count = 1;
-                string SendI = "";
+                string execResult = "";
                 string listI = "";
 
-                int x = 0;
+                int syncedCount = 0;
                 if (rs.EOF)
                 {
                     if (rs.State != (int)ADODB.ObjectStateEnum.adStateClosed) rs.Close();
@@ -50,17 +50,17 @@ namespace ServerManager.Controller
                         string Tab = rs.Fields["DbTab"].Value.ToString();
                         string Op = rs.Fields["OP"].Value.ToString();
 
-                        string Txtext = rs.Fields["LogText"].Value.ToString();
-                        SendI = DatabaseUtils.executeSQL("CMDEgasDataSync", Txtext, Tab, ref count, Op, SocketManager.threadWriteToFile);
+                        string logText = rs.Fields["LogText"].Value.ToString();
+                        execResult = DatabaseUtils.executeSQL("CMDEgasDataSync", logText, Tab, ref count, Op, SocketManager.threadWriteToFile);
 
-                        if (SendI == "SUCCESSFUL")
+                        if (execResult == "SUCCESSFUL")
                         {
                             listI = listI + I + ",";
-                            x++;
+                            syncedCount++;
                         }
                         else
                         {
-                            err = "Update AgasSqllog set ErrText = " + ValidationUtil.valOrNull(SendI.Replace("'", "")) + " Where I = " + I;
+                            err = "Update AgasSqllog set ErrText = " + ValidationUtil.valOrNull(execResult.Replace("'", "")) + " Where I = " + I;
                             break;
                         }
                         rs.MoveNext();
@@ -103,7 +103,7 @@ namespace ServerManager.Controller
                     apiname = apiname,
                     requestid = requestid,
                     responsetime = DateTime.Now.ToString("dd-MM-yyyy HH:mm:ss"),
-                    count = x
+                    count = syncedCount
                 });
             }
             catch (Exception ex)

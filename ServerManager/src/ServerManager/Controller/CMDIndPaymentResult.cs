@@ -26,7 +26,7 @@ namespace ServerManager.Controller
                     BigInteger txnId = -1;
                     string transdate = request2.transdate.Replace("-", "/");
 
-                    Int64 txnid = 1;
+                    Int64 affectedRows = 1;
                     if (request2.txnid == 0)
                     {
                         ADODB.Connection sServerCnn = null;
@@ -147,7 +147,7 @@ namespace ServerManager.Controller
                         }
                     }
 
-                    if (DatabaseUtils.executeSQL("CMDIndPaymentResult", sql, "PayLog", ref txnid, "I", SocketManager.threadWriteToFile) == "SUCCESSFUL")
+                    if (DatabaseUtils.executeSQL("CMDIndPaymentResult", sql, "PayLog", ref affectedRows, "I", SocketManager.threadWriteToFile) == "SUCCESSFUL")
                     {
                         //Thực hiện CMT
                         if (request2.statuscode == "00" && request2.txnid == 0 && request2.amount != request2.orderamount)
@@ -161,7 +161,7 @@ namespace ServerManager.Controller
                                 var tableNR = "T2011";
                                 var shipcode = "TT3";
 
-                                StringBuilder ex = new StringBuilder();
+                                StringBuilder log = new StringBuilder();
 
                                 var lstOEGasTTVal = new System.Collections.Generic.List<VNPTAPI.Model.PrEgas>();
                                 lstOEGasTTVal.Add(new VNPTAPI.Model.PrEgas(request2.productid + "", request2.amount, request2.cardno, request2.trantype, request2.refnumber));
@@ -169,17 +169,17 @@ namespace ServerManager.Controller
                                 if (SocketManager.serverConfig.createTransactionYourSelf)
                                 {
                                     resultCallEgasCreateTransaction = new VNPTAPI.EGASTT(SocketManager.StationCode, request2.workperiodid, egasCnn, BOSL.localsetting.DateTimeParse(ref transdate), decimal.Parse(txnId.ToString()))
-                                    .createEgasTransaction(shipcode, 3, tableNR, lstOEGasTTVal, request2.plxid, request2.plxid, "", "", "", ex, request2.trantype, "2", 0L, "2", "", null, true);
+                                    .createEgasTransaction(shipcode, 3, tableNR, lstOEGasTTVal, request2.plxid, request2.plxid, "", "", "", log, request2.trantype, "2", 0L, "2", "", null, true);
                                 }
                                 else
                                 {
                                     resultCallEgasCreateTransaction = Utils.CallEgasCreateTransaction(false,
                                        request2.workperiodid, BOSL.localsetting.DateTimeParse(ref transdate), txnId, shipcode, 3, lstOEGasTTVal,
-                                       request2.plxid, request2.plxid, "", "", "", request2.trantype, ref ex, "2", "", null);
+                                       request2.plxid, request2.plxid, "", "", "", request2.trantype, ref log, "2", "", null);
                                 }
 
                                 var SbLog = "";
-                                SbLog = ex.ToString();
+                                SbLog = log.ToString();
 
                                 var splitResultCallEgasCreateTransaction = resultCallEgasCreateTransaction.Split('|');
                                 var error = splitResultCallEgasCreateTransaction[0];

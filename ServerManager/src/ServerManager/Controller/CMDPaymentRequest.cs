@@ -24,7 +24,7 @@ namespace ServerManager.Controller
             Dictionary<BigInteger, UnitLog> lstUnitLog;
             List<UnitLog> lstResult;
             string txnid;
-            string numDoubt;
+            string savedTxnids;
             string lstTxnid;
             bool checkCount;
             Int64 countMats;
@@ -43,7 +43,7 @@ namespace ServerManager.Controller
                     lstUnitLog = new Dictionary<BigInteger, Models.UnitLog>();
                     lstResult = new List<UnitLog>();
                     txnid = string.Empty;
-                    numDoubt = string.Empty;
+                    savedTxnids = string.Empty;
                     lstTxnid = "";
                     checkCount = false;
 
@@ -115,7 +115,7 @@ namespace ServerManager.Controller
                                 " Where SL.txnid In ({1})  FOR XML PATH ('')),1,0,'')", objRequest.wsid.GetValueOrDefault(), lstTxnid), Missing.Value, CursorTypeEnum.adOpenUnspecified, LockTypeEnum.adLockUnspecified);
                             if (!rsdb.EOF)
                             {
-                                numDoubt = VNPTAPI.Utilities.Utils.StrNull(rsdb.Fields[0].Value) + ",";
+                                savedTxnids = VNPTAPI.Utilities.Utils.StrNull(rsdb.Fields[0].Value) + ",";
                             }
                         }
                         catch (Exception ex)
@@ -136,7 +136,7 @@ namespace ServerManager.Controller
                     countMats = 0;
                     foreach (KeyValuePair<BigInteger, UnitLog> item in lstUnitLog)
                     {
-                        if (!numDoubt.Contains("," + item.Key + ","))
+                        if (!savedTxnids.Contains("," + item.Key + ","))
                         {
                             countMats++;
                             if (checkCount && countMats > objRequest.numberoflog)

@@ -21,7 +21,7 @@ namespace ServerManager.Controller
                 try
                 {
                     string transdate = request2.transdate.Replace("-", "/");
-                    Int64 id = 1;
+                    Int64 affectedRows = 1;
 
                     ADODB.Connection cnn = null;
                     ADODB.Recordset rs = new ADODB.Recordset();
@@ -59,7 +59,7 @@ namespace ServerManager.Controller
                                 ValidationUtil.valOrNull(request2.cardnumber) + ", " +
                                 ValidationUtil.valOrNull(request2.entrymode) + ");";
 
-                    if (DatabaseUtils.executeSQL("CMDPaymentResult", sql, "PayLog", ref id, "I", SocketManager.threadWriteToFile) != "SUCCESSFUL")
+                    if (DatabaseUtils.executeSQL("CMDPaymentResult", sql, "PayLog", ref affectedRows, "I", SocketManager.threadWriteToFile) != "SUCCESSFUL")
                         throw new Exception("Không lưu được PayLog!");
 
                     jObject = JObject.FromObject(new

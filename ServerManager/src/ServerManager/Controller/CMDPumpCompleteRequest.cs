@@ -25,14 +25,14 @@ namespace ServerManager.Controller
             {
                 AmountRequest ar = request.ToObject<AmountRequest>();
 
-                Connection a = null;
+                Connection agasConn = null;
                 ADODB.Connection dbConn = null;
                 Recordset rs = new ADODB.Recordset();
 
-                Common.Utilities.DBUtils.OpenDBAgas(ref a);
-                rs.ActiveConnection = a;
+                Common.Utilities.DBUtils.OpenDBAgas(ref agasConn);
+                rs.ActiveConnection = agasConn;
 
-                long t = 0;
+                long elapsedSeconds = 0;
                 try
                 {
                     if (ar.pumptrantype == "2")
@@ -82,7 +82,7 @@ namespace ServerManager.Controller
                     }else if (ar.pumptrantype == "3" || ar.pumptrantype == "4")
                     {
                         string tableName = "T2011";
-                        string strAmt = "412";
+                        string trType = "412";
                         decimal amt411 = 0;
                         decimal amt412 = 0;
                         decimal qtySales = 0;
@@ -95,33 +95,33 @@ namespace ServerManager.Controller
                         string productName = "";
                         string britetorId2 = "";
                         string licensePlate = "";
-                        string Time411;
-                        string trace = ar.requestdate.Replace("-", "/");
+                        string egasRef;
+                        string requestDateStr = ar.requestdate.Replace("-", "/");
                         long tempDT = 0;
                         try
                         {
                             if (SocketManager.CCD_TXNID_STARTTIME.ContainsKey(ar.txnid.ToString()))
                             {
-                                SocketManager.CCD_TXNID_STARTTIME.TryRemove(ar.txnid.ToString(), out DateTime vitmr);
-                                t = (int)(DateTime.Now - vitmr).TotalSeconds;
+                                SocketManager.CCD_TXNID_STARTTIME.TryRemove(ar.txnid.ToString(), out DateTime startTime);
+                                elapsedSeconds = (int)(DateTime.Now - startTime).TotalSeconds;
                             }                            
-                            if (t > 0)
+                            if (elapsedSeconds > 0)
                             {
-                                rs.Open($"Update Paylog Set ClientId = {t} Where txnid = {ar.txnid};");
+                                rs.Open($"Update Paylog Set ClientId = {elapsedSeconds} Where txnid = {ar.txnid};");
                                 if (rs.State != 0) rs.Close();
                             }                            
                         }
                         catch { }
                         bool haveListPrEgas;
-                        var arrPr = getListPrEgasToCreateVoucher(ar.txnid, rs, a, ref strAmt, ref workPeriodCode, ref britetorId, ref amt412, ref amt411
-                            , ref qtySales, out Time411, ref physicalCard, ref phoneNumber, ref transType, ref productCode, ref productName, out haveListPrEgas, out tempDT
+                        var arrPr = getListPrEgasToCreateVoucher(ar.txnid, rs, agasConn, ref trType, ref workPeriodCode, ref britetorId, ref amt412, ref amt411
+                            , ref qtySales, out egasRef, ref physicalCard, ref phoneNumber, ref transType, ref productCode, ref productName, out haveListPrEgas, out tempDT
                             , ref britetorId2);
                         licensePlate = CleanLicensePlate(physicalCard);
                         if (tempDT <= 0 )
-                            tempDT = BOSL.localsetting.DateTimeParse(ref trace);
+                            tempDT = BOSL.localsetting.DateTimeParse(ref requestDateStr);
                         if (arrPr.Count > 0)
                         {
-                            UpdateRetAmtToPaylog(arrPr, a);
+                            UpdateRetAmtToPaylog(arrPr, agasConn);
 
                             var isBritetorCustomer = transType != "5"; // KH thanh vien Britetor
                             
@@ -276,7 +276,7 @@ namespace ServerManager.Controller
                                     BritetorTransRecord britetorTransRecord = new Models.BritetorTransRecord()
                                     {
                                         BritetorId = britetorId.TrimStart(new char[] { '0' }),
-                                        TransType = short.TryParse(tranType, out short tempFirstSymbolOut) ? tempFirstSymbolOut : (short)1,
+                                        TransType = short.TryParse(tranType, out short transTypeValue) ? transTypeValue : (short)1,
                                         PayType = pointSpent > 0 ? 5 : 1,
                                         ProductId = productCode,
                                         ProductUnit = "lít",
@@ -365,11 +365,11 @@ namespace ServerManager.Controller
 
                             else  // KH vãng lai chỉ tạo phiếu 411 hoặc E422
                             {
-                                if (strAmt == "411")
-                                    create411(strAmt, tableName, arrPr, britetorId, workPeriodCode, dbRs, dbConn, ar.txnid, transType, tempDT, bonusStatus, "", "", "", physicalCard
+                                if (trType == "411")
+                                    create411(trType, tableName, arrPr, britetorId, workPeriodCode, dbRs, dbConn, ar.txnid, transType, tempDT, bonusStatus, "", "", "", physicalCard
                                         , ref is411, ref tempT2011OID, ref tempT2011ID, ref invoiceCode, ref confirmationCode, ref customerInfo, ref sbf);
                                 else
-                                    createE422(strAmt, tableName, arrPr, britetorId, workPeriodCode, dbRs, dbConn, ar.txnid, transType, tempDT, bonusStatus
+                                    createE422(trType, tableName, arrPr, britetorId, workPeriodCode, dbRs, dbConn, ar.txnid, transType, tempDT, bonusStatus
                                                         , ref is411, ref tempT2011OID, ref tempT2011ID, ref customerInfo, ref sbf);
                                 SocketManager.threadWriteToFile.Enqueue(new EventLog("CMDPumpCompleteRequest - TTDL", sbf.ToString()));
 
@@ -549,7 +549,7 @@ namespace ServerManager.Controller
                 finally
                 {
                     if (rs.State != 0) rs.Close();
-                    Common.Utilities.DBUtils.CloseDB(ref a);
+                    Common.Utilities.DBUtils.CloseDB(ref agasConn);
                     if (dbConn != null) Common.Utilities.DBUtils.CloseDB(ref dbConn);
                 }
 

@@ -39,8 +39,8 @@ namespace ServerManager.Controller
                 if (!RS.EOF)
                 {
                     Decimal remainQty = RS.Fields["remainQty"].Value is DBNull ? 0 : Decimal.Parse(RS.Fields["remainQty"].Value.ToString());
-                    quantityPossible = remainQty > 0 ? Math.Round((decimal)remainQty, 3, MidpointRounding.AwayFromZero) : decimal.Zero;
-                    if ((decimal)remainQty - quantiy < decimal.Zero)
+                    quantityPossible = remainQty > 0 ? Math.Round(remainQty, 3, MidpointRounding.AwayFromZero) : decimal.Zero;
+                    if (remainQty - quantiy < decimal.Zero)
                     {
                         reason += " Vượt hạn mức! Số lượng = " + quantityPossible + ", Giá = " + pricePossible + ", Số tiền = " + amountPossible;
                         return false;

@@ -18,7 +18,7 @@ namespace ServerManager.Controller
             try
             {
                 decimal price411 = 0, amount412 = amount;
-                string by = "";
+                string priceRefI = "";
                 //Check Khach hang
                 long custId = 0;
                 string QRY = "Select top 1 I from Customer where britetorId = '" + (britetorId ?? "").Replace("'", "''") + "'";
@@ -42,7 +42,7 @@ namespace ServerManager.Controller
                     return false;
                 }
                 //Cal price
-                price411 = getPrice412ESC(custId, posId, tranDate, prdId, RS, ref by);
+                price411 = getPrice412ESC(custId, posId, tranDate, prdId, RS, ref priceRefI);
                 if (amount <= 0 && quantity > 0)
                 {
                     amount412 = Math.Round(quantity * price411, MidpointRounding.AwayFromZero);
@@ -157,7 +157,7 @@ namespace ServerManager.Controller
                         + posId + ", " + Common.Utilities.ValidationUtil.valOrNull(wsId) + ", " + Common.Utilities.ValidationUtil.valOrNull(prdC) + ", "
                         + "?, " + txnId + ", " + amount412.ToString(System.Globalization.CultureInfo.InvariantCulture) + ", "
                         + cmdQty.ToString(System.Globalization.CultureInfo.InvariantCulture) + ", " + price411.ToString(System.Globalization.CultureInfo.InvariantCulture) + ", 4, "
-                        + Common.Utilities.ValidationUtil.valOrNull(trType) + ", " + by + ", "
+                        + Common.Utilities.ValidationUtil.valOrNull(trType) + ", " + priceRefI + ", "
                         + Common.Utilities.ValidationUtil.valOrNull(britetorId) + ", " + resultType + ", " + BOSL.localsetting.SQLgetDate() + ", "
 
                         + "" + acct + ", " + Common.Utilities.ValidationUtil.valOrNull(licenseid) + ", "

@@ -80,9 +80,9 @@ namespace ServerManager.Controller
                 }
 
                 decimal price = 0, cmdAmtTmp = amount;
-                string a3 = "";
+                string priceRefI = "";
 
-                price = getPrice412ESC(custId, posId, tranDate, prdId, RS, ref a3);
+                price = getPrice412ESC(custId, posId, tranDate, prdId, RS, ref priceRefI);
 
                 if (amount <= 0 && quantity > 0)
                 {
@@ -160,7 +160,7 @@ namespace ServerManager.Controller
                     + price.ToString(System.Globalization.CultureInfo.InvariantCulture) + ", "
                     + "4" + ", "
                     + Common.Utilities.ValidationUtil.valOrNull(trType) + ", "
-                    + a3 + ", "
+                    + priceRefI + ", "
                     + Common.Utilities.ValidationUtil.valOrNull(britetorId) + ", "
                     + resultType.ToString() + ", "
                     + BOSL.localsetting.SQLgetDate().ToString() + ", "

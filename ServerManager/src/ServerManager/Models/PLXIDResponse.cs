@@ -77,12 +77,12 @@ namespace ServerManager.Models
         {
         }
 
-        public PLXIDInfo(string britetorId, string britetorType, string taxNumber, string blanceState, string emailAddress, string phone, string customerName, string idNumber,string licenseId, string address)
+        public PLXIDInfo(string britetorId, string britetorType, string taxNumber, string balanceState, string emailAddress, string phone, string customerName, string idNumber,string licenseId, string address)
         {
             this.plxid = britetorId;
             this.plxidtype = britetorType;
             this.taxnumber = taxNumber;
-            this.balanceStatus = blanceState;
+            this.balanceStatus = balanceState;
             this.emailAddress = emailAddress;
             this.phone = phone;
             this.customerName = customerName;

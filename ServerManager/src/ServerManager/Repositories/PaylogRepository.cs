@@ -63,7 +63,7 @@ namespace ServerManager.Repositories
             }
         }
 
-        public static string valOrNull(string obj) { return (obj != null && obj != "") ? "N'" + obj.Replace("'", "''") + "'" : "null"; }
+        public static string valOrNull(string value) { return (value != null && value != "") ? "N'" + value.Replace("'", "''") + "'" : "null"; }
 
         private static string sqlText(string value) { return value?.Replace("'", "''"); }
 

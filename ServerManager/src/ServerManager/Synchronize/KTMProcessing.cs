@@ -178,20 +178,20 @@ namespace ServerManager.Synchronize
 
         public String getKTMS_Version()
         {
-            String ver_Ag = "";
+            String version = "";
             try
             {
                 String path = @"C:\CHXDTCTY\KTMS\KTMS.exe";
                 path = Convert.ToString(Registry.GetValue(@"HKEY_LOCAL_MACHINE\SYSTEM\CurrentControlSet\Services\KTMS", "ImagePath", string.Empty));
                 path = path.Substring(1, path.Length - 2);
                 FileVersionInfo fileInfo = FileVersionInfo.GetVersionInfo(path);
-                ver_Ag = !string.IsNullOrEmpty(fileInfo.FileVersion) ? fileInfo.FileVersion : "";
+                version = !string.IsNullOrEmpty(fileInfo.FileVersion) ? fileInfo.FileVersion : "";
             }
             catch (Exception ex)
             {
                 SocketManager.threadWriteToFile.Enqueue(new ErrorLog("InitSocketServer", "Chưa có/ Không lấy được KTMS Version': " + ex.ToString()));
             }
-            return ver_Ag;
+            return version;
         }
 
         public void ExecuteUpdateOrInsert(ADODB.Connection connA, String sqlUCommand, String sqlICommand)

@@ -13,13 +13,13 @@ namespace ServerManager.Synchronize
         private readonly long SynchMax_Records = 0L;
         private readonly int SynchCheckRepeat_Seconds = 0;
         private readonly string POSID;
-        public KTMSyncError(string SynchronizeURL, long SynchMax_Records, int TimeOut)
+        public KTMSyncError(string SynchronizeURL, long SynchMax_Records, int SynchCheckRepeat_Seconds)
         {
             if (SynchronizeURL != null && SynchronizeURL != string.Empty)
             {
                 this.SynchronizeURL = SynchronizeURL;
                 this.SynchMax_Records = SynchMax_Records;
-                this.SynchCheckRepeat_Seconds = TimeOut;
+                this.SynchCheckRepeat_Seconds = SynchCheckRepeat_Seconds;
                 this.POSID = SocketManager.dbConfig.POSC;
                 this.DoSynchronizeError();
                 SocketManager.threadWriteToFile.Enqueue(new EventLog("KTMSync", "Create Thread 'KTMSyncError' Success"));
@@ -49,15 +49,15 @@ namespace ServerManager.Synchronize
                             string listIdEffected = "";
                             if (this.DoSynchronize(listS3SSQLLog, out listIdEffected))
                             {
-                                int num = this.DeleteS3SQLLog(listIdEffected);
-                                if (num == listS3SSQLLog.Count)
+                                int deletedCount = this.DeleteS3SQLLog(listIdEffected);
+                                if (deletedCount == listS3SSQLLog.Count)
                                 {
                                     SocketManager.threadWriteToFile.Enqueue(new EventLog("KTMSync", "List Synchronize Success: " + listIdEffected));
                                     listS3SSQLLog = null;
                                 }
                                 else
                                 {
-                                    SocketManager.threadWriteToFile.Enqueue(new EventLog("KTMSync", "List Synchronize Success: " + listIdEffected + ". Deleted: " + num.ToString()));
+                                    SocketManager.threadWriteToFile.Enqueue(new EventLog("KTMSync", "List Synchronize Success: " + listIdEffected + ". Deleted: " + deletedCount.ToString()));
                                     listS3SSQLLog = null;
                                 }
                             }
@@ -84,14 +84,14 @@ namespace ServerManager.Synchronize
         public List<S3SQLLog> QueryS3SQLLog(long SynchMax_Records)
         {
             List<S3SQLLog> list = new List<S3SQLLog>();
-            string text = "SELECT TOP " + SynchMax_Records.ToString() + " I, Name, AyDate, Description FROM S3MErrorLog WHERE Name <> 'KTMSync' ORDER BY I ASC";
+            string sql = "SELECT TOP " + SynchMax_Records.ToString() + " I, Name, AyDate, Description FROM S3MErrorLog WHERE Name <> 'KTMSync' ORDER BY I ASC";
             ADODB.Connection connection = null;
             DBUtils.OpenDBAgas(ref connection);
             ADODB.Recordset recordset = new ADODB.Recordset();
             recordset.ActiveConnection = connection;
             try
             {
-                recordset.Open(text, Type.Missing, ADODB.CursorTypeEnum.adOpenUnspecified, ADODB.LockTypeEnum.adLockUnspecified, -1);
+                recordset.Open(sql, Type.Missing, ADODB.CursorTypeEnum.adOpenUnspecified, ADODB.LockTypeEnum.adLockUnspecified, -1);
                 while (!recordset.EOF)
                 {
                     S3SQLLog s3SQLLog = new S3SQLLog
@@ -137,47 +137,47 @@ namespace ServerManager.Synchronize
             bool result;
             try
             {
-                string cOMCODE = SocketManager.dbConfig.COMCODE;
-                string text = "";
-                string text2 = "";
+                string comCode = SocketManager.dbConfig.COMCODE;
+                string sqlBatch = "";
+                string idList = "";
                 foreach (S3SQLLog current in listS3SQLLog)
                 {
-                    text = string.Concat(new string[]
+                    sqlBatch = string.Concat(new string[]
                     {
-                        text,
+                        sqlBatch,
                         current.I.ToString(),
                         "@",
                         current.ToSQLString(),
                         "Œ¿"
                     });
-                    text2 = text2 + current.I.ToString() + "|";
+                    idList = idList + current.I.ToString() + "|";
                 }
-                string sRawText = text + cOMCODE + "Œ¿" + this.POSID;
-                SocketManager.threadWriteToFile.Enqueue(new EventLog("KTMSync", "Request " + this.SynchronizeURL + "/SYNCH/S3Sync.aspx: " + text2));
+                string sRawText = sqlBatch + comCode + "Œ¿" + this.POSID;
+                SocketManager.threadWriteToFile.Enqueue(new EventLog("KTMSync", "Request " + this.SynchronizeURL + "/SYNCH/S3Sync.aspx: " + idList));
                 string sPost = "ClientSQL=" + BUtils.AyCompress(ref sRawText);
-                string text3 = AjaxCall.CallInternetAPI(this.SynchronizeURL + "/SYNCH/S3Sync.aspx", sPost, 5000);
-                SocketManager.threadWriteToFile.Enqueue(new EventLog("KTMSync", " Result Synchronize: " + text3));
-                if (text3.Contains("code") && text3.Contains("-9") && Convert.ToInt16(ReadJson.getValueDataByKeyName(text3, "code")) == -9)
+                string apiResult = AjaxCall.CallInternetAPI(this.SynchronizeURL + "/SYNCH/S3Sync.aspx", sPost, 5000);
+                SocketManager.threadWriteToFile.Enqueue(new EventLog("KTMSync", " Result Synchronize: " + apiResult));
+                if (apiResult.Contains("code") && apiResult.Contains("-9") && Convert.ToInt16(ReadJson.getValueDataByKeyName(apiResult, "code")) == -9)
                 {
-                    SocketManager.threadWriteToFile.Enqueue(new ErrorLog("KTMSync", "Function 'KTMSyncError.DoSynchronize' Exception: " + text3));
+                    SocketManager.threadWriteToFile.Enqueue(new ErrorLog("KTMSync", "Function 'KTMSyncError.DoSynchronize' Exception: " + apiResult));
                     ListIdEffected = "";
                     result = false;
                 }
                 else
                 {
-                    string text4 = "";
+                    string decompressed = "";
                     try
                     {
-                        text4 = BUtils.AyDeCompress(ref text3);
+                        decompressed = BUtils.AyDeCompress(ref apiResult);
                     }
                     catch (Exception ex)
                     {
                         SocketManager.threadWriteToFile.Enqueue(new ErrorLog("KTMSync", string.Concat(new string[]
                         {
                             "Function 'KTMSyncError.DoSynchronize' --> AllIdCalled: ",
-                            text2,
+                            idList,
                             ", ResultAPI: ",
-                            text3,
+                            apiResult,
                             ". Exception: ",
                             ex.Message,
                             ex.StackTrace
@@ -186,21 +186,21 @@ namespace ServerManager.Synchronize
                         result = false;
                         return result;
                     }
-                    if (text4 == "")
+                    if (decompressed == "")
                     {
                         ListIdEffected = "";
                         result = false;
                     }
                     else
                     {
-                        if (Convert.ToInt16(ReadJson.getValueDataByKeyName(text4, "code")) != 0)
+                        if (Convert.ToInt16(ReadJson.getValueDataByKeyName(decompressed, "code")) != 0)
                         {
                             ListIdEffected = "";
                             result = false;
                         }
                         else
                         {
-                            ListIdEffected = ReadJson.getValueDataByKeyName(text4, "SynLogID").Replace(';', ',');
+                            ListIdEffected = ReadJson.getValueDataByKeyName(decompressed, "SynLogID").Replace(';', ',');
                             result = true;
                         }
                     }
@@ -226,14 +226,14 @@ namespace ServerManager.Synchronize
                     safeIds.Add(value.ToString());
                 }
             }
-            string text = "DELETE FROM CHXD.S3MErrorLog WHERE I IN (" + string.Join(",", safeIds) + ")";
+            string sql = "DELETE FROM CHXD.S3MErrorLog WHERE I IN (" + string.Join(",", safeIds) + ")";
             ADODB.Connection connection = null;
             DBUtils.OpenDBAgas(ref connection);
             try
             {
-                object obj = Type.Missing;
-                connection.Execute(text, out obj, 0);
-                result = Convert.ToInt32(obj.ToString());
+                object rowsAffected = Type.Missing;
+                connection.Execute(sql, out rowsAffected, 0);
+                result = Convert.ToInt32(rowsAffected.ToString());
             }
             catch (COMException ex)
             {
@@ -249,21 +249,21 @@ namespace ServerManager.Synchronize
         private int DeleteS3SQLLog(List<S3SQLLog> listS3SQLLog)
         {
             int result = 0;
-            string text = "";
+            string idList = "";
             foreach (S3SQLLog current in listS3SQLLog)
             {
-                text = text + current.I.ToString() + ",";
+                idList = idList + current.I.ToString() + ",";
             }
-            text = text.Substring(0, text.Length - 1);
-            string text2 = "DELETE FROM CHXD.S3SQLLog WHERE I IN (" + text + ")";
-            Console.WriteLine(text2);
+            idList = idList.Substring(0, idList.Length - 1);
+            string sql = "DELETE FROM CHXD.S3SQLLog WHERE I IN (" + idList + ")";
+            Console.WriteLine(sql);
             ADODB.Connection connection = null;
             DBUtils.OpenDB(ref connection);
             try
             {
-                object obj = Type.Missing;
-                connection.Execute(text2, out obj, 0);
-                result = Convert.ToInt32(obj.ToString());
+                object rowsAffected = Type.Missing;
+                connection.Execute(sql, out rowsAffected, 0);
+                result = Convert.ToInt32(rowsAffected.ToString());
             }
             catch (COMException ex)
             {

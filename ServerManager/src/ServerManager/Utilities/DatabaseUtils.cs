@@ -70,11 +70,11 @@ namespace ServerManager.Utilities
             try
             {
                 conn.BeginTrans();
-                object x;
+                object recordsAffected;
                 if (values.Length > 0)
                     openSQL(conn, sqlCommand.Replace("Œ¿", ";"), values);
                 else
-                    conn.Execute(sqlCommand.Replace("Œ¿", ";"), out x, -1);
+                    conn.Execute(sqlCommand.Replace("Œ¿", ";"), out recordsAffected, -1);
                 conn.CommitTrans();
                 return "";
             }
