@@ -144,7 +144,7 @@ namespace WebUtility
             }
             catch (Exception ex)
             {
-                if (rs.State != 0) rs.Close();
+                if (rs.State != (int)ObjectStateEnum.adStateClosed) rs.Close();
                 error = true;
                 errorDesc = ex.Message;
             }

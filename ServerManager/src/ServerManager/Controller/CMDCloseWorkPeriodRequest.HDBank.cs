@@ -104,7 +104,7 @@ namespace ServerManager.Controller
                                     payLogValues.Add((long)child["txnID"]);
                                 }
 
-                            if (RS.State != 0) RS.Close();
+                            if (RS.State != (int)ObjectStateEnum.adStateClosed) RS.Close();
                         }
 
                     }
@@ -151,7 +151,7 @@ namespace ServerManager.Controller
             }
             finally
             {
-                if(RS.State != 0) RS.Close();
+                if(RS.State != (int)ObjectStateEnum.adStateClosed) RS.Close();
             }
             return result;
         }
@@ -318,7 +318,7 @@ namespace ServerManager.Controller
             }
             finally
             {
-                if (rs.State != 0) rs.Close();
+                if (rs.State != (int)ObjectStateEnum.adStateClosed) rs.Close();
                 Common.Utilities.DBUtils.CloseDB(ref conn);
             }
         }

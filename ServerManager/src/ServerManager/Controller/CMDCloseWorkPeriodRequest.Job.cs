@@ -189,7 +189,7 @@ namespace ServerManager.Controller
 							}
 							recordset.MoveNext();
 						}
-						if (recordset.State != 0)
+						if (recordset.State != (int)ObjectStateEnum.adStateClosed)
 						{
 							recordset.Close();
 						}
@@ -214,7 +214,7 @@ namespace ServerManager.Controller
 			}
 			finally
 			{
-				if (recordset.State != 0)
+				if (recordset.State != (int)ObjectStateEnum.adStateClosed)
 				{
 					recordset.Close();
 				}
@@ -245,7 +245,7 @@ namespace ServerManager.Controller
 						recordset.MoveNext();
 					}
 				}
-				if (recordset.State != 0)
+				if (recordset.State != (int)ObjectStateEnum.adStateClosed)
 				{
 					recordset.Close();
 				}
@@ -298,7 +298,7 @@ namespace ServerManager.Controller
 					if (!string.IsNullOrEmpty(lstTxnUpdateVoucher))
 					{
 						recordset.Open(string.Format("Update PayLog set i1 = 1 where txnid in ({0})", lstTxnUpdateVoucher.Substring(0, lstTxnUpdateVoucher.Length - 1)));
-						if (recordset.State != 0)
+						if (recordset.State != (int)ObjectStateEnum.adStateClosed)
 						{
 							recordset.Close();
 						}
@@ -311,7 +311,7 @@ namespace ServerManager.Controller
 			}
 			finally
 			{
-				if (recordset.State != 0)
+				if (recordset.State != (int)ObjectStateEnum.adStateClosed)
 				{
 					recordset.Close();
 				}
@@ -329,7 +329,7 @@ namespace ServerManager.Controller
 				{
 					strTxnId = (recordset.Fields[0].Value is DBNull) ? "" : recordset.Fields[0].Value.ToString();
 				}
-				if (recordset.State != 0)
+				if (recordset.State != (int)ObjectStateEnum.adStateClosed)
 				{
 					recordset.Close();
 				}
@@ -395,7 +395,7 @@ namespace ServerManager.Controller
 							}
 							finally
 							{
-								if (recordset.State != 0)
+								if (recordset.State != (int)ObjectStateEnum.adStateClosed)
 								{
 									recordset.Close();
 								}
@@ -411,7 +411,7 @@ namespace ServerManager.Controller
 							}
 							finally
 							{
-								if (recordset.State != 0)
+								if (recordset.State != (int)ObjectStateEnum.adStateClosed)
 								{
 									recordset.Close();
 								}
@@ -424,12 +424,12 @@ namespace ServerManager.Controller
 					}
 					finally
 					{
-						if (recordset2.State != 0)
+						if (recordset2.State != (int)ObjectStateEnum.adStateClosed)
 						{
 							recordset2.Close();
 						}
 						recordset2 = null;
-						if (recordset3.State != 0)
+						if (recordset3.State != (int)ObjectStateEnum.adStateClosed)
 						{
 							recordset3.Close();
 						}
@@ -453,7 +453,7 @@ namespace ServerManager.Controller
 			}
 			finally
 			{
-				if (recordset.State != 0)
+				if (recordset.State != (int)ObjectStateEnum.adStateClosed)
 				{
 					recordset.Close();
 				}

@@ -80,7 +80,7 @@ namespace ServerManager.Controller
                 }
                 finally
                 {
-                    if (rs.State != 0) rs.Close();
+                    if (rs.State != (int)ObjectStateEnum.adStateClosed) rs.Close();
                     DBUtils.CloseDB(ref conn);
                 }
             }

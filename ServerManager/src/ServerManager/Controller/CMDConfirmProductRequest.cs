@@ -51,7 +51,7 @@ namespace ServerManager.Controller
                     string licenseId = "";
                     string plxidOfPointCust = "";
 
-                    if (_rs.State != 0)
+                    if (_rs.State != (int)ObjectStateEnum.adStateClosed)
                     {
                         _rs.Close();
                     }
@@ -194,12 +194,12 @@ namespace ServerManager.Controller
                 }
                 finally
                 {
-                    if (_rs.State != 0)
+                    if (_rs.State != (int)ObjectStateEnum.adStateClosed)
                     {
                         _rs.Close();
                     }
                     Common.Utilities.DBUtils.CloseDB(ref _odbcconn_agas);
-                    if (_rs_create_transaction != null && _rs_create_transaction.State != 0)
+                    if (_rs_create_transaction != null && _rs_create_transaction.State != (int)ObjectStateEnum.adStateClosed)
                     {
                         _rs_create_transaction.Close();
                     }

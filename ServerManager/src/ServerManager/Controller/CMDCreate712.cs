@@ -154,7 +154,7 @@ namespace ServerManager.Controller
                             prEgasToList.Add(new ToPrEgas(StartTime, txnId, custCode, wsCode, prEgasList));
                             rs.MoveNext();
                         }
-                        if (rs.State != 0)
+                        if (rs.State != (int)ObjectStateEnum.adStateClosed)
                             rs.Close();
                     }
 
@@ -250,7 +250,7 @@ namespace ServerManager.Controller
                 }
                 finally
                 {
-                    if (rs.State != 0) rs.Close();
+                    if (rs.State != (int)ObjectStateEnum.adStateClosed) rs.Close();
                     DBUtils.CloseDB(ref cn);
                     if (cnVT != null) DBUtils.CloseDB(ref cnVT);
                 }

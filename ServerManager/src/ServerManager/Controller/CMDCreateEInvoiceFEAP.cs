@@ -169,7 +169,7 @@ namespace ServerManager.Controller
                             rstSQL.MoveNext();
                         }
                     }
-                    if (rstSQL.State != 0)
+                    if (rstSQL.State != (int)ObjectStateEnum.adStateClosed)
                         rstSQL.Close();
 
                     if (listPrEgas.Count > 0)

@@ -77,7 +77,7 @@ namespace ServerManager.Controller
                                 bonusPoint = 0
                             });
                         }
-                        if (rs.State != 0) rs.Close();
+                        if (rs.State != (int)ObjectStateEnum.adStateClosed) rs.Close();
 
                     }else if (ar.pumptrantype == "3" || ar.pumptrantype == "4")
                     {
@@ -108,7 +108,7 @@ namespace ServerManager.Controller
                             if (elapsedSeconds > 0)
                             {
                                 rs.Open($"Update Paylog Set ClientId = {elapsedSeconds} Where txnid = {ar.txnid};");
-                                if (rs.State != 0) rs.Close();
+                                if (rs.State != (int)ObjectStateEnum.adStateClosed) rs.Close();
                             }                            
                         }
                         catch { }
@@ -436,7 +436,7 @@ namespace ServerManager.Controller
                                 invoiceCode = invoiceCode,
                                 confirmationCode = confirmationCode
                             });
-                            if (dbRs.State != 0) dbRs.Close();
+                            if (dbRs.State != (int)ObjectStateEnum.adStateClosed) dbRs.Close();
                             Common.Utilities.DBUtils.CloseDB(ref dbConn);
 
                             // Gửi BritetorID nếu là KH vãng lai
@@ -548,7 +548,7 @@ namespace ServerManager.Controller
                 }
                 finally
                 {
-                    if (rs.State != 0) rs.Close();
+                    if (rs.State != (int)ObjectStateEnum.adStateClosed) rs.Close();
                     Common.Utilities.DBUtils.CloseDB(ref agasConn);
                     if (dbConn != null) Common.Utilities.DBUtils.CloseDB(ref dbConn);
                 }

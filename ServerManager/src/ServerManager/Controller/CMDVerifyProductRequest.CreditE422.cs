@@ -101,7 +101,7 @@ namespace ServerManager.Controller
             }
             finally
             {
-                if (RS.State != 0)
+                if (RS.State != (int)ObjectStateEnum.adStateClosed)
                     RS.Close();
             }
         }

@@ -33,7 +33,7 @@ namespace ServerManager.Controller
                 catch (Exception) { throw; }
                 finally
                 {
-                    if (RS.State != 0)
+                    if (RS.State != (int)ObjectStateEnum.adStateClosed)
                         RS.Close();
                 }
                 if (custId == 0)
@@ -143,7 +143,7 @@ namespace ServerManager.Controller
                 }
                 else
                 {
-                    if (RS.State != 0)
+                    if (RS.State != (int)ObjectStateEnum.adStateClosed)
                         RS.Close();
                     reason += "60|Khách không có công nợ tại cửa hàng.";
                     return false;
@@ -191,7 +191,7 @@ namespace ServerManager.Controller
             }
             finally
             {
-                if (RS.State != 0)
+                if (RS.State != (int)ObjectStateEnum.adStateClosed)
                     RS.Close();
             }
         }

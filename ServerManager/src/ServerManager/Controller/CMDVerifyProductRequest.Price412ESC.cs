@@ -42,7 +42,7 @@ namespace ServerManager.Controller
                     if (!(RS.Fields["PricingGrp"].Value is DBNull))
                         pricingGroup = Convert.ToString(RS.Fields["PricingGrp"].Value);
                 }
-                if(RS.State != 0)
+                if(RS.State != (int)ADODB.ObjectStateEnum.adStateClosed)
                     RS.Close();
                 if(pricingGroup != ""  && pricingGroup != "-1")
                 {
@@ -89,7 +89,7 @@ namespace ServerManager.Controller
                 SocketManager.threadWriteToFile.Enqueue(new ErrorLog("CMDVerifyProductRequest - getPrice412", "Lỗi lấy giá: " + exce.ToString()));
             }
             finally {
-                if (RS.State > 0)
+                if (RS.State > (int)ADODB.ObjectStateEnum.adStateClosed)
                     RS.Close();
             }
             return saleGPrice;

@@ -116,7 +116,7 @@ namespace ServerManager.Synchronize
             }
             finally
             {
-                if (recordset.State != 0) recordset.Close();
+                if (recordset.State != (int)ADODB.ObjectStateEnum.adStateClosed) recordset.Close();
                 recordset = null;
                 DBUtils.CloseDB(ref connection);
             }

@@ -183,7 +183,7 @@ namespace ServerManager.Utilities
                     "Values ({0}, {1}, {2}, {3}, {4}, {5}, {6}, {7}, {8}, {9}, {10}, {11}, {12}, {13}, {14}, {15})",
                     txnId, num(wsId), txt(storeId), num(posId), txt(britetorId), txt(trType), tranKind, txt(pr.productId), pr.soluong, pr.donGia, pr.dispamt, txt(pr.tranType),
                     txt(name), txt(taxNumber), txt(address), txt(customerId)));
-                if (rs.State != 0) rs.Close();
+                if (rs.State != (int)ObjectStateEnum.adStateClosed) rs.Close();
             }
         }
 
