@@ -168,16 +168,15 @@ namespace ServerManager.Controller
 								prEgas.CustCardHash = VNPTAPI.Utilities.Utils.StrNull(recordset.Fields["CardNumber"].Value);
 								prEgas.PumpId = VNPTAPI.Utilities.Utils.CLngNull(recordset.Fields["PumpId"].Value);
 								prEgas.TaxNumber = VNPTAPI.Utilities.Utils.StrNull(recordset.Fields["TaxNumber"].Value);
-								var payItem = prEgas;
-								var pointItem = JsonConvert.DeserializeObject<PrEgas>(JsonConvert.SerializeObject(payItem));
+								var pointItem = JsonConvert.DeserializeObject<PrEgas>(JsonConvert.SerializeObject(prEgas));
 								pointItem.tranType = "9";
-								pointItem.PayMethod = long.Parse("9");
+								pointItem.PayMethod = 9;
 								pointItem.dispamt = (recordset.Fields["RemainingAmount"].Value is DBNull) ? 0 : decimal.Parse(recordset.Fields["RemainingAmount"].Value.ToString());
 								pointItem.soluong = (recordset.Fields["remainingQty"].Value is DBNull) ? 0 : Math.Round(decimal.Parse(recordset.Fields["remainingQty"].Value.ToString()), 3, MidpointRounding.AwayFromZero);
 								var payList = new List<PrEgas>();
-								if (payItem.dispamt > decimal.Zero)
+								if (prEgas.dispamt > decimal.Zero)
 								{
-									payList.Add(payItem);
+									payList.Add(prEgas);
 								}
 								var pointList = new List<PrEgas>();
 								pointList.Add(pointItem);
@@ -251,7 +250,7 @@ namespace ServerManager.Controller
 				}
 				if (lstVoucher.Count > 0)
 				{
-					bool flag;
+					bool isRejected;
 					var strMsg = "";
 					var rptMsg = "";
 					var portalLog = "";
@@ -265,17 +264,17 @@ namespace ServerManager.Controller
 							rs.ActiveConnection = conn;
 							foreach (JObject voucher in lstVoucher)
 							{
-								flag = false;
+								isRejected = false;
 								try
 								{
-									WebUtility.ESC.UpdatePortalVoucherWithAuthen(ref rs, ref flag, ref strMsg, ref rptMsg, 3, voucher["voucher_Id"].ToString(), decimal.Parse(voucher["remaining_amount"].ToString()), BigInteger.Parse(voucher["txnid"].ToString()), ref portalLog, SocketManager.dbConfig.COMCODE, SocketManager.dbConfig.POSC, SocketManager.dbConfig.POSID, voucher["plxid"].ToString(), voucher["licenseid"].ToString(), false);
-									if (!flag)
+									WebUtility.ESC.UpdatePortalVoucherWithAuthen(ref rs, ref isRejected, ref strMsg, ref rptMsg, 3, voucher["voucher_Id"].ToString(), decimal.Parse(voucher["remaining_amount"].ToString()), BigInteger.Parse(voucher["txnid"].ToString()), ref portalLog, SocketManager.dbConfig.COMCODE, SocketManager.dbConfig.POSC, SocketManager.dbConfig.POSID, voucher["plxid"].ToString(), voucher["licenseid"].ToString(), false);
+									if (!isRejected)
 									{
 										SocketManager.CCDPLXID.TryRemove(voucher["plxid"].ToString() + voucher["licenseid"].ToString(), out _);
 									}
-									SocketManager.threadWriteToFile.Enqueue(new EventLog("GetTransaction", string.Format("UPDATE PORTAL VOUCHER (TXNID {0}): {1}", voucher["txnid"].ToString(), flag ? "ERR" : "OK")));
+									SocketManager.threadWriteToFile.Enqueue(new EventLog("GetTransaction", string.Format("UPDATE PORTAL VOUCHER (TXNID {0}): {1}", voucher["txnid"].ToString(), isRejected ? "ERR" : "OK")));
 									SocketManager.threadWriteToFile.Enqueue(new EventLog("CMDUpdateStatusTransaction", "UPDATE PORTAL VOUCHER LOG: " + (!string.IsNullOrEmpty(portalLog) ? portalLog.Replace("<textarea>", "\n\r").Replace("</textarea>", "") : rptMsg)));
-									if (!flag)
+									if (!isRejected)
 									{
 										lstTxnUpdateVoucher = lstTxnUpdateVoucher + voucher["txnid"].ToString() + ",";
 									}
@@ -305,9 +304,9 @@ namespace ServerManager.Controller
 					}
 				}
 			}
-			catch (Exception ex2)
+			catch (Exception ex)
 			{
-				SocketManager.threadWriteToFile.Enqueue(new ErrorLog("CMDCloseWorkPeriodRequest", "Resend voucher portal not success.: " + ex2.ToString()));
+				SocketManager.threadWriteToFile.Enqueue(new ErrorLog("CMDCloseWorkPeriodRequest", "Resend voucher portal not success.: " + ex.ToString()));
 			}
 			finally
 			{
@@ -336,15 +335,15 @@ namespace ServerManager.Controller
 				if (!string.IsNullOrEmpty(strTxnId))
 				{
 					strTxnId += ",";
-					Connection cs2 = null;
-					var recordset2 = new Recordset();
-					var recordset3 = new Recordset();
+					Connection egasConn = null;
+					var voucherRs = new Recordset();
+					var portalRs = new Recordset();
 					try
 					{
-						Common.Utilities.DBUtils.OpenDB(ref cs2);
-						recordset2.ActiveConnection = cs2;
-						recordset3.ActiveConnection = cs2;
-						recordset2.Open(string.Format(@"Select distinct SL.txnid, B, T2011.D, T2011.N, T2011.i12 plxid, P.C prdC, P.N prdN, i6, i7, DispAmt, i5 contractNo, COALESCE(u5,0) quotaid, T2011.SysU, T2011.i11 licenseid, COALESCE(SL.N3, 0) custQuotaId from CHXD.T2011 
+						Common.Utilities.DBUtils.OpenDB(ref egasConn);
+						voucherRs.ActiveConnection = egasConn;
+						portalRs.ActiveConnection = egasConn;
+						voucherRs.Open(string.Format(@"Select distinct SL.txnid, B, T2011.D, T2011.N, T2011.i12 plxid, P.C prdC, P.N prdN, i6, i7, DispAmt, i5 contractNo, COALESCE(u5,0) quotaid, T2011.SysU, T2011.i11 licenseid, COALESCE(SL.N3, 0) custQuotaId from CHXD.T2011 
                                     Inner join CHXD.v_Cust2POS C2P on C2P.I = T2011.i5
                                     Inner join MD.CreditArea CA on CA.I = C2P.Role And CA.AreaScope = 1 
                                     Inner join CHXD.v_P P on P.I = T2011.waterid
@@ -358,7 +357,7 @@ namespace ServerManager.Controller
 						var portalMsg = "";
 						var portalRptMsg = "";
 						var portalLog = "";
-						while (!recordset2.EOF)
+						while (!voucherRs.EOF)
 						{
 							escError = false;
 							escMsg = "";
@@ -367,22 +366,22 @@ namespace ServerManager.Controller
 							portalMsg = "";
 							portalRptMsg = "";
 							portalLog = "";
-							long longQ2Inuse = (long)recordset2.Fields["D"].Value;
+							long longQ2Inuse = (long)voucherRs.Fields["D"].Value;
 							var prList = new List<WebUtility.ESC.PProduct>();
-							var prdCode = recordset2.Fields["prdC"].Value.ToString();
-							var prdName = recordset2.Fields["prdN"].Value.ToString();
-							var valueI6 = recordset2.Fields["i6"].Value;
-							var valueI7 = recordset2.Fields["i7"].Value;
-							var dispAmt = recordset2.Fields["DispAmt"].Value;
-							long longQuotaid = (long)recordset2.Fields["quotaid"].Value;
-							prList.Add(new WebUtility.ESC.PProduct(prdCode, prdName, valueI6, valueI7, dispAmt, longQuotaid, (long)recordset2.Fields["custQuotaId"].Value));
+							var prdCode = voucherRs.Fields["prdC"].Value.ToString();
+							var prdName = voucherRs.Fields["prdN"].Value.ToString();
+							var valueI6 = voucherRs.Fields["i6"].Value;
+							var valueI7 = voucherRs.Fields["i7"].Value;
+							var dispAmt = voucherRs.Fields["DispAmt"].Value;
+							long longQuotaid = (long)voucherRs.Fields["quotaid"].Value;
+							prList.Add(new WebUtility.ESC.PProduct(prdCode, prdName, valueI6, valueI7, dispAmt, longQuotaid, (long)voucherRs.Fields["custQuotaId"].Value));
 							var toPosId = SocketManager.dbConfig.POSID;
 							var comCode = SocketManager.dbConfig.COMCODE;
 							var isPrint = false;
 							var tranType = "411";
-							WebUtility.ESC.PutESC(ref recordset3, toPosId, comCode, ref escError, ref escMsg, ref escErrMsg, isPrint, tranType, (long)recordset2.Fields["B"].Value, false);
+							WebUtility.ESC.PutESC(ref portalRs, toPosId, comCode, ref escError, ref escMsg, ref escErrMsg, isPrint, tranType, (long)voucherRs.Fields["B"].Value, false);
 							SocketManager.threadWriteToFile.Enqueue(new EventLog("CMDGetTransaction", "PUT ESC: " + (escError ? string.Format("ERR - {0}", escErrMsg) : "OK")));
-							WebUtility.ESC.PutPortalWithAuthen(ref recordset3, ref portalError, ref portalMsg, ref portalRptMsg, Convert.ToInt64(recordset2.Fields["contractNo"].Value).ToString(), recordset2.Fields["N"].Value.ToString(), (long)recordset2.Fields["B"].Value, Utils.BigTxnId(recordset2.Fields["txnid"].Value), false, ref longQ2Inuse, ref prList, ref portalLog, recordset2.Fields["plxid"].Value.ToString(), SocketManager.dbConfig.COMCODE, SocketManager.dbConfig.POSC, SocketManager.dbConfig.POSNAME, recordset2.Fields["SysU"].Value.ToString(), recordset2.Fields["licenseid"].Value.ToString(), "", false);
+							WebUtility.ESC.PutPortalWithAuthen(ref portalRs, ref portalError, ref portalMsg, ref portalRptMsg, Convert.ToInt64(voucherRs.Fields["contractNo"].Value).ToString(), voucherRs.Fields["N"].Value.ToString(), (long)voucherRs.Fields["B"].Value, Utils.BigTxnId(voucherRs.Fields["txnid"].Value), false, ref longQ2Inuse, ref prList, ref portalLog, voucherRs.Fields["plxid"].Value.ToString(), SocketManager.dbConfig.COMCODE, SocketManager.dbConfig.POSC, SocketManager.dbConfig.POSNAME, voucherRs.Fields["SysU"].Value.ToString(), voucherRs.Fields["licenseid"].Value.ToString(), "", false);
 							SocketManager.threadWriteToFile.Enqueue(new EventLog("CMDGetTransaction", "PUT PORTAL: " + (portalError ? "ERR" : "OK")));
 							SocketManager.threadWriteToFile.Enqueue(new EventLog("CMDGetTransaction", "PUT PORTAL LOG: " + portalLog.Replace("<textarea>", "\n\r").Replace("</textarea>", "")));
 							if (portalError)
@@ -391,7 +390,7 @@ namespace ServerManager.Controller
 							}
 							try
 							{
-								recordset.Open(string.Format("Update Paylog set Egasref = {0} Where txnid = {1}", recordset2.Fields["B"].Value, Utils.BigTxnId(recordset2.Fields["txnid"].Value)));
+								recordset.Open(string.Format("Update Paylog set Egasref = {0} Where txnid = {1}", voucherRs.Fields["B"].Value, Utils.BigTxnId(voucherRs.Fields["txnid"].Value)));
 							}
 							finally
 							{
@@ -400,8 +399,8 @@ namespace ServerManager.Controller
 									recordset.Close();
 								}
 							}
-							strTxnId = strTxnId.Replace(recordset2.Fields["txnid"].Value.ToString() + ",", "");
-							recordset2.MoveNext();
+							strTxnId = strTxnId.Replace(voucherRs.Fields["txnid"].Value.ToString() + ",", "");
+							voucherRs.MoveNext();
 						}
 						if (strTxnId != ",")
 						{
@@ -418,38 +417,38 @@ namespace ServerManager.Controller
 							}
 						}
 					}
-					catch (Exception ex4)
+					catch (Exception ex)
 					{
-						SocketManager.threadWriteToFile.Enqueue(new ErrorLog("Function 'CMDCloseWorkePeriodRequest' Exception ResendPortalBHTQ: " + ex4.ToString()));
+						SocketManager.threadWriteToFile.Enqueue(new ErrorLog("Function 'CMDCloseWorkePeriodRequest' Exception ResendPortalBHTQ: " + ex.ToString()));
 					}
 					finally
 					{
-						if (recordset2.State != (int)ObjectStateEnum.adStateClosed)
+						if (voucherRs.State != (int)ObjectStateEnum.adStateClosed)
 						{
-							recordset2.Close();
+							voucherRs.Close();
 						}
-						recordset2 = null;
-						if (recordset3.State != (int)ObjectStateEnum.adStateClosed)
+						voucherRs = null;
+						if (portalRs.State != (int)ObjectStateEnum.adStateClosed)
 						{
-							recordset3.Close();
+							portalRs.Close();
 						}
-						recordset3 = null;
-						Common.Utilities.DBUtils.CloseDB(ref cs2);
+						portalRs = null;
+						Common.Utilities.DBUtils.CloseDB(ref egasConn);
 					}
 				}
 			}
-			catch (Exception ex5)
+			catch (Exception ex)
 			{
-				SocketManager.threadWriteToFile.Enqueue(new ErrorLog("Function 'CMDCloseWorkePeriodRequest' Exception ResendPortalBHTQ General: " + ex5.ToString()));
+				SocketManager.threadWriteToFile.Enqueue(new ErrorLog("Function 'CMDCloseWorkePeriodRequest' Exception ResendPortalBHTQ General: " + ex.ToString()));
 			}
 			try
 			{
 				recordset.Open("Delete From S3MEventLog where AyDate < " + (localsetting.SQLgetDate() - 604800L).ToString() + "; Delete From S3MErrorLog where AyDate < " + (localsetting.SQLgetDate() - 604800L).ToString());
 				SocketManager.threadWriteToFile.Enqueue(new EventLog("CMDCloseWorkPeriodRequest", "Xóa log DB thành công!"));
 			}
-			catch (Exception ex6)
+			catch (Exception ex)
 			{
-				SocketManager.threadWriteToFile.Enqueue(new ErrorLog("CMDCloseWorkPeriodRequest", "Xóa log DB không thành công: " + ex6.ToString()));
+				SocketManager.threadWriteToFile.Enqueue(new ErrorLog("CMDCloseWorkPeriodRequest", "Xóa log DB không thành công: " + ex.ToString()));
 			}
 			finally
 			{

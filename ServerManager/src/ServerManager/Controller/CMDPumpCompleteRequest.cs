@@ -395,22 +395,22 @@ namespace ServerManager.Controller
                                                 bool Error = false;
                                                 string ErrorNumber = "";
                                                 string ErrorDesc = "";
-                                                bool Error3 = false;
-                                                string ErrorNum = "";
-                                                string ErrorDescription = "";
+                                                bool portalError = false;
+                                                string portalErrorNumber = "";
+                                                string portalErrorDesc = "";
                                                 string messageresult = "";
 
                                                 WebUtility.ESC.PutESC(ref dbRs, SocketManager.dbConfig.POSID, SocketManager.dbConfig.COMCODE
                                                                         , ref Error, ref ErrorNumber, ref ErrorDesc, false, tempT2011ID.Split('.')[0], long.Parse(tempT2011OID), false);
                                                 SocketManager.threadWriteToFile.Enqueue(new EventLog("CMDPumpCompleteRequest - TTDL", "PUT ESC: " + (Error ? "ERR - " + ErrorDesc : "OK")));
 
-                                                WebUtility.ESC.PutPortalWithAuthen(ref dbRs, ref Error3, ref ErrorNum, ref ErrorDescription, CustCode, tempT2011ID, long.Parse(tempT2011OID)
+                                                WebUtility.ESC.PutPortalWithAuthen(ref dbRs, ref portalError, ref portalErrorNumber, ref portalErrorDesc, CustCode, tempT2011ID, long.Parse(tempT2011OID)
                                                     , ar.txnid, false, ref tempDT, ref PrList, ref messageresult, britetorId, SocketManager.dbConfig.COMCODE, SocketManager.dbConfig.POSC, SocketManager.dbConfig.POSNAME
                                                      , customerInfo, physicalCard, "", false);
-                                                SocketManager.threadWriteToFile.Enqueue(new EventLog("CMDPumpCompleteRequest - TTDL", "PUT PORTAL: " + (Error3 ? "ERR" : "OK")));
+                                                SocketManager.threadWriteToFile.Enqueue(new EventLog("CMDPumpCompleteRequest - TTDL", "PUT PORTAL: " + (portalError ? "ERR" : "OK")));
                                                 SocketManager.threadWriteToFile.Enqueue(new EventLog("CMDPumpCompleteRequest - TTDL", "PUT PORTAL LOG: " + messageresult.Replace("<textarea>", "\n\r").Replace("</textarea>", "")));
 
-                                                if (Error3) SocketManager.threadWriteToFile.Enqueue(new EventLog("CMDPumpCompleteRequest - TTDL", "PUT PORTAL MSG: " + ErrorDescription));
+                                                if (portalError) SocketManager.threadWriteToFile.Enqueue(new EventLog("CMDPumpCompleteRequest - TTDL", "PUT PORTAL MSG: " + portalErrorDesc));
                                             }
                                         }
                                     }

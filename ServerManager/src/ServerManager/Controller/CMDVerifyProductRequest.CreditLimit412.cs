@@ -62,7 +62,7 @@ namespace ServerManager.Controller
                 pricePossible = price411;
                 cmdAmt = amount412;
                 decimal payableBalance = 0;
-                string acct = "5", acctBan = "131202", ContractNo = "";
+                string payMethod = "5", acctBan = "131202", ContractNo = "";
 
                 QRY = "Select Cust2POS.I ContractNo, CLimit,CLimitGrace,CPeriodGrace,Stopper From Cust2POS Inner Join v_Customer On Cust2POS.Cust=v_Customer.I Where DateFrom<="
                     + tranDate + " And DateTo+86399>=" + tranDate + " And Cust2POS.Role= (select top 1 I from MD.CreditArea where CAcct = '131202') And Cust2POS.POS=" + posId
@@ -160,7 +160,7 @@ namespace ServerManager.Controller
                         + Common.Utilities.ValidationUtil.valOrNull(trType) + ", " + priceRefI + ", "
                         + Common.Utilities.ValidationUtil.valOrNull(britetorId) + ", " + resultType + ", " + BOSL.localsetting.SQLgetDate() + ", "
 
-                        + "" + acct + ", " + Common.Utilities.ValidationUtil.valOrNull(licenseid) + ", "
+                        + "" + payMethod + ", " + Common.Utilities.ValidationUtil.valOrNull(licenseid) + ", "
                         + Common.Utilities.ValidationUtil.valOrNull(cardNumber) + ", "
                         + Common.Utilities.ValidationUtil.valOrNull(reqId) + ", "
                         + Common.Utilities.ValidationUtil.valOrNull(tid) + ", "

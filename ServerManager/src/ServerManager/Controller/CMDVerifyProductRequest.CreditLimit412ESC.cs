@@ -102,13 +102,13 @@ namespace ServerManager.Controller
                 }
                 pricePossible = price;
                 cmdAmt = cmdAmtTmp;
-                string a2 = "5"; // giao dich ban le
+                string payMethod = "5"; // giao dich ban le
 
                 // check 2
                 Dictionary<string, WebUtility.ESC.PProduct> pProduct = new Dictionary<string, WebUtility.ESC.PProduct>();
                 string custMsg = "", checkCreditLog = "";
-                WebUtility.ESC.PProduct cE = null;
-                WebUtility.ESC.QHM amtQuTa = null;
+                WebUtility.ESC.PProduct product = null;
+                WebUtility.ESC.QHM quota = null;
 
                 WebUtility.ESC.PProduct p = new WebUtility.ESC.PProduct(prdC, Math.Round(cmdAmtTmp / price, 3, MidpointRounding.AwayFromZero), price, cmdAmtTmp);
 
@@ -123,13 +123,13 @@ namespace ServerManager.Controller
                 List<WebUtility.ESC.EProduct> eProducts = new List<WebUtility.ESC.EProduct>();
                 eProducts.Add(ep);
 
-                reason = WebUtility.ESC.CheckCreditNew(ref RS, ref creditArea, ref tranDate, ref pProduct, ref amtQuTa, ref custMsg,
+                reason = WebUtility.ESC.CheckCreditNew(ref RS, ref creditArea, ref tranDate, ref pProduct, ref quota, ref custMsg,
                     ref checkCreditLog, comCode, posC, licenseid, "",
                     pProducts, eProducts, britetorId, isCreditCust, false);
                 SocketManager.threadWriteToFile.Enqueue(new EventLog("CMDVerifyProductRequest - checkCreditLimit412ESC", "CheckCredit: " + checkCreditLog.Replace("<textarea>", "\n\r").Replace("</textarea>", "")));
-                if (!pProduct.TryGetValue(prdC, out cE))
+                if (!pProduct.TryGetValue(prdC, out product))
                 {
-                    cE = new WebUtility.ESC.PProduct();
+                    product = new WebUtility.ESC.PProduct();
                 }
 
                 if (!string.IsNullOrEmpty(reason))
@@ -143,7 +143,7 @@ namespace ServerManager.Controller
 
                 quantityPossible = cmdQty;
                 amountPossible = cmdAmtTmp;
-                amtQuTa = amtQuTa ?? new WebUtility.ESC.QHM();
+                quota = quota ?? new WebUtility.ESC.QHM();
 
                 // insert to PayLog                
                 string SQLGhi1 =
@@ -164,24 +164,24 @@ namespace ServerManager.Controller
                     + Common.Utilities.ValidationUtil.valOrNull(britetorId) + ", "
                     + resultType.ToString() + ", "
                     + BOSL.localsetting.SQLgetDate().ToString() + ", "
-                    + a2 + ", "
+                    + payMethod + ", "
                     + Common.Utilities.ValidationUtil.valOrNull(licenseid) + ", "
                     + Common.Utilities.ValidationUtil.valOrNull(cardNumber) + ", "
                     + Common.Utilities.ValidationUtil.valOrNull(reqId) + ", "
                     + Common.Utilities.ValidationUtil.valOrNull(tid) + ", "
                     + Common.Utilities.ValidationUtil.valOrNull(mid) + ", "
                     + Common.Utilities.ValidationUtil.valOrNull(custMsg) + ", "
-                    + Common.Utilities.ValidationUtil.valOrNull(new long?(cE.quotaId)) + ", "
+                    + Common.Utilities.ValidationUtil.valOrNull(new long?(product.quotaId)) + ", "
                     + Common.Utilities.ValidationUtil.valOrNull(taxNumber) + ", "
                     + Common.Utilities.ValidationUtil.valOrNull(plxidType) + ", "
                     + Common.Utilities.ValidationUtil.valOrNull(EWSID) + ", "
-                    + amtQuTa.creditCustId + ", "
-                    + amtQuTa.ivCustId + ", "
-                    + amtQuTa.pointCustId + ", "
-                    + Common.Utilities.ValidationUtil.valOrNull(amtQuTa.britetorIdOfPointCust) + ", "
-                    + amtQuTa.toCustId + ", "
-                    + amtQuTa.custQuotaId + ", "
-                    + cE.vehicleType
+                    + quota.creditCustId + ", "
+                    + quota.ivCustId + ", "
+                    + quota.pointCustId + ", "
+                    + Common.Utilities.ValidationUtil.valOrNull(quota.britetorIdOfPointCust) + ", "
+                    + quota.toCustId + ", "
+                    + quota.custQuotaId + ", "
+                    + product.vehicleType
                 + ");";
 
 

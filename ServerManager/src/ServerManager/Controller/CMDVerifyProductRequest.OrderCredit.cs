@@ -50,7 +50,7 @@ namespace ServerManager.Controller
                 pricePossible = price;
                 cmdAmt = cmdAmtTmp;
                 decimal qty = Math.Round(cmdAmtTmp / price, 3, MidpointRounding.AwayFromZero);
-                string a2 = "5"; // giao dich ban le
+                string payMethod = "5"; // giao dich ban le
 
                 lock (order)
                 {
@@ -81,7 +81,7 @@ namespace ServerManager.Controller
                         + Common.Utilities.ValidationUtil.valOrNull(britetorId) + ", "
                         + resultType.ToString() + ", "
                         + BOSL.localsetting.SQLgetDate().ToString() + ", "
-                        + a2 + ", "
+                        + payMethod + ", "
                         + Common.Utilities.ValidationUtil.valOrNull(licenseid) + ", "
                         + Common.Utilities.ValidationUtil.valOrNull(cardNumber) + ", "
                         + Common.Utilities.ValidationUtil.valOrNull(reqId) + ", "

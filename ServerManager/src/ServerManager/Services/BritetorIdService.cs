@@ -118,7 +118,7 @@ namespace ServerManager.Services
                     if (voucherPoint > 0 && rewardPoint == 0)
                     {
                         lstVoucherPoint = lstPrEgasPOINT;
-                        lstVoucherPoint.ForEach(x => { x.tranType = "8"; x.PayMethod = long.Parse("8"); });
+                        lstVoucherPoint.ForEach(x => { x.tranType = "8"; x.PayMethod = 8; });
                         PaylogRepository.UpdateSendBritetorStateAndPointType("1", "", "416", sTxnId, "8");  //Thang diem la hinh thuc thanh toan
                     }
                     else if (voucherPoint == 0 && rewardPoint > 0)
@@ -165,7 +165,7 @@ namespace ServerManager.Services
                 voucherItem.dispamt = voucherPoint;
                 voucherItem.soluong = voucherQty;
                 voucherItem.tranType = "8";
-                voucherItem.PayMethod = long.Parse("8");
+                voucherItem.PayMethod = 8;
                 lstVoucherPoint = new List<PrEgas> { voucherItem };
 
                 var rewardItem = JsonConvert.DeserializeObject<PrEgas>(JsonConvert.SerializeObject(prEgasSource));

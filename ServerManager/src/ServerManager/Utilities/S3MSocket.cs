@@ -41,7 +41,7 @@ namespace ServerManager.Utilities
             catch (Exception ex)
             {
                 SocketManager.threadWriteToFile.Enqueue(new ErrorLog("Open TCP Server Failed", "With: " + ex.ToString()));
-                listener = new TcpListener(IPAddress.Parse(((IPEndPoint)listener.LocalEndpoint).Address.ToString()), Int32.Parse(((IPEndPoint)listener.LocalEndpoint).Port.ToString()) + 1);
+                listener = new TcpListener(((IPEndPoint)listener.LocalEndpoint).Address, ((IPEndPoint)listener.LocalEndpoint).Port + 1);
                 listener.Start();
                 SocketManager.threadWriteToFile.Enqueue(new EventLog("KTMS " + SocketManager.ktmsVersion + " Open TCP Server", "With: " + listener.LocalEndpoint.ToString()));
                 listener.BeginAcceptSocket(new AsyncCallback(AcceptCallback), listener);
