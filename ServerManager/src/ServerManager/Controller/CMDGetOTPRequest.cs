@@ -11,11 +11,11 @@ namespace ServerManager.Controller
             JObject result = new JObject();
             try
             {
-                OTPReq x = request.ToObject<OTPReq>();
+                OTPReq otpReq = request.ToObject<OTPReq>();
                 try
                 {
                     //CHECK PLXID
-                    if (x.plxidtype == "1")
+                    if (otpReq.plxidtype == "1")
                     {
                         string responseRQPLX = "";
                         string token = "";
@@ -46,7 +46,7 @@ namespace ServerManager.Controller
                         }
 
                         url = SocketManager.ktmConfig.KTM_BRITETOR_URL_GET_OTP;
-                        var plxreq = Newtonsoft.Json.JsonConvert.SerializeObject(x.ToObjectGetOTPPLX());
+                        var plxreq = Newtonsoft.Json.JsonConvert.SerializeObject(otpReq.ToObjectGetOTPPLX());
 
                         SocketManager.threadWriteToFile.Enqueue(new Common.Utilities.EventLog("CALL BRITETOR SEND OTP: " + url, plxreq));
                         responseRQPLX = Common.Utilities.AjaxCall.webRequest(url, plxreq, token, "POST", "application/json", timeout, ref szErrMsg);
@@ -56,12 +56,12 @@ namespace ServerManager.Controller
                             OTPResBRITETOR britetorRS = Newtonsoft.Json.JsonConvert.DeserializeObject<OTPResBRITETOR>(responseRQPLX);
                             result = JObject.FromObject(new
                             {
-                                apiname = x.apiname,
-                                requestid = x.requestid,
+                                apiname = otpReq.apiname,
+                                requestid = otpReq.requestid,
                                 respdatetime = DateTime.Now.ToString("dd-MM-yyyy HH:mm:ss.fff"),
                                 plxid = britetorRS.britetorId,
-                                plxidtype = x.plxidtype,
-                                pointtype = x.pointtype,
+                                plxidtype = otpReq.plxidtype,
+                                pointtype = otpReq.pointtype,
                                 szErrMsg = (britetorRS.status == "1" ? "Thành công!" : (britetorRS.message ?? "Thất bại!")),
                                 szErrCode = (britetorRS.status == "1" ? "00" : "01"),
                                 szOtpTimeout = britetorRS.otpTimeout
@@ -77,12 +77,12 @@ namespace ServerManager.Controller
                     {
                         result = JObject.FromObject(new
                         {
-                            apiname = x.apiname,
-                            requestid = x.requestid,
+                            apiname = otpReq.apiname,
+                            requestid = otpReq.requestid,
                             respdatetime = DateTime.Now.ToString("dd-MM-yyyy HH:mm:ss.fff"),
-                            plxid = x.plxid,
-                            plxidtype = x.plxidtype,
-                            pointtype = x.pointtype,
+                            plxid = otpReq.plxid,
+                            plxidtype = otpReq.plxidtype,
+                            pointtype = otpReq.pointtype,
                             szErrMsg = "Thành công!",
                             szErrCode = "00"
                         });
@@ -92,8 +92,8 @@ namespace ServerManager.Controller
                 {
                     result = JObject.FromObject(new
                     {
-                        apiname = x.apiname,
-                        requestid = x.requestid,
+                        apiname = otpReq.apiname,
+                        requestid = otpReq.requestid,
                         respdatetime = DateTime.Now.ToString("dd-MM-yyyy HH:mm:ss.fff"),
                         szErrCode = "01",
                         szErrMsg = "Lỗi hệ thống: " + ex.Message

@@ -19,15 +19,15 @@ namespace ServerManager.Controller
             JObject jObject = null;
             try
             {
-                AmountRequest request2 = request.ToObject<AmountRequest>();
+                AmountRequest amountRequest = request.ToObject<AmountRequest>();
                 try
                 {
                     string sql = "";
                     BigInteger txnId = -1;
-                    string transdate = request2.transdate.Replace("-", "/");
+                    string transdate = amountRequest.transdate.Replace("-", "/");
 
                     Int64 affectedRows = 1;
-                    if (request2.txnid == 0)
+                    if (amountRequest.txnid == 0)
                     {
                         ADODB.Connection sServerCnn = null;
                         ADODB.Recordset rs = new ADODB.Recordset();
@@ -37,31 +37,31 @@ namespace ServerManager.Controller
                         {
                             try
                             {
-                                request2.productid = Int64.Parse(VNPTAPI.Utilities.Utils.getIdByC("P", request2.productcode, sServerCnn));
+                                amountRequest.productid = Int64.Parse(VNPTAPI.Utilities.Utils.getIdByC("P", amountRequest.productcode, sServerCnn));
                             }
                             catch { }
 
-                            string POSID = request2.posid == null ? request2.productcode : request2.posid;
+                            string POSID = amountRequest.posid == null ? amountRequest.productcode : amountRequest.posid;
                             txnId = Utils.genTxnIdByPosId(POSID);
                             sql = "Insert into PayLog (TxnId, LogId, PayRefNo, PayResDate, PayAmt, WSId, CardHolderName, T, CustCode, AprovalCode, MerchantId, TerminalId, PayState,PumpTranType, SySD, BankCode, CardNumber, EntryMode) Values (" +
                                         txnId + ", " +
-                                        request2.requestid + ", " +
-                                        ValidationUtil.valOrNull(request2.refnumber) + ", " +
+                                        amountRequest.requestid + ", " +
+                                        ValidationUtil.valOrNull(amountRequest.refnumber) + ", " +
                                         BOSL.localsetting.DateTimeParse(ref transdate) + ", " +
-                                        request2.amount + ", " +
-                                        ValidationUtil.valOrNull(request2.workperiodid) + ", " +
-                                        ValidationUtil.valOrNull(request2.cardno) + ", " +
-                                        request2.trantype + ", " +
-                                        ValidationUtil.valOrNull(request2.plxid) + ", " +
-                                        ValidationUtil.valOrNull(request2.invoicenumber) + ", " +
-                                        ValidationUtil.valOrNull(request2.storecode) + ", " +
-                                        ValidationUtil.valOrNull(request2.posid) + ", " +
-                                        ValidationUtil.valOrNull(request2.statuscode) + ", " +
-                                        request2.pumptrantype + ", " +
+                                        amountRequest.amount + ", " +
+                                        ValidationUtil.valOrNull(amountRequest.workperiodid) + ", " +
+                                        ValidationUtil.valOrNull(amountRequest.cardno) + ", " +
+                                        amountRequest.trantype + ", " +
+                                        ValidationUtil.valOrNull(amountRequest.plxid) + ", " +
+                                        ValidationUtil.valOrNull(amountRequest.invoicenumber) + ", " +
+                                        ValidationUtil.valOrNull(amountRequest.storecode) + ", " +
+                                        ValidationUtil.valOrNull(amountRequest.posid) + ", " +
+                                        ValidationUtil.valOrNull(amountRequest.statuscode) + ", " +
+                                        amountRequest.pumptrantype + ", " +
                                         BOSL.localsetting.SQLgetDate() + ", " +
-                                        ValidationUtil.valOrNull(request2.bankcode) + ", " +
-                                        ValidationUtil.valOrNull(request2.cardnumber) + ", " +
-                                        ValidationUtil.valOrNull(request2.entrymode) + ");";
+                                        ValidationUtil.valOrNull(amountRequest.bankcode) + ", " +
+                                        ValidationUtil.valOrNull(amountRequest.cardnumber) + ", " +
+                                        ValidationUtil.valOrNull(amountRequest.entrymode) + ");";
                         }
                         catch { throw; }
                         finally
@@ -74,26 +74,26 @@ namespace ServerManager.Controller
                     else
                     {
                         string egasid = "";
-                        sql = "Update PayLog set LogId = " + request2.requestid +
-                                    ", POSId = " + ValidationUtil.valOrNull(request2.posid) +
-                                    ", PayRefNo = '" + (request2.refnumber ?? "").Replace("'", "''") +
+                        sql = "Update PayLog set LogId = " + amountRequest.requestid +
+                                    ", POSId = " + ValidationUtil.valOrNull(amountRequest.posid) +
+                                    ", PayRefNo = '" + (amountRequest.refnumber ?? "").Replace("'", "''") +
                                     "', PAYResDate = " + BOSL.localsetting.DateTimeParse(ref transdate) +
-                                    ", WSId = " + ValidationUtil.valOrNull(request2.workperiodid) +
-                                    ", CardHolderName = " + ValidationUtil.valOrNull(request2.cardno) +
-                                    ", AprovalCode = " + ValidationUtil.valOrNull(request2.invoicenumber) +
-                                    ", PAYState = " + ValidationUtil.valOrNull(request2.statuscode) +
-                                    ", PayAmt = " + request2.amount +
-                                    ", T = " + request2.trantype +
-                                    ", CustCode = " + ValidationUtil.valOrNull(request2.plxid) +
-                                    ", MerchantId = " + ValidationUtil.valOrNull(request2.storecode) +
-                                    ", PumpTranType = " + request2.pumptrantype +
+                                    ", WSId = " + ValidationUtil.valOrNull(amountRequest.workperiodid) +
+                                    ", CardHolderName = " + ValidationUtil.valOrNull(amountRequest.cardno) +
+                                    ", AprovalCode = " + ValidationUtil.valOrNull(amountRequest.invoicenumber) +
+                                    ", PAYState = " + ValidationUtil.valOrNull(amountRequest.statuscode) +
+                                    ", PayAmt = " + amountRequest.amount +
+                                    ", T = " + amountRequest.trantype +
+                                    ", CustCode = " + ValidationUtil.valOrNull(amountRequest.plxid) +
+                                    ", MerchantId = " + ValidationUtil.valOrNull(amountRequest.storecode) +
+                                    ", PumpTranType = " + amountRequest.pumptrantype +
                                     ", SysD = " + BOSL.localsetting.SQLgetDate() +
-                                    ", BankCode = " + ValidationUtil.valOrNull(request2.bankcode) +
-                                    ", CardNumber = " + ValidationUtil.valOrNull(request2.cardnumber) +
-                                    ", EntryMode = " + ValidationUtil.valOrNull(request2.entrymode) +
-                                    " Where TxnId = " + request2.txnid;
+                                    ", BankCode = " + ValidationUtil.valOrNull(amountRequest.bankcode) +
+                                    ", CardNumber = " + ValidationUtil.valOrNull(amountRequest.cardnumber) +
+                                    ", EntryMode = " + ValidationUtil.valOrNull(amountRequest.entrymode) +
+                                    " Where TxnId = " + amountRequest.txnid;
 
-                        if (request2.statuscode == "00")
+                        if (amountRequest.statuscode == "00")
                         {
                             ADODB.Connection rCnn = null;
                             ADODB.Recordset rs = new ADODB.Recordset();
@@ -102,7 +102,7 @@ namespace ServerManager.Controller
 
                             try
                             {
-                                rs.Open("Select EgasRef from PayLog where TxnId = " + request2.txnid);
+                                rs.Open("Select EgasRef from PayLog where TxnId = " + amountRequest.txnid);
                                 if (!rs.EOF)
                                 {
                                     egasid = rs.Fields["EgasRef"].Value is DBNull ? "" : rs.Fields["EgasRef"].Value.ToString();
@@ -150,7 +150,7 @@ namespace ServerManager.Controller
                     if (DatabaseUtils.executeSQL("CMDIndPaymentResult", sql, "PayLog", ref affectedRows, "I", SocketManager.threadWriteToFile) == "SUCCESSFUL")
                     {
                         //Thực hiện CMT
-                        if (request2.statuscode == "00" && request2.txnid == 0 && request2.amount != request2.orderamount)
+                        if (amountRequest.statuscode == "00" && amountRequest.txnid == 0 && amountRequest.amount != amountRequest.orderamount)
                         {
                             //CALL EGAS CreateTransaction
                             ADODB.Connection egasCnn = null;
@@ -164,18 +164,18 @@ namespace ServerManager.Controller
                                 StringBuilder log = new StringBuilder();
 
                                 var lstOEGasTTVal = new System.Collections.Generic.List<VNPTAPI.Model.PrEgas>();
-                                lstOEGasTTVal.Add(new VNPTAPI.Model.PrEgas(request2.productid + "", request2.amount, request2.cardno, request2.trantype, request2.refnumber));
+                                lstOEGasTTVal.Add(new VNPTAPI.Model.PrEgas(amountRequest.productid + "", amountRequest.amount, amountRequest.cardno, amountRequest.trantype, amountRequest.refnumber));
                                 var resultCallEgasCreateTransaction = "";
                                 if (SocketManager.serverConfig.createTransactionYourSelf)
                                 {
-                                    resultCallEgasCreateTransaction = new VNPTAPI.EGASTT(SocketManager.StationCode, request2.workperiodid, egasCnn, BOSL.localsetting.DateTimeParse(ref transdate), decimal.Parse(txnId.ToString()))
-                                    .createEgasTransaction(shipcode, 3, tableNR, lstOEGasTTVal, request2.plxid, request2.plxid, "", "", "", log, request2.trantype, "2", 0L, "2", "", null, true);
+                                    resultCallEgasCreateTransaction = new VNPTAPI.EGASTT(SocketManager.StationCode, amountRequest.workperiodid, egasCnn, BOSL.localsetting.DateTimeParse(ref transdate), decimal.Parse(txnId.ToString()))
+                                    .createEgasTransaction(shipcode, 3, tableNR, lstOEGasTTVal, amountRequest.plxid, amountRequest.plxid, "", "", "", log, amountRequest.trantype, "2", 0L, "2", "", null, true);
                                 }
                                 else
                                 {
                                     resultCallEgasCreateTransaction = Utils.CallEgasCreateTransaction(false,
-                                       request2.workperiodid, BOSL.localsetting.DateTimeParse(ref transdate), txnId, shipcode, 3, lstOEGasTTVal,
-                                       request2.plxid, request2.plxid, "", "", "", request2.trantype, ref log, "2", "", null);
+                                       amountRequest.workperiodid, BOSL.localsetting.DateTimeParse(ref transdate), txnId, shipcode, 3, lstOEGasTTVal,
+                                       amountRequest.plxid, amountRequest.plxid, "", "", "", amountRequest.trantype, ref log, "2", "", null);
                                 }
 
                                 var SbLog = "";
@@ -211,8 +211,8 @@ namespace ServerManager.Controller
 
                         jObject = JObject.FromObject(new
                         {
-                            apiname = request2.apiname,
-                            requestid = request2.requestid,
+                            apiname = amountRequest.apiname,
+                            requestid = amountRequest.requestid,
                             responseDateToTime = DateTime.Now.ToString("dd-MM-yyyy HH:mm:ss"),
                             resultCode = "00"
                         });
@@ -224,8 +224,8 @@ namespace ServerManager.Controller
                 {
                     jObject = JObject.FromObject(new
                     {
-                        apiname = request2.apiname,
-                        requestid = request2.requestid,
+                        apiname = amountRequest.apiname,
+                        requestid = amountRequest.requestid,
                         responseDateToTime = DateTime.Now.ToString("dd-MM-yyyy HH:mm:ss"),
                         resultCode = "01",
                         Description = "Cập nhật thông tin giao dịch không thành công! " + ex.Message

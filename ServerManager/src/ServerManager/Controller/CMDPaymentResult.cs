@@ -17,10 +17,10 @@ namespace ServerManager.Controller
             JObject jObject = null;
             try
             {
-                AmountRequest request2 = request.ToObject<AmountRequest>();
+                AmountRequest amountRequest = request.ToObject<AmountRequest>();
                 try
                 {
-                    string transdate = request2.transdate.Replace("-", "/");
+                    string transdate = amountRequest.transdate.Replace("-", "/");
                     Int64 affectedRows = 1;
 
                     ADODB.Connection cnn = null;
@@ -29,8 +29,8 @@ namespace ServerManager.Controller
                     rs.ActiveConnection = cnn;
                     try
                     {
-                        if (VNPTAPI.Utilities.Utils.getSQLVal(rs, "Select txnid from UnitLog Where txnid = " + request2.txnid + " and flag = 1 and AydatePayReq is not null") == "-1")
-                            throw new Exception("Không tìm thấy giao dịch " + request2.txnid + "!");
+                        if (VNPTAPI.Utilities.Utils.getSQLVal(rs, "Select txnid from UnitLog Where txnid = " + amountRequest.txnid + " and flag = 1 and AydatePayReq is not null") == "-1")
+                            throw new Exception("Không tìm thấy giao dịch " + amountRequest.txnid + "!");
                     }
                     finally
                     {
@@ -40,24 +40,24 @@ namespace ServerManager.Controller
                     }
 
                     string sql = "Insert into PayLog (TxnId, LogId, PayRefNo, PayResDate, PayAmt, WSId, CardHolderName, T, CustCode, AprovalCode, MerchantId, TerminalId, PayState, PumpTranType, SySD, BankCode, CardNumber, EntryMode) Values (" +
-                                request2.txnid + ", " +
-                                ValidationUtil.valOrNull(request2.requestid) + ", " +
-                                ValidationUtil.valOrNull(request2.refnumber) + ", " +
+                                amountRequest.txnid + ", " +
+                                ValidationUtil.valOrNull(amountRequest.requestid) + ", " +
+                                ValidationUtil.valOrNull(amountRequest.refnumber) + ", " +
                                 BOSL.localsetting.DateTimeParse(ref transdate) + ", " +
-                                request2.amount + ", " +
-                                ValidationUtil.valOrNull(request2.workperiodid) + ", " +
-                                ValidationUtil.valOrNull(request2.cardno) + ", " +
-                                ValidationUtil.valOrNull(request2.trantype) + ", " +
-                                ValidationUtil.valOrNull(request2.plxid) + ", " +
-                                ValidationUtil.valOrNull(request2.invoicenumber) + ", " +
-                                ValidationUtil.valOrNull(request2.storecode) + ", " +
-                                ValidationUtil.valOrNull(request2.posid) + ", " +
-                                ValidationUtil.valOrNull(request2.statuscode) + ", " +
-                                ValidationUtil.valOrNull(request2.pumptrantype) + ", " +
+                                amountRequest.amount + ", " +
+                                ValidationUtil.valOrNull(amountRequest.workperiodid) + ", " +
+                                ValidationUtil.valOrNull(amountRequest.cardno) + ", " +
+                                ValidationUtil.valOrNull(amountRequest.trantype) + ", " +
+                                ValidationUtil.valOrNull(amountRequest.plxid) + ", " +
+                                ValidationUtil.valOrNull(amountRequest.invoicenumber) + ", " +
+                                ValidationUtil.valOrNull(amountRequest.storecode) + ", " +
+                                ValidationUtil.valOrNull(amountRequest.posid) + ", " +
+                                ValidationUtil.valOrNull(amountRequest.statuscode) + ", " +
+                                ValidationUtil.valOrNull(amountRequest.pumptrantype) + ", " +
                                 BOSL.localsetting.SQLgetDate() + ", " +
-                                ValidationUtil.valOrNull(request2.bankcode) + ", " +
-                                ValidationUtil.valOrNull(request2.cardnumber) + ", " +
-                                ValidationUtil.valOrNull(request2.entrymode) + ");";
+                                ValidationUtil.valOrNull(amountRequest.bankcode) + ", " +
+                                ValidationUtil.valOrNull(amountRequest.cardnumber) + ", " +
+                                ValidationUtil.valOrNull(amountRequest.entrymode) + ");";
 
                     if (DatabaseUtils.executeSQL("CMDPaymentResult", sql, "PayLog", ref affectedRows, "I", SocketManager.threadWriteToFile) != "SUCCESSFUL")
                         throw new Exception("Không lưu được PayLog!");
@@ -65,10 +65,10 @@ namespace ServerManager.Controller
                     jObject = JObject.FromObject(new
                     {
                         tran_code = "egas_paymentresult",
-                        request_id = request2.requestid,
+                        request_id = amountRequest.requestid,
                         timestamp = DateTime.Now.ToString("dd-MM-yyyy HH:mm:ss"),
                         errorcode = "00",
-                        txnid = request2.txnid.ToString()
+                        txnid = amountRequest.txnid.ToString()
                     });
                 }
                 catch (Exception ex)
@@ -76,10 +76,10 @@ namespace ServerManager.Controller
                     jObject = JObject.FromObject(new
                     {
                         tran_code = "egas_paymentresult",
-                        request_id = request2.requestid,
+                        request_id = amountRequest.requestid,
                         timestamp = DateTime.Now.ToString("dd-MM-yyyy HH:mm:ss"),
                         errorcode = "01",
-                        txnid = request2.txnid.ToString(),
+                        txnid = amountRequest.txnid.ToString(),
                         message = "Cập nhật thông tin giao dịch không thành công! " + ex.Message
                     });
                     SocketManager.threadWriteToFile.Enqueue(new ErrorLog("CMDPaymentResult", "Cập nhật thông tin giao dịch không thành công! " + ex.ToString()));

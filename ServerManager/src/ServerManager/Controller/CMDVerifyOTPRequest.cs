@@ -11,19 +11,19 @@ namespace ServerManager.Controller
         public static JObject responseCMDVerifyOTPRequest(JObject request)
         {
             JObject result = new JObject();
-            OTPReq x = null;
+            OTPReq otpReq = null;
             string response = "";
             try
             {
-                x = request.ToObject<OTPReq>();
+                otpReq = request.ToObject<OTPReq>();
                 response = "00";
                 ADODB.Connection conn = null;
                 try
                 {
                     //Check thiet bị PLXID
-                    if (x.plxidtype == "1")//PLXID
+                    if (otpReq.plxidtype == "1")//PLXID
                     {
-                        if (x.pumptrantype.ToString() != "4")
+                        if (otpReq.pumptrantype.ToString() != "4")
                         {
                             string responseRQPLX = "";
                             string token = "";
@@ -54,7 +54,7 @@ namespace ServerManager.Controller
                             }
 
                             url = SocketManager.ktmConfig.KTM_BRITETOR_URL_VERIFY_OTP;
-                            var plxreq = Newtonsoft.Json.JsonConvert.SerializeObject(x.ToObjectVerifyOTPPLX());
+                            var plxreq = Newtonsoft.Json.JsonConvert.SerializeObject(otpReq.ToObjectVerifyOTPPLX());
 
                             SocketManager.threadWriteToFile.Enqueue(new Common.Utilities.EventLog("CALL BRITETOR VERIFY OTP: " + url, plxreq));
                             responseRQPLX = Common.Utilities.AjaxCall.webRequest(url, plxreq, token, "POST", "application/json", timeout, ref szErrMsg);
@@ -76,8 +76,8 @@ namespace ServerManager.Controller
                                 }
                                 result = JObject.FromObject(new
                                 {
-                                    apiname = x.apiname,
-                                    requestid = x.requestid,
+                                    apiname = otpReq.apiname,
+                                    requestid = otpReq.requestid,
                                     respdatetime = DateTime.Now.ToString("dd-MM-yyyy HH:mm:ss.fff"),
                                     szMsg = (britetorRS.message ?? "Thành công!"),
                                     szErrCode = response
@@ -88,8 +88,8 @@ namespace ServerManager.Controller
                                 SocketManager.threadWriteToFile.Enqueue(new Common.Utilities.EventLog("RESPONSE BRITETOR VERIFY OTP: " + url, "API response error: " + szErrMsg));
                                 result = JObject.FromObject(new
                                 {
-                                    apiname = x.apiname,
-                                    requestid = x.requestid,
+                                    apiname = otpReq.apiname,
+                                    requestid = otpReq.requestid,
                                     respdatetime = DateTime.Now.ToString("dd-MM-yyyy HH:mm:ss.fff"),
                                     szMsg = "Không kết nối PLXID!",
                                     szErrCode = "06"
@@ -120,32 +120,32 @@ namespace ServerManager.Controller
                     string publicKey = WebUtility.ESC.readSysparamNotMdef(ref rsData, "KTM_PORTAL_PUBLKEY");
 
                     string signimgstr = string.Format("{0}|{1}|{2}|{3}|{4}|{5}|{6}|{7}|{8}|{9}|{10}"
-                        , x.requestid
-                        , x.requestdate
-                        , x.plxid
-                        , x.licenseID
-                        , x.pointtype
+                        , otpReq.requestid
+                        , otpReq.requestdate
+                        , otpReq.plxid
+                        , otpReq.licenseID
+                        , otpReq.pointtype
                         , SocketManager.dbConfig.POSC
                         , SocketManager.dbConfig.COMCODE
-                        , x.tid
-                        , x.txnid.ToString()
-                        , x.otpvalue
+                        , otpReq.tid
+                        , otpReq.txnid.ToString()
+                        , otpReq.otpvalue
                         , sckey
                         );
 
                     JObject request2 = JObject.FromObject(new
                     {
-                        requestid = x.requestid,
-                        requestdate = x.requestdate,
-                        plxid = x.plxid,
-                        licenseID = x.licenseID,
-                        pointtype = x.pointtype,
+                        requestid = otpReq.requestid,
+                        requestdate = otpReq.requestdate,
+                        plxid = otpReq.plxid,
+                        licenseID = otpReq.licenseID,
+                        pointtype = otpReq.pointtype,
                         posid = SocketManager.dbConfig.POSC,
                         storecode = SocketManager.dbConfig.COMCODE,
-                        tid = x.tid,
-                        txnid = x.txnid.ToString(),
-                        otpvalue = x.otpvalue,
-                        pumptrantype = x.pumptrantype,
+                        tid = otpReq.tid,
+                        txnid = otpReq.txnid.ToString(),
+                        otpvalue = otpReq.otpvalue,
+                        pumptrantype = otpReq.pumptrantype,
                         signature = Utils.EncryptRSASHA(signimgstr, publicKey)
                     });
 
@@ -153,8 +153,8 @@ namespace ServerManager.Controller
                     SocketManager.threadWriteToFile.Enqueue(new Common.Utilities.EventLog("RESPONSE BRITETOR VERIFY PIN: ", szVerifyErrMsg));
                     result = JObject.FromObject(new
                     {
-                        apiname = x.apiname,
-                        requestid = x.requestid,
+                        apiname = otpReq.apiname,
+                        requestid = otpReq.requestid,
                         respdatetime = DateTime.Now.ToString("dd-MM-yyyy HH:mm:ss.fff"),
                         szMsg = (szOutMsg),
                         szErrCode = resultEgas
@@ -164,8 +164,8 @@ namespace ServerManager.Controller
                 {
                     result = JObject.FromObject(new
                     {
-                        apiname = x.apiname,
-                        requestid = x.requestid,
+                        apiname = otpReq.apiname,
+                        requestid = otpReq.requestid,
                         respdatetime = DateTime.Now.ToString("dd-MM-yyyy HH:mm:ss.fff"),
                         szErrCode = "09",
                         szErrMsg = "Lỗi hệ thống: " + exx.Message
