@@ -36,12 +36,12 @@ namespace ServerManager.Controller
                 string terminalid = request["terminalid"].ToString();
                 string sSQLCmdExp = "";
                 string transDate = "";
-                string sSQLBritetor = "";
+                string sSQLPayLog = "";
                 // Call TargetService to get AccessToken - Token HDBank
-                string urlSendBritetor = SocketManager.ktmConfig.KTM_HDB_URL_GET_TOKEN;
-                SocketManager.threadWriteToFile.Enqueue(new EventLog("Call HDBank " + urlSendBritetor, "***"));
-                string sendBritetorResult = WebServiceUtility.WebServiceRequest(WebServiceUtility.WebRequestMethods.POST, urlSendBritetor, SocketManager.ktmConfig.KTM_HDB_ACCOUNT, WebServiceUtility.AuthenticationSchemes.AnonymousAuthentication, "", "", 60000);
-                SocketManager.threadWriteToFile.Enqueue(new EventLog("Response HDBank result: " + urlSendBritetor, "***"));
+                string urlToken = SocketManager.ktmConfig.KTM_HDB_URL_GET_TOKEN;
+                SocketManager.threadWriteToFile.Enqueue(new EventLog("Call HDBank " + urlToken, "***"));
+                string hdbResult = WebServiceUtility.WebServiceRequest(WebServiceUtility.WebRequestMethods.POST, urlToken, SocketManager.ktmConfig.KTM_HDB_ACCOUNT, WebServiceUtility.AuthenticationSchemes.AnonymousAuthentication, "", "", 60000);
+                SocketManager.threadWriteToFile.Enqueue(new EventLog("Response HDBank result: " + urlToken, "***"));
                 DateTime reponsedate = DateTime.Now;
                 try
                 {
@@ -54,7 +54,7 @@ namespace ServerManager.Controller
                 // get token access
                 string fromDate = reponsedate.AddDays(-2).ToString("yyyyMMdd") + "0000";
                 string toDate = reponsedate.AddDays(2).ToString("yyyyMMdd") + "2359";
-                string token = JObject.Parse(sendBritetorResult).SelectToken("accessToken").ToString();
+                string token = JObject.Parse(hdbResult).SelectToken("accessToken").ToString();
                 string param = "fromDate=" + fromDate + 
                                "&toDate=" + toDate +
                                "&mid=" + storecode +
@@ -62,14 +62,14 @@ namespace ServerManager.Controller
                                "&wpid=" + workperiodid;
 
                 SocketManager.threadWriteToFile.Enqueue(new EventLog("SendLogToBRITETOR " + SocketManager.ktmConfig.KTM_HDB_URL_GET_DATA, "Param: " + param));
-                sendBritetorResult = WebServiceUtility.WebServiceRequest(WebServiceUtility.WebRequestMethods.POST, SocketManager.ktmConfig.KTM_HDB_URL_GET_DATA, param, WebServiceUtility.AuthenticationSchemes.NtlmAuthentication, token, "", 60000);
-                SocketManager.threadWriteToFile.Enqueue(new EventLog("Response SendLogToBRITETOR result: " + SocketManager.ktmConfig.KTM_HDB_URL_GET_DATA, sendBritetorResult));
+                hdbResult = WebServiceUtility.WebServiceRequest(WebServiceUtility.WebRequestMethods.POST, SocketManager.ktmConfig.KTM_HDB_URL_GET_DATA, param, WebServiceUtility.AuthenticationSchemes.NtlmAuthentication, token, "", 60000);
+                SocketManager.threadWriteToFile.Enqueue(new EventLog("Response SendLogToBRITETOR result: " + SocketManager.ktmConfig.KTM_HDB_URL_GET_DATA, hdbResult));
 
 
                 // Lấy data 
                 try
                 {
-                    List<JObject> lstResult = JObject.Parse(sendBritetorResult)["data"].ToObject<List<JObject>>();
+                    List<JObject> lstResult = JObject.Parse(hdbResult)["data"].ToObject<List<JObject>>();
                     int i = 0;
                     List<object> payLogValues = new List<object>();
                     foreach (JObject child in lstResult)
@@ -80,7 +80,7 @@ namespace ServerManager.Controller
                                 transDate = child["valueDate"].ToString().Replace("-", "/");
                                 if (RS.EOF) {
                                     i++;
-                                    sSQLBritetor += "Insert into PayLog (TxnId, PayRefNo, PayResDate, PayAmt, WSId, CardHolderName, T, CustCode, invoicenumber, PayState, SySD, licenseid, terminalid, MerchantId, sendBRITETORStatus) Values (" +
+                                    sSQLPayLog += "Insert into PayLog (TxnId, PayRefNo, PayResDate, PayAmt, WSId, CardHolderName, T, CustCode, invoicenumber, PayState, SySD, licenseid, terminalid, MerchantId, sendBRITETORStatus) Values (" +
                                         "?, " + ValidationUtil.valOrNull(child["refNumber"].ToString()) + ", " + localsetting.DateTimeParse(ref transDate) + ", " +
                                         "?, " + ValidationUtil.valOrNull(child["workPeriodID"].ToString()) + ", " +
                                         ValidationUtil.valOrNull(child["custcardNo"].ToString()) + ", ?"
@@ -91,7 +91,7 @@ namespace ServerManager.Controller
 
                                 } else if (RS.Fields["PayState"].Value.ToString() != "00") {
                                     i++;
-                                    sSQLBritetor += "Update PayLog set MerchantId = " + ValidationUtil.valOrNull(child["merchantId"].ToString()) + ", " +
+                                    sSQLPayLog += "Update PayLog set MerchantId = " + ValidationUtil.valOrNull(child["merchantId"].ToString()) + ", " +
                                                     "PAYResDate = " + localsetting.DateTimeParse(ref transDate) + ", " +
                                                     "WSId = " + ValidationUtil.valOrNull(child["workPeriodID"].ToString()) + ", " +
                                                     "CardHolderName = (case when T = 1 then 'TM' else " + ValidationUtil.valOrNull(child["custcardNo"].ToString()) + " end), " +
@@ -109,15 +109,15 @@ namespace ServerManager.Controller
 
                     }
 
-                    if (sSQLBritetor != "")
+                    if (sSQLPayLog != "")
                     {
                         long affectedRows = 0;
-                        sSQLCmdExp = ServerManager.Utilities.DatabaseUtils.TexecuteSQL(ref conn, ref RS, sSQLBritetor, false, "PayLog", ref affectedRows, "U", payLogValues.ToArray());
+                        sSQLCmdExp = ServerManager.Utilities.DatabaseUtils.TexecuteSQL(ref conn, ref RS, sSQLPayLog, false, "PayLog", ref affectedRows, "U", payLogValues.ToArray());
                     }
 
                     // Ghi log bán hàng nếu ghi xong --> update trạng thái bên log nối --> 00 - Thanh cong - 01 - Thất bại
                     if (sSQLCmdExp == "") {
-                        SocketManager.threadWriteToFile.Enqueue(new SQLLog("SUCCESS", sSQLBritetor));
+                        SocketManager.threadWriteToFile.Enqueue(new SQLLog("SUCCESS", sSQLPayLog));
                         result = JObject.FromObject(new
                         {
                             apiname = apiname,
@@ -128,7 +128,7 @@ namespace ServerManager.Controller
                         });
                     } else {
                         SocketManager.threadWriteToFile.Enqueue(new ErrorLog("Function 'CMDCloseWorkePeriodRequest' Exception TSQLExec: " + sSQLCmdExp));
-                        SocketManager.threadWriteToFile.Enqueue(new SQLLog("FAILURE", sSQLBritetor));
+                        SocketManager.threadWriteToFile.Enqueue(new SQLLog("FAILURE", sSQLPayLog));
                         throw new Exception("Ghi log khong thanh cong!");
                     }
 
